@@ -1,0 +1,57 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using PelreRel.ViewModels;
+using System.Runtime.InteropServices;
+
+namespace PelreRel
+{
+    public class App : Application
+    {
+        public static Window MainWindow;
+        public override void Initialize()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+        public override void OnFrameworkInitializationCompleted()
+        {
+            DoWork();
+        }
+        private void DoWork()
+        {
+            if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            {
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+                {
+                    // NSApplication must be initialised before SharedApplication is touched, and
+                    // the delegate is set before any window exists so that its launch callbacks
+                    // can run.
+                    MonoMac.AppKit.NSApplication.Init();
+                    MonoMac.AppKit.NSApplication.SharedApplication.Delegate = new AppDelegate(Assistant.IsAutoLaunch);
+                }
+
+                // Assistant.IsFromBH picks WindowMain with no view model; any other launch gets
+                // MainWindow with a fresh MainWindowViewModel.
+                if (Assistant.IsFromBH)
+                {
+                    desktop.MainWindow = new Views.WindowMain();
+                }
+                else
+                {
+                    desktop.MainWindow = new Views.MainWindow()
+                    {
+                        DataContext = new MainWindowViewModel(),
+                        ShowInTaskbar = true
+                    };
+                }
+
+            }
+
+            // The base call comes last, after desktop.MainWindow is assigned, so the lifetime
+            // starts with the window already chosen.
+            base.OnFrameworkInitializationCompleted();
+        }
+
+    }
+}

@@ -1,0 +1,21 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+
+namespace PelreRel
+{
+    public static class LifeTime
+    {
+        /// <summary>
+        /// Works like the stock classic desktop start, but also stores the arguments on the
+        /// lifetime and returns the exit code from Start.
+        /// </summary>
+        public static int StartWithClassicDesktopLifetimeEx<T>(this T builder, string[] args, ShutdownMode shutdownMode = ShutdownMode.OnLastWindowClose)
+            where T : AppBuilderBase<T>, new()
+        {
+            var lifetime = new ClassicDesktopStyleAppLifeTime() { ShutdownMode = shutdownMode, Args = args};
+            builder.SetupWithLifetime(lifetime);
+            return lifetime.Start(args);
+        }
+    }
+}

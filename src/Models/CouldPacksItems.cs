@@ -1,0 +1,11 @@
+using System.Collections.ObjectModel;
+
+namespace PelreRel.Models
+{
+    /// <summary>
+    /// Observable list of packs so bound views update when items are added or removed.
+    /// </summary>
+    public  class CouldPacksItems : ObservableCollection<BraleViasItem>
+    {
+    }
+}

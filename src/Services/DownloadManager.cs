@@ -1,0 +1,259 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Collections;
+using System.Threading;
+
+namespace PelreRel.Services
+{
+    public class DownloadManager
+    {
+        private ArrayList _threads;
+        private ArrayList _instances;
+        private int _activeDownloadCount;
+        private int _totalFiles;
+        private int _downloadedFiles;
+        private bool _isNoDownloadIfExist;
+
+        public object Tag;
+
+        private List<FileConverter> _fileConverters = new List<FileConverter>();
+
+        private readonly Object _lock = new Object();
+        private bool _isDownloading;
+        private bool _isStop;
+        private int _Limit;
+
+        public string DestPath
+        {
+            get { return _destPath; }
+        }
+        private string _destPath = "";
+
+        public bool IsDwonloading
+        {
+            get
+            {
+                return _isDownloading;
+            }
+        }
+
+        public event _delDownloadStarting DownloadStarting;
+        public event _delDownloadCompleted DownloadCompleted;
+        public event _delDownloadProgress DownloadProgress;
+        public event _delDownloadTotalProgress DownloadTotalProgress;
+
+        public delegate void _delDownloadStarting();
+
+        public delegate void _delDownloadCompleted(bool isCancel);
+
+        public delegate void _delDownloadProgress(int id, int percent);
+
+        public delegate void _delDownloadTotalProgress(int percent);
+
+        public DownloadManager(int limit, string destPath = "", bool isNoDownloadIfExist = false)
+        {
+
+            _Limit = limit;
+            _destPath = destPath;
+            _isNoDownloadIfExist = isNoDownloadIfExist;
+        }
+
+        public void PrepareDownload(IList<string> sourcePaths, IList<string> destPaths, IList<FileConverter> fileConverters)
+        {
+            var i = 0;
+
+            _totalFiles = sourcePaths.Count;
+            _instances = new ArrayList();
+            _threads = new ArrayList();
+            _fileConverters = new List<FileConverter>(fileConverters);
+
+            _activeDownloadCount = 0;
+            _downloadedFiles = 0;
+
+            FileExDownloader thread = null;
+            foreach (var path in sourcePaths)
+            {
+                var outPath = destPaths[i];
+                i++;
+                
+                thread = new FileExDownloader(path, outPath, _isNoDownloadIfExist);
+                ThreadStart start = new ThreadStart(thread.StartDownload);
+
+                thread.DownloadStarting += download_DownloadStarting;
+                thread.DownloadCompleted += download_DownloadCompleted;
+                thread.DownloadProgress += download_DownloadProgress;
+
+                Thread t = new Thread(start) { Name = path };
+               
+                _threads.Add(t);
+                _instances.Add(thread);
+            }
+        }
+
+        /// <summary>
+        /// StartDownload
+        /// </summary>
+        private void StartDownload(int id)
+        {
+            var i = 0;
+
+            lock (_lock)
+            {
+                if (_instances.Count != 0)
+                {
+                    foreach (Thread t in _threads)
+                    {
+                        FileExDownloader item = (FileExDownloader)_instances[i];
+                        if (!item._IsStarted)
+                        {
+                            item._Id = id;
+                            t.Start();
+                            _activeDownloadCount++;
+                            break;
+                        }
+                        i++;
+                    }
+                } else
+                {
+                    DownloadCompleted?.Invoke(false);
+                    _isDownloading = false;
+                }
+            }
+        }
+
+        public void Start()
+        {
+            _isStop = false;
+
+            try
+            {
+                var i = 0;
+                var count = 0;
+
+                lock (_lock)
+                {
+                    count = _instances.Count;
+                }
+
+                if (count != 0)
+                {
+                    foreach (Thread t in _threads)
+                    {
+                        FileExDownloader item = (FileExDownloader)_instances[i];
+                        if (!item._IsStarted)
+                        {
+                            lock (_lock)
+                            {
+                                item._Id = i;
+                                t.Start();
+                                _activeDownloadCount++;
+                            }
+                        }
+
+                        if (_activeDownloadCount == _Limit)
+                            break;
+
+                        i++;
+                    }
+                    DownloadStarting?.Invoke();
+                    _isDownloading = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                Assistant.LogToFile(ex.Message);
+            }
+        }
+
+        public void PauseAndResume()
+        {
+        }
+
+        public void Stop()
+        {
+            lock (_lock)
+            {
+                _isStop = true;
+                _isDownloading = false;
+            }
+        }
+
+        private void download_DownloadProgress(FileExDownloader thread, int nPercent)
+        {
+            var id = thread._Id;
+            DownloadProgress?.Invoke(id, nPercent);
+        }
+
+        private void download_DownloadCompleted(FileExDownloader thread, bool isSuccess, string err)
+        {
+            try
+            {
+                lock (_lock)
+                {
+                    _activeDownloadCount--;
+                    _downloadedFiles++;
+
+                    removeFromInternalPool(thread);
+                }
+
+                var id = thread._Id;
+                if (!_isStop)
+                {
+                    DownloadTotalProgress?.Invoke((_downloadedFiles * 100) / _totalFiles);
+                    StartDownload(id);
+                } 
+                else
+                {
+                    lock (_lock)
+                    {
+                        if (_activeDownloadCount == 0)
+                        {
+                            removeAllFromInternalPool();
+                            DownloadCompleted?.Invoke(true);
+                            _isDownloading = false;
+                        }
+                    }
+                }
+
+                var fileConverter = _fileConverters.Where(x => x.FilePath.ToLower() == thread.FullPath.ToLower()).FirstOrDefault();
+                if (fileConverter != null)
+                {
+                    ThreadStart start = new ThreadStart(fileConverter.StartConvert);
+                    new Thread(start) { Name = fileConverter.FilePath }.Start();
+                }
+            }
+            catch (Exception ex)
+            {
+                Assistant.LogToFile(ex.Message);
+            }
+        }
+
+        private void removeFromInternalPool(FileExDownloader thread)
+        {
+            var i = 0;
+            foreach (var item in _instances)
+            {
+                if (item == thread)
+                {
+                    _threads.Remove(_threads[i]);
+                    _instances.Remove(item);
+                    break;
+                }
+                i++;
+            }
+        }
+
+        private void removeAllFromInternalPool()
+        {
+            _instances.Clear();
+            _threads.Clear();
+        }
+
+        private void download_DownloadStarting(FileExDownloader thread)
+        {
+
+        }
+
+    }
+}

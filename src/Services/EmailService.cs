@@ -1,0 +1,150 @@
+using System;
+using System.ComponentModel;
+using System.Net;
+using System.Net.Mail;
+using PelreRel.Models;
+using PelreRel.ViewModels;
+
+namespace PelreRel.Services
+{
+    public class EmailService
+    {
+        public string Subject {get; set;} = "BraleVia Multi-License Quote";
+
+        public string ToEmail { get; set; }
+        public string FromEmail { get; set; }
+        public string Body { get; set; }
+        public string LastError { get; set; }
+
+        private string UserName = "";
+        private string Password = "";
+
+        private static EmailService _inst;
+        public static EmailService Instance
+        {
+            get
+            {
+                if (_inst == null)
+                {
+                    _inst = new EmailService();
+                }
+
+                return _inst;
+            }
+        }
+
+        private const int Port = 587;
+        private const int Timeout = 10 * 1000;
+        private const string Host = "in-v3.mailjet.com";
+
+        public void Init()
+        {
+            MailjetModel md = WPServer.Instance.GetMailjetMetadata();
+           
+            UserName = md.u;
+            Password = md.p;
+        }
+
+        public void Clear()
+        {
+            UserName = "";
+            Password = "";
+        }
+
+        public bool SendMail(string to_, string from_, string library, string subject_, string body_,
+                                SendCompletedEventHandler handler)
+        {
+            try
+            {
+                var smtp = new SmtpClient();
+
+                smtp.Host = Host;
+                smtp.Port = Port;
+                smtp.Timeout = Timeout;
+                smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
+                smtp.SendCompleted += handler;
+                smtp.EnableSsl = true;
+                smtp.Credentials = new NetworkCredential(UserName, Password);
+
+                MailAddress fromAddress = new MailAddress("cpm@mailer.example");
+                MailAddress toAddress = new MailAddress(to_, "Product Support");
+
+                MailMessage message = new MailMessage(fromAddress, toAddress);
+                foreach (var item in EmailViewModel.Instance.To_Emails)
+                {
+                    message.To.Add(new MailAddress(item));
+                }
+
+                message.Subject = subject_.Trim().Replace(Environment.NewLine, " ").Replace('\n', ' ').Replace('\r', ' ');
+                message.Body = "Library: " + library + Environment.NewLine + "Email: " + from_ + Environment.NewLine + "Message: " + body_ + Environment.NewLine;
+                message.DeliveryNotificationOptions = DeliveryNotificationOptions.OnSuccess | DeliveryNotificationOptions.OnFailure;
+
+                smtp.SendAsync(message, "OK");
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LastError = ex.Message;
+            }
+            return false;
+        }
+
+        public bool SendMailAsync(string to_, string from_, string subject_, string body_)
+        {
+            Assistant.LogToFile("Send Mail: " + to_ + ", " + from_);
+            try
+            {
+                var smtp = new SmtpClient();
+
+                smtp.Host = Host;
+                smtp.Port = Port;
+                smtp.Timeout = Timeout;
+                smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
+                smtp.SendCompleted += Ss_SendCompleted;
+                smtp.EnableSsl = true;
+                smtp.Credentials = new NetworkCredential(UserName, Password);
+                Assistant.LogToFile("Send Mail: 01");
+
+                MailAddress fromAddress = new MailAddress(from_);
+                MailAddress toAddress = new MailAddress(to_);
+
+                MailMessage message = new MailMessage(fromAddress, toAddress);
+                Assistant.LogToFile("Send Mail: 02");
+
+                foreach(var item in EmailViewModel.Instance.To_Emails)
+                {
+                    message.To.Add(new MailAddress(item));
+                }
+
+                Assistant.LogToFile("Send Mail: 03 " + subject_.Trim().Replace(Environment.NewLine, " ").Replace('\n', ' ').Replace('\r', ' '));
+                message.Subject = subject_;
+                Assistant.LogToFile("Send Mail: 04");
+
+                message.Body = body_;
+                Assistant.LogToFile("Send Mail: 05");
+
+                message.DeliveryNotificationOptions = DeliveryNotificationOptions.OnSuccess | DeliveryNotificationOptions.OnFailure;
+
+                smtp.SendAsync(message, "OK");
+                Assistant.LogToFile("Send Mail: 06");
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Assistant.LogToFile("Send Mail: 07");
+                Assistant.LogToFile(ex.Message);
+            }
+            return false;
+        }
+
+        private void Ss_SendCompleted(object sender, AsyncCompletedEventArgs e)
+        {
+            Assistant.LogToFile("User State : " + e.UserState?.ToString());
+            Assistant.LogToFile("Error : " + e.Error?.ToString());
+            Assistant.LogToFile("Cancelled : " + e.Cancelled.ToString());
+        }
+    }
+
+}

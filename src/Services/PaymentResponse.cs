@@ -1,0 +1,10 @@
+using PelreRel.Models;
+using Newtonsoft.Json;
+
+namespace PelreRel.Services
+{
+    public class PaymentResponse
+    {
+        
+    }
+}
