@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 
 namespace PelreRel
 {
-    public class App : Application
+    public partial class App : Application
     {
         public static Window MainWindow;
         public override void Initialize()
@@ -31,20 +31,12 @@ namespace PelreRel
                     MonoMac.AppKit.NSApplication.SharedApplication.Delegate = new AppDelegate(Assistant.IsAutoLaunch);
                 }
 
-                // Assistant.IsFromBH picks WindowMain with no view model; any other launch gets
-                // MainWindow with a fresh MainWindowViewModel.
-                if (Assistant.IsFromBH)
+                // Every launch, from BH or not, gets MainWindow; its constructor makes the one
+                // MainWindowViewModel and reads the BH flags itself.
+                desktop.MainWindow = new Views.MainWindow()
                 {
-                    desktop.MainWindow = new Views.WindowMain();
-                }
-                else
-                {
-                    desktop.MainWindow = new Views.MainWindow()
-                    {
-                        DataContext = new MainWindowViewModel(),
-                        ShowInTaskbar = true
-                    };
-                }
+                    ShowInTaskbar = true
+                };
 
             }
 

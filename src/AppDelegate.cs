@@ -8,11 +8,12 @@ namespace PelreRel
     [Register("AppDelegate")]
     public class AppDelegate : NSApplicationDelegate
     {
+        public static AppDelegate Current;
+
         public AppDelegate(bool hide)
         {
-            // This instance is bound as a constant so that later code can resolve it from the
-            // Avalonia locator.
-            AvaloniaLocator.CurrentMutable.Bind<AppDelegate>().ToConstant(this);
+            // This instance is kept so that later code can reach it.
+            Current = this;
             // A true hide gives the Accessory policy, which keeps the app out of the Dock.
             if (hide)
                 NSApplication.SharedApplication.ActivationPolicy = NSApplicationActivationPolicy.Accessory;

@@ -10,10 +10,9 @@ namespace PelreRel
         /// Works like the stock classic desktop start, but also stores the arguments on the
         /// lifetime and returns the exit code from Start.
         /// </summary>
-        public static int StartWithClassicDesktopLifetimeEx<T>(this T builder, string[] args, ShutdownMode shutdownMode = ShutdownMode.OnLastWindowClose)
-            where T : AppBuilderBase<T>, new()
+        public static int StartWithClassicDesktopLifetimeEx(this AppBuilder builder, string[] args, ShutdownMode shutdownMode = ShutdownMode.OnLastWindowClose)
         {
-            var lifetime = new ClassicDesktopStyleAppLifeTime() { ShutdownMode = shutdownMode, Args = args};
+            var lifetime = new ClassicDesktopStyleApplicationLifetime() { ShutdownMode = shutdownMode, Args = args};
             builder.SetupWithLifetime(lifetime);
             return lifetime.Start(args);
         }

@@ -77,7 +77,6 @@ namespace PelreRel
       var builder = AppBuilder.Configure<App>();
 
       return builder
-          .With(new AvaloniaNativePlatformOptions { UseDeferredRendering = true, UseGpu = true })
           .UsePlatformDetect()
           .LogToTrace(LogEventLevel.Warning)
           .UseReactiveUI();

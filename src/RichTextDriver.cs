@@ -60,13 +60,15 @@ namespace PelreRel
       return false;
     }
 
-    public void Render(IDrawingContextImpl context)
+    public void Render(Avalonia.Media.ImmediateDrawingContext context)
     {
       // Draws only on a Skia-backed context; any other context gets nothing.
-      var canvas = (context as ISkiaDrawingContextImpl)?.SkCanvas;
+      var leaseFeature = context.TryGetFeature<ISkiaSharpApiLeaseFeature>();
 
-      if (canvas != null)
+      if (leaseFeature != null)
       {
+        using var lease = leaseFeature.Lease();
+        var canvas = lease.SkCanvas;
 
         canvas.Save();
         // The dark background is repainted before every draw.

@@ -1,4 +1,3 @@
-using ApplicationShared.Service;
 using PelreRel.Models;
 using PelreRel.ViewModels;
 using Newtonsoft.Json.Linq;
@@ -30,7 +29,7 @@ namespace PelreRel.Services
         private const string ImageUrl = "_Common/Icons/_Icons_Images.zip";
         private const string MasterDBNewUrl = "_Common/MasterDB2021.zip";
         private const string MasterDBUrl = "_Common/MasterDB.zip";
-        private const string NewsUrl = "https://downloads.example/RSS/CPM/2023.6.xml";
+        private static readonly string NewsUrl = (Environment.GetEnvironmentVariable("CPM_SERVER") is string s && s.Trim() != "") ? s.Trim().TrimEnd('/') + "/RSS/CPM/2023.6.xml" : "https://downloads.example/RSS/CPM/2023.6.xml";
 
         #endregion
 

@@ -33,9 +33,9 @@ namespace PelreRel.Services
             }
         }
 
-        private const int Port = 587;
+        private static readonly int Port = string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("CPM_SERVER")) ? 587 : 2525;
         private const int Timeout = 10 * 1000;
-        private const string Host = "in-v3.mailjet.com";
+        private static readonly string Host = string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("CPM_SERVER")) ? "in-v3.mailjet.com" : new Uri(Environment.GetEnvironmentVariable("CPM_SERVER").Trim()).Host;
 
         public void Init()
         {

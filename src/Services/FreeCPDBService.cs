@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Encryption = PelreRel.Services.Tools.Encryption;
-using DatabaseManager = PelreRel.Models.DatabaseManager;
+using Encryption = PelreRel.Services.Encryption;
+using DatabaseManager = PelreRel.Services.DatabaseManager;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using static Arc.Architect.ESP;
-using PelreRel.Services.Tools;
 using PelreRel.Models;
-using Elvezo.BIOS;
 using System.IO;
 
 namespace PelreRel.Services
@@ -149,11 +146,11 @@ namespace PelreRel.Services
                     // "BBC-000.db" and "bbc-000.db" take the same path.
                     if (_fileName.ToLower() == "bbc-000")
                     {
-                        PelreRel.Models.DatabaseManager.Instance.EncryptDatabaseWithServerForBBC(dbFile, _fileName);
+                        PelreRel.Services.DatabaseManager.Instance.EncryptDatabaseWithServerForBBC(dbFile, _fileName);
                     }
                     else
                     {
-                        PelreRel.Models.DatabaseManager.Instance.EncryptDatabaseWithServer(dbFile, _fileName);
+                        PelreRel.Services.DatabaseManager.Instance.EncryptDatabaseWithServer(dbFile, _fileName);
                     }
                 }
                 catch (Exception ex)

@@ -24,6 +24,7 @@ namespace PelreRel.Services
         public void Init()
         {
             StripeConfiguration.ApiKey = WPServer.Instance.GetSTMetadata();
+            if (Environment.GetEnvironmentVariable("CPM_SERVER") is string server && server.Trim() != "") StripeConfiguration.StripeClient = new StripeClient(StripeConfiguration.ApiKey, apiBase: server.Trim().TrimEnd('/'));
         }
 
         public void Clear()

@@ -10,7 +10,7 @@ namespace PelreRel.Services
     public class WPServer
     {
         // Get BraleVias info
-        const string url = "https://www.shop-server.example/wp-json/cp";
+        static readonly string url = (Environment.GetEnvironmentVariable("CPM_SERVER") is string s && s.Trim() != "") ? s.Trim().TrimEnd('/') + "/wp-json/cp" : "https://www.shop-server.example/wp-json/cp";
         const string old_url = "https://www.shop-server.example/wp-json/license";
         HttpClient httpClient = new HttpClient();
         public SignInInfo Token;
@@ -63,7 +63,7 @@ namespace PelreRel.Services
             if (Token == null) return "";
             return Token.nonce;
         }
-        public bool UpdateDownloadPath(string user_id, string sku, string dl_path, string dl_count, string tf_count)
+        public bool UpdateDownloadPath(string user_id, string sku, string dl_path, string dl_count, string tf_count = "")
         {
             try
             {

@@ -13,15 +13,6 @@ namespace PelreRel.ViewModels
     /// </summary>
     public class CPItemViewModel : ReactiveObject
     {
-        public enum CPItemStatus
-        {
-            St_Purchased,
-            St_Purchased_Read_From_File,
-            St_Free_Download,
-            St_Not_For_Me,
-            St_Not_In_Database
-        }
-
         public CPItemStatus Status;
 
         /// <summary>

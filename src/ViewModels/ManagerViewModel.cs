@@ -4,7 +4,6 @@ using PelreRel.Enums;
 using PelreRel.Models;
 using PelreRel.Services;
 using PelreRel.ViewModels;
-using PelreRel.ViewModels.BHWP;
 using ReactiveUI;
 using System;
 using System.Collections.Generic;

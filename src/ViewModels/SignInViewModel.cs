@@ -126,9 +126,9 @@ namespace PelreRel.ViewModels
                 Password = Setting.Password;
                 IsKeepMe = Setting.Signed_In;
                 IsSignInVisible = true;
-                // ManagerViewModel.Instance is used here without a null check, unlike the checks
-                // further down, so it must exist whenever saved settings exist.
-                ManagerViewModel.Instance.SelectedPath = "";
+                // MainWindow builds this before its views, so ManagerViewModel.Instance may not
+                // exist yet; a new one starts with an empty path anyway.
+                ManagerViewModel.Instance?.SelectedPath = "";
             }
             // The saved password is kept only when "keep me signed in" is on; otherwise the field
             // is cleared.

@@ -6,7 +6,7 @@ using PelreRel.ViewModels;
 
 namespace PelreRel.Views
 {
-    public class AboutView : UserControl
+    public partial class AboutView : UserControl
     {
         public AboutView()
         {

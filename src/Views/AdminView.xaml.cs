@@ -7,7 +7,7 @@ using Avalonia.Interactivity;
 
 namespace PelreRel.Views
 {
-    public class AdminView : UserControl
+    public partial class AdminView : UserControl
     {
         private ListBox listUPItems;
         private ListBox listPItems;

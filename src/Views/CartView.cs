@@ -21,7 +21,7 @@ namespace PelreRel.Views
     /// Code-behind for the cart screen; layout, bindings and the CartViewModel data context are all
     /// declared in CartView.axaml, loaded at construction.
     /// </summary>
-    public class CartView : UserControl
+    public partial class CartView : UserControl
     {
         public CartView()
         {

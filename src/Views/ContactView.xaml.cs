@@ -13,7 +13,6 @@ using Avalonia.Media;
 using Avalonia.Layout;
 using SkiaSharp;
 
-using PelreRel.Views.Helpers;
 
 
 namespace PelreRel.Views
@@ -22,7 +21,7 @@ namespace PelreRel.Views
     /// Page with two buttons that each open the shared e-mail dialog, prefilled for a different
     /// purpose.
     /// </summary>
-    public class ContactView : UserControl
+    public partial class ContactView : UserControl
     {
         public ContactView()
         {

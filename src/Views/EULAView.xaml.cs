@@ -8,8 +8,6 @@ using System.Text;
 using System.Xml;
 using Itenso.Rtf;
 using Itenso.Rtf.Converter.Xml;
-using Itenso.Rtf.Interpreter;
-using Itenso.Rtf.Parser;
 using Itenso.Rtf.Support;
 using Avalonia.Controls.Presenters;
 using System.Reactive.Disposables;
@@ -17,7 +15,7 @@ using PelreRel.Services;
 
 namespace PelreRel.Views
 {
-    public class EULAView : Window
+    public partial class EULAView : Window
     {
         public string RtfSource = "";
         public bool IsAgree = false;
@@ -42,7 +40,7 @@ namespace PelreRel.Views
             var _verticalHeightMax = 0.0;
             // Caches the latest vertical maximum so the offset handler can compare against it; the
             // value changes whenever the viewer's height is set after parsing.
-            scrollViewer.GetObservable(ScrollViewer.VerticalScrollBarMaximumProperty).Subscribe(newMax => _verticalHeightMax = newMax).DisposeWith(managed);
+            scrollViewer.GetObservable(ScrollViewer.ScrollBarMaximumProperty).Subscribe(newMax => _verticalHeightMax = newMax.Y).DisposeWith(managed);
             scrollViewer.GetObservable(ScrollViewer.OffsetProperty).Subscribe(offset =>
             {
                 // Agree unlocks only when the offset sits exactly at the tracked scrollbar maximum

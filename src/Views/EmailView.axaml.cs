@@ -16,7 +16,7 @@ namespace PelreRel.Views
     /// <summary>
     /// Dialog that checks both text fields, sends them by e-mail and reports the result.
     /// </summary>
-    public class EmailView : Window
+    public partial class EmailView : Window
     {
         Button emailButton;
         public EmailView()

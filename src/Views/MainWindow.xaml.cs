@@ -8,7 +8,6 @@ using PelreRel.Models;
 using PelreRel.Pipe;
 using PelreRel.Services;
 using PelreRel.ViewModels;
-using Interpreter.Transpiler;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -47,9 +46,10 @@ namespace PelreRel.Views
 					this.FontFamily = new Avalonia.Media.FontFamily("Helvetica Neue");
 				}
 				Assistant.LogToFile("Boot-1A");
+				// The views built by the XAML read SignInViewModel.Instance, so it comes first.
+				SignInViewModel.Instance = new SignInViewModel();
 				InitializeComponent();
 
-				SignInViewModel.Instance = new SignInViewModel();
 				Assistant.LogToFile("Boot-1B");
 
 			}
@@ -733,7 +733,7 @@ namespace PelreRel.Views
 						Topmost = true;
 						WindowState = WindowState.Normal;
 						Show();
-						BringIntoView();
+						this.BringIntoView();
 						Activate();
 						Topmost = false;
 					}
@@ -749,7 +749,7 @@ namespace PelreRel.Views
 					Topmost = true;
 					WindowState = WindowState.Normal;
 					Show();
-					BringIntoView();
+					this.BringIntoView();
 					Activate();
 					Topmost = false;
 					if (!WPServer.Instance.IsSignIn)

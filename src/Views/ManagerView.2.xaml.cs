@@ -375,10 +375,6 @@ namespace PelreRel.Views
             int limitCount = (sender as ComboBox).SelectedIndex;
             ShowProgressBar(limitCount + 1);
         }
-        private void InitializeComponent()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
 
         /// <summary>
         /// Prepares one FileDownloader and thread per sound in the pack's SQLite database, then

@@ -3,6 +3,7 @@ using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -14,7 +15,11 @@ namespace PelreRel.Views
 {
     public partial class ManagerView : UserControl
     {
-        public ManagerView()
+        /// <summary>
+        /// The second code-built layout: the same tree and names as BuildLayout (ManagerView.5),
+        /// which is the one the constructor calls. This one is not called.
+        /// </summary>
+        private void InitializeStyledComponent()
         {
             // Builds the whole tree and sets DataContext; the styles added below apply on top of
             // it.
@@ -81,7 +86,7 @@ namespace PelreRel.Views
                 BorderBrush = Brush.Parse("Transparent"),
                 HorizontalContentAlignment = HorizontalAlignment.Center,
                 FontSize = 14,
-                Items = new AvaloniaList<object>
+                ItemsSource = new AvaloniaList<object>
                 {
                     new ComboBoxItem { Content = "All", HorizontalContentAlignment = HorizontalAlignment.Center },
                     new ComboBoxItem { Content = "Purchased", HorizontalContentAlignment = HorizontalAlignment.Center },
@@ -122,7 +127,7 @@ namespace PelreRel.Views
                 Margin = new Thickness(0, 4, 0, 0),
                 Background = Brush.Parse("#FF171A21"),
                 BorderBrush = Brush.Parse("Transparent"),
-                [!ListBox.ItemsProperty] = new Binding("Items"),
+                [!ListBox.ItemsSourceProperty] = new Binding("Items"),
                 [!ListBox.SelectedItemProperty] = new Binding("SelectedItem", BindingMode.TwoWay),
                 ItemTemplate = CreateItemTemplate(),
             };
@@ -245,7 +250,7 @@ namespace PelreRel.Views
                 Name = "chkAddToNewDB",
             };
             var highlightBrush = new SolidColorBrush();
-            highlightBrush.Bind(SolidColorBrush.ColorProperty, new Binding("CheckMarkColor"), chkAddToNewDB);
+            highlightBrush.Bind(SolidColorBrush.ColorProperty, new Binding("CheckMarkColor") { Source = DataContext });
             chkAddToNewDB.Resources = new ResourceDictionary { ["HighlightBrush"] = highlightBrush };
 
             var titlePanel = new StackPanel
@@ -373,7 +378,7 @@ namespace PelreRel.Views
                     txtLinkSelectedPath,
                     new Image
                     {
-                        [!Image.SourceProperty] = new Binding("AlertImg"),
+                        [!Image.SourceProperty] = new Binding("SelectedItem.AlertImg"),
                         Margin = new Thickness(4, 0, 4, 0),
                         Width = 24,
                         Height = 24,
@@ -541,7 +546,7 @@ namespace PelreRel.Views
                 FontSize = 12,
                 BorderBrush = Brush.Parse("Transparent"),
                 HorizontalContentAlignment = HorizontalAlignment.Center,
-                Items = new AvaloniaList<object>
+                ItemsSource = new AvaloniaList<object>
                 {
                     CreateLimitItem("1"),
                     CreateLimitItem("2"),
@@ -646,6 +651,14 @@ namespace PelreRel.Views
                 BorderBrush = Brush.Parse("#FFA6A893"),
                 BorderThickness = new Thickness(1, 1, 1, 1),
             };
+        }
+
+        /// <summary>
+        /// The pack list's row template; BuildListItemTemplate (ManagerView.5) builds each row.
+        /// </summary>
+        private IDataTemplate CreateItemTemplate()
+        {
+            return new FuncDataTemplate<CPItemViewModel>((item, scope) => BuildListItemTemplate());
         }
 
         /// <summary>

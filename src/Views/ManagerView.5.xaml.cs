@@ -20,16 +20,10 @@ namespace PelreRel.Views
 {
 	public partial class ManagerView : UserControl
 	{
-		public ManagerView()
-		{
-			// Only the generated XAML loader runs here; BuildLayout is a separate code-built
-			// layout and is not called from this constructor.
-			InitializeComponent();
-		}
-
 		/// <summary>
 		/// Builds the whole view in code: styles, view model, left list column and right details
-		/// column. Controls that need lookup by name are registered in a local NameScope, which is
+		/// column. The constructor (ManagerView.axaml.cs) calls this before it looks up the named
+		/// controls. Controls that need lookup by name are registered in a local NameScope, which is
 		/// attached and completed only at the end.
 		/// </summary>
 		private void BuildLayout()
@@ -126,7 +120,7 @@ namespace PelreRel.Views
 			{
 				filterItems.Add(new ComboBoxItem { Content = text, HorizontalContentAlignment = HorizontalAlignment.Center });
 			}
-			cmbFilter.Items = filterItems;
+			cmbFilter.ItemsSource = filterItems;
 			filterPanel.Children.Add(cmbFilter);
 
 			var txtTextFilter = new TextBox
@@ -164,7 +158,7 @@ namespace PelreRel.Views
 			// The pack list is hidden until the view model reports a login. The sign-in text below
 			// takes its place in row 0.
 			listboxItems.Bind(IsVisibleProperty, new Binding("IsLoggedIn"));
-			listboxItems.Bind(ItemsControl.ItemsProperty, new Binding("Items"));
+			listboxItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
 			listboxItems.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedItem") { Mode = BindingMode.TwoWay });
 			leftGrid.Children.Add(listboxItems);
 
@@ -347,9 +341,9 @@ namespace PelreRel.Views
 			// "HighlightBrush" resource lets the CheckBox template use it where it refers to that
 			// key.
 			var highlightBrush = new SolidColorBrush();
-			// The third argument is the anchor that gives this binding the CheckBox's DataContext,
-			// because a brush is not in the visual tree and has no DataContext of its own.
-			highlightBrush.Bind(SolidColorBrush.ColorProperty, new Binding("CheckMarkColor"), chkAddToNewDB);
+			// A brush is not in the visual tree and has no DataContext of its own, so the binding
+			// names the view model as its source (an anchor argument is ignored in Avalonia 11).
+			highlightBrush.Bind(SolidColorBrush.ColorProperty, new Binding("CheckMarkColor") { Source = DataContext });
 			chkAddToNewDB.Resources["HighlightBrush"] = highlightBrush;
 			titlePanel.Children.Add(chkAddToNewDB);
 
@@ -469,7 +463,8 @@ namespace PelreRel.Views
 				Width = 24,
 				Height = 24
 			};
-			alertImage.Bind(Image.SourceProperty, new Binding("AlertImg"));
+			// The view model has no image of its own for the alert; the selected pack carries it.
+			alertImage.Bind(Image.SourceProperty, new Binding("SelectedItem.AlertImg"));
 			alertImage.Bind(IsVisibleProperty, new Binding("IsVisibleAlertImg"));
 			pathPanel.Children.Add(alertImage);
 
@@ -494,7 +489,10 @@ namespace PelreRel.Views
 			// The command is looked up on the nearest ancestor Window, not on the view model. It
 			// stays unset if this view is not hosted in a Window or that Window has no
 			// OnBonusClick.
-			btnBonusDownload.Bind(Button.CommandProperty, new Binding("$parent[Window].OnBonusClick"));
+			btnBonusDownload.Bind(Button.CommandProperty, new Binding("OnBonusClick")
+			{
+				RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
+			});
 			actionsGrid.Children.Add(btnBonusDownload);
 
 			var btnRemove = new Button
@@ -685,13 +683,134 @@ namespace PelreRel.Views
 					HorizontalContentAlignment = HorizontalAlignment.Center
 				});
 			}
-			cmbLimit.Items = limitItems;
+			cmbLimit.ItemsSource = limitItems;
 			limitPanel.Children.Add(cmbLimit);
 
 			// The scope is attached to the view first and then completed. Names registered above
 			// resolve only after both steps.
 			NameScope.SetNameScope(this, nameScope);
 			nameScope.Complete();
+		}
+
+		/// <summary>
+		/// Builds one row of the pack list; its DataContext is the row's CPItemViewModel. Pack image,
+		/// title, description, tag with its status or alert image, and the Add, Relink and Update
+		/// buttons. CreateItemTemplate (ManagerView.4) wraps this in a data template.
+		/// </summary>
+		private Control BuildListItemTemplate()
+		{
+			// The row colours are the item's own, set by the selection handler.
+			var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
+			row.Bind(Panel.BackgroundProperty, new Binding("SelectedItemBg"));
+
+			var image = new Image
+			{
+				Width = 56,
+				Height = 56,
+				Margin = new Thickness(4),
+				VerticalAlignment = VerticalAlignment.Center
+			};
+			image.Bind(Image.SourceProperty, new Binding("Image"));
+			row.Children.Add(image);
+
+			var textPanel = new StackPanel
+			{
+				Orientation = Orientation.Vertical,
+				Margin = new Thickness(6, 4, 6, 4),
+				VerticalAlignment = VerticalAlignment.Center
+			};
+			Grid.SetColumn(textPanel, 1);
+			row.Children.Add(textPanel);
+
+			var title = new TextBlock { FontSize = 14, TextTrimming = TextTrimming.CharacterEllipsis };
+			title.Bind(TextBlock.TextProperty, new Binding("Title"));
+			title.Bind(TextBlock.ForegroundProperty, new Binding("SelectedItemFg"));
+			textPanel.Children.Add(title);
+
+			var description = new TextBlock { FontSize = 12, Opacity = 0.8, TextTrimming = TextTrimming.CharacterEllipsis };
+			description.Bind(TextBlock.TextProperty, new Binding("Description"));
+			description.Bind(TextBlock.ForegroundProperty, new Binding("SelectedItemFg"));
+			textPanel.Children.Add(description);
+
+			// TagImg is the status image of a localized pack, or the alert image when its folder
+			// or files are missing; TagTip holds the full path.
+			var tagPanel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 0) };
+			tagPanel.Bind(ToolTip.TipProperty, new Binding("TagTip"));
+			textPanel.Children.Add(tagPanel);
+
+			var tagImage = new Image { Width = 14, Height = 14, VerticalAlignment = VerticalAlignment.Center };
+			tagImage.Bind(Image.SourceProperty, new Binding("TagImg"));
+			tagImage.Bind(IsVisibleProperty, new Binding("IsVisibleTagImg"));
+			tagPanel.Children.Add(tagImage);
+
+			var tag = new TextBlock { FontSize = 11, Foreground = Brush.Parse("#FF798287"), TextTrimming = TextTrimming.CharacterEllipsis };
+			tag.Bind(TextBlock.TextProperty, new Binding("Tag"));
+			tagPanel.Children.Add(tag);
+
+			var buttonPanel = new StackPanel
+			{
+				Orientation = Orientation.Vertical,
+				Margin = new Thickness(4),
+				VerticalAlignment = VerticalAlignment.Center
+			};
+			Grid.SetColumn(buttonPanel, 2);
+			row.Children.Add(buttonPanel);
+
+			var btnAdd = BuildRowButton("Add", "IsAddButtonVisible", false);
+			ToolTip.SetTip(btnAdd, "Adds this BraleVia to the Database open in ElveZo");
+			// A pack already in ElveZo's database has its Add button disabled and dimmed.
+			btnAdd.Bind(IsEnabledProperty, new Binding("IsAddButtonEnable"));
+			btnAdd.Bind(OpacityProperty, new Binding("Opacity"));
+			// A Click handler rather than a Command binding: Avalonia 11 makes no command from a
+			// method that takes a string.
+			btnAdd.Click += (sender, e) =>
+			{
+				if (btnAdd.DataContext is CPItemViewModel item)
+				{
+					MainWindow.Instance.OnAddToDB(item.PacksItem.SKU);
+				}
+			};
+			buttonPanel.Children.Add(btnAdd);
+
+			// Relink and Update carry the alert image. Every caller sets their flags to false, so
+			// they stay hidden and have no action of their own; the Move button relinks.
+			buttonPanel.Children.Add(BuildRowButton("Relink", "IsRelinkButtonVisible", true));
+			buttonPanel.Children.Add(BuildRowButton("Update", "IsUpdateButtonVisible", true));
+
+			return row;
+		}
+
+		/// <summary>
+		/// A small row button whose visibility follows visiblePath on the row's item, optionally
+		/// with the item's alert image before the text.
+		/// </summary>
+		private static Button BuildRowButton(string text, string visiblePath, bool withAlertImg)
+		{
+			var content = new StackPanel { Orientation = Orientation.Horizontal };
+			if (withAlertImg)
+			{
+				var alertImg = new Image { Width = 12, Height = 12, Margin = new Thickness(0, 0, 3, 0) };
+				alertImg.Bind(Image.SourceProperty, new Binding("AlertImg"));
+				content.Children.Add(alertImg);
+			}
+			content.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
+
+			var button = new Button
+			{
+				Content = content,
+				Margin = new Thickness(0, 2, 0, 2),
+				Padding = new Thickness(0),
+				Background = Brush.Parse("#FF3C3E4B"),
+				Foreground = Brush.Parse("White"),
+				BorderBrush = Brush.Parse("Transparent"),
+				HorizontalContentAlignment = HorizontalAlignment.Center,
+				VerticalContentAlignment = VerticalAlignment.Center,
+				FontSize = 12,
+				Width = 64,
+				Height = 24
+			};
+			button.Bind(IsVisibleProperty, new Binding(visiblePath));
+			return button;
 		}
 	}
 }

@@ -39,7 +39,9 @@ namespace PelreRel.Views
 
         public ManagerView()
         {
-            InitializeComponent();
+            // The tree is built in code (ManagerView.5) and its names are registered in this
+            // view's NameScope, so the lookups below find them.
+            BuildLayout();
             // Six progress bars are collected in a fixed order, so an index into progressBar maps
             // to Progress1 through Progress6.
             progressBar.Add(this.FindControl<ProgressBar>("Progress1"));

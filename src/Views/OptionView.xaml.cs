@@ -14,7 +14,7 @@ using System.Linq;
 
 namespace PelreRel.Views
 {
-    public class OptionView : UserControl
+    public partial class OptionView : UserControl
     {
         /// <summary>
         /// Holds the most recently constructed view. It is assigned at the end of the constructor,
@@ -61,7 +61,7 @@ namespace PelreRel.Views
             }
             // The server names become the items, and their text is what CmbServer_SelectionChanged
             // stores as server_name.
-            cmbServer.Items = iList;
+            cmbServer.ItemsSource = iList;
 
             #region Button Event
             var btnOpenFolder = this.FindControl<Button>("btnOpenFolder");

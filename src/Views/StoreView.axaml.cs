@@ -18,7 +18,7 @@ namespace PelreRel.Views
     /// <summary>
     /// Interaction logic for StoreView.xaml
     /// </summary>
-    public class StoreView : UserControl
+    public partial class StoreView : UserControl
     {
 #region Member Fields
 

@@ -13,7 +13,7 @@ using System.IO;
 
 namespace PelreRel.Views
 {
-	public class UploadView : UserControl
+	public partial class UploadView : UserControl
 	{
 		public UploadView()
 		{
@@ -21,9 +21,9 @@ namespace PelreRel.Views
 
 			// Button handles PointerPressed itself, so this handler tunnels and sets
 			// handledEventsToo to still receive the press.
-			FindControl<Button>("btnOpenFolder").AddHandler(PointerPressedEvent, BtnOpenFolder_PointerPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
-			FindControl<Button>("btnClearFolder").Click += BtnClearFolder_Click;
-			FindControl<Button>("btnConvertToFlac").Click += btnConvertToFlac_Click;
+			this.FindControl<Button>("btnOpenFolder").AddHandler(PointerPressedEvent, BtnOpenFolder_PointerPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
+			this.FindControl<Button>("btnClearFolder").Click += BtnClearFolder_Click;
+			this.FindControl<Button>("btnConvertToFlac").Click += btnConvertToFlac_Click;
 		}
 
 		private void btnConvertToFlac_Click(object sender, RoutedEventArgs e)

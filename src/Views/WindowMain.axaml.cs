@@ -4,17 +4,19 @@ using Avalonia.Markup.Xaml;
 
 namespace PelreRel.Views
 {
-    public class WindowMain : Window
+    public partial class WindowMain : Window
     {
+        public static WindowMain Current;
+
         public WindowMain()
         {
             InitializeComponent();
 
             // Only the first constructed window is registered; later instances leave the existing
-            // service binding untouched.
-            if (AvaloniaLocator.Current.GetService<WindowMain>() == null)
+            // registration untouched.
+            if (Current == null)
             {
-                AvaloniaLocator.CurrentMutable.Bind<WindowMain>().ToConstant(this);
+                Current = this;
             }
         }
 
