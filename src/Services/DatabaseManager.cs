@@ -157,7 +157,7 @@ namespace PelreRel.Services
                         Id = setting.Id,
                         User_Id = setting.User_Id,
                         Last_User = setting.Last_User,
-                        Password = Encryption.Decrypt(setting.Password, "ENCRYPTION_KEY_PLACEHOLDER"),
+                        Password = Encryption.Decrypt(setting.Password, "ENCRYPTION_KEY_PLACEHOLDER", false),
                         Last_Download_Path = setting.Last_Download_Path,
                         Last_Theme_Color = setting.Last_Theme_Color
                     };
@@ -225,7 +225,7 @@ namespace PelreRel.Services
                     {
                         var braleViaItem = new BraleViasItem(item);
                         string sku = braleViaItem.SKU;
-                        braleViaItem.SKU = Encryption.Decrypt(sku, WPServer.Instance.Token.id);
+                        braleViaItem.SKU = Encryption.Decrypt(sku, WPServer.Instance.Token.id, false);
 
                         // When the server list has not been loaded, only items priced other than
                         // "1" are returned.
@@ -259,7 +259,7 @@ namespace PelreRel.Services
                 {
                     var braleViaItem = new BraleViasItem(item);
                     string sku = braleViaItem.SKU;
-                    braleViaItem.SKU = Encryption.Decrypt(sku, WPServer.Instance.Token.id);
+                    braleViaItem.SKU = Encryption.Decrypt(sku, WPServer.Instance.Token.id, false);
                     Items.Add(braleViaItem);
                 }
                 return Items;
@@ -300,7 +300,7 @@ namespace PelreRel.Services
             {
                 if(item1.price == "0")
                 {
-                    string sku = Encryption.Decrypt(item1.SKU, WPServer.Instance.Token.id);
+                    string sku = Encryption.Decrypt(item1.SKU, WPServer.Instance.Token.id, false);
 
                     var getItem = items.Where(x => x.SKU == sku).FirstOrDefault();
 

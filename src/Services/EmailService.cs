@@ -62,7 +62,9 @@ namespace PelreRel.Services
                 smtp.Port = Port;
                 smtp.Timeout = Timeout;
                 smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
-                smtp.SendCompleted += handler;
+                // .NET raises SendCompleted on a pool thread, and the handler opens windows, so it
+                // is passed on to the UI thread.
+                smtp.SendCompleted += (s, e) => Avalonia.Threading.Dispatcher.UIThread.Post(() => handler(s, e));
                 smtp.EnableSsl = true;
                 smtp.Credentials = new NetworkCredential(UserName, Password);
 

@@ -110,7 +110,7 @@ namespace PelreRel.Services
             if( _DocumentUrl.Equals( string.Empty ) ) {
                 throw new System.ArgumentException( "Empty Url." );
             }
-            _IsPaused = false;
+            // _IsPaused is kept: a file started while the downloads are paused waits for Resume.
             _IsStarted = true;
 
             DownloadStarting(this);

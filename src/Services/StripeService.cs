@@ -40,7 +40,7 @@ namespace PelreRel.Services
                 var service = new PaymentIntentService();
                 var options = new PaymentIntentCreateOptions
                 {
-                    PaymentMethodTypes = new List<string> { "card" },
+                    AllowedPaymentMethodTypes = new List<string> { "card" },
                     Amount = 99L,
                     Currency = "usd",
                     TransferData = new PaymentIntentTransferDataOptions
@@ -63,8 +63,8 @@ namespace PelreRel.Services
             var card = new TokenCardOptions
             {
                 Number = cardNumber,
-                ExpYear = int.Parse(expYear),
-                ExpMonth = int.Parse(expMonth),
+                ExpYear = expYear,
+                ExpMonth = expMonth,
                 Cvc = cvc,
                 Name = nameOnCard
             };
@@ -199,7 +199,7 @@ namespace PelreRel.Services
                 var invoiceItemOptions = new InvoiceItemCreateOptions
                 {
                     Customer = customer,
-                    Price = price.Id,
+                    Pricing = new InvoiceItemPricingOptions { Price = price.Id },
                 };
 
                 var invoiceItemService = new InvoiceItemService();
@@ -300,7 +300,7 @@ namespace PelreRel.Services
 
                 var piOptions = new PaymentIntentCreateOptions()
                 {
-                    PaymentMethodTypes = new List<string> { "card" },
+                    AllowedPaymentMethodTypes = new List<string> { "card" },
                     Amount = (int)charge_Card,
                     Currency = charge_Currency,
 
@@ -383,7 +383,7 @@ namespace PelreRel.Services
 
                 var piOptions = new PaymentIntentCreateOptions()
                 {
-                    PaymentMethodTypes = new List<string> { "card" },
+                    AllowedPaymentMethodTypes = new List<string> { "card" },
                     Amount = (int)charge_Card,
                     Currency = charge_Currency,
 

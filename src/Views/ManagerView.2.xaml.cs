@@ -27,8 +27,8 @@ namespace PelreRel.Views
     {
         /// <summary>
         /// Resets the view to its idle state after a cancel or a full disk, then deletes the partly
-        /// downloaded pack folder. The UI reset is posted to the UI thread because callers run on
-        /// downloader threads.
+        /// downloaded pack folder. The UI reset is posted to the UI thread, so it is safe from any
+        /// caller's thread.
         /// </summary>
         public void DoworkAfterCancelDownloading()
         {
@@ -432,48 +432,22 @@ namespace PelreRel.Views
                     MainWindowViewModel.Instance.FileDownloadCancel = null;
                     MainWindowViewModel.Instance.FileDownloadCancel = new CancellationTokenSource();
 
-                    // A handler is added every time a download starts and is never removed, so
-                    // handlers from earlier starts also run on later DownloadCompleted events.
-                    BraleViasServer.Instance.DownloadCompleted += (sender, e) =>
-                    {
-
-                        if (e.Error == null && !e.Cancelled)
-                        {
-
-                            try
-                            {
-                                // An existing Extras folder is deleted first because
-                                // ExtractToDirectory throws when a target file already exists.
-                                if (Directory.Exists(extractLocation))
-                                {
-                                    Directory.Delete(extractLocation, true);
-                                }
-
-                                ZipFile.ExtractToDirectory(fullPath, extractLocation);
-                            }
-                            catch (Exception)
-                            {
-                            }
-                        }
-
-                        try
-                        {
-                            File.Delete(fullPath);
-                        }
-                        catch { }
-
-                        if (MainWindowViewModel.Instance.FileDownloadClient != null)
-                        {
-                            MainWindowViewModel.Instance.FileDownloadClient.Dispose();
-                        }
-                    };
-
                     var task = BraleViasServer.Instance.DownloadFileFromBraleVias(_download_item.PacksItem.SKU, ".zip", path, _download_item.Title);
 
                     try
                     {
                         var resultfilepath = await task;
                         fullPath = resultfilepath;
+
+                        // Extracted here, once the zip is complete. An existing Extras folder is
+                        // deleted first because ExtractToDirectory throws when a target file
+                        // already exists.
+                        if (Directory.Exists(extractLocation))
+                        {
+                            Directory.Delete(extractLocation, true);
+                        }
+
+                        ZipFile.ExtractToDirectory(fullPath, extractLocation);
                     }
                     catch (OperationCanceledException)
                     {
@@ -486,6 +460,8 @@ namespace PelreRel.Views
                             File.Delete(fullPath);
                         }
                         catch { }
+
+                        MainWindowViewModel.Instance.FileDownloadClient?.Dispose();
                     }
                 });
 
@@ -546,9 +522,11 @@ namespace PelreRel.Views
                     download = new FileDownloader(fullUrl, localPathOfSound);
                     ThreadStart tStarter = new ThreadStart(download.StartDownload);
                     download.DownloadStarting += new FileDownloader._delDownloadStarting(download_DownloadStarting);
-                    download.DownloadCompleted += new FileDownloader._delDownloadCompleted(download_DownloadCompleted);
+                    // Completions are handled on the UI thread, one at a time, so the pool is never
+                    // changed while a Pause or Cancel click walks it.
+                    download.DownloadCompleted += (thread, isSuccess) => Dispatcher.UIThread.Post(() => download_DownloadCompleted(thread, isSuccess));
                     download.DownloadProgress += new FileDownloader._delDownloadProgress(download_DownloadProgress);
-                    download.DiskFullExceptionHandler += new FileDownloader._delDiskFullExceptionHandler(download_DiskFullExceptionHandler);
+                    download.DiskFullExceptionHandler += (thread, isShowMsg) => Dispatcher.UIThread.Post(() => download_DiskFullExceptionHandler(thread, isShowMsg));
 
                     Thread tLoader = new Thread(tStarter);
                     tLoader.Name = fullUrl;
@@ -636,7 +614,7 @@ namespace PelreRel.Views
         }
         /// <summary>
         /// Colour bands for free space in GB: 5 or more is normal, 2 up to under 5 is orange, below
-        /// 2 is red. The update is posted because callers run on downloader threads.
+        /// 2 is red. The update is posted to the UI thread.
         /// </summary>
         private void updateFreeSpace(double freeSpace)
         {
@@ -658,10 +636,9 @@ namespace PelreRel.Views
                 }, DispatcherPriority.MaxValue);
         }
         /// <summary>
-        /// Runs once for every FileDownloader that finishes, fails or hits a full disk, on that
-        /// downloader's own thread. The counter and pool updates are locked together so that
-        /// concurrent completions cannot both read the same _activeDownloadCount or remove at the
-        /// same index.
+        /// Runs once for every FileDownloader that finishes, fails or hits a full disk, posted to
+        /// the UI thread. The counter and pool updates are locked together so that concurrent
+        /// completions cannot both read the same _activeDownloadCount or remove at the same index.
         /// </summary>
         private void download_DownloadCompleted(FileDownloader thread, bool isSuccess)
         {
@@ -855,8 +832,8 @@ namespace PelreRel.Views
         }
 
         /// <summary>
-        /// The dialog is posted to the UI thread and not awaited, so the downloader thread that
-        /// calls this continues at once.
+        /// The dialog is posted to the UI thread and not awaited, so the caller continues at
+        /// once.
         /// </summary>
         private void ShowLowOfDiskMsg()
         {

@@ -31,8 +31,9 @@ namespace PelreRel.Views
                                 _activeDownloadCount++;
                             }
                             // This is checked after every thread, counting downloads started
-                            // earlier, so no new thread starts once the limit is reached.
-                            if (_activeDownloadCount == limitCount)
+                            // earlier, so no new thread starts once the limit is reached (or
+                            // exceeded, after the limit was lowered while paused).
+                            if (_activeDownloadCount >= limitCount)
                                 break;
                             instanceCounter++;
                         }
@@ -79,14 +80,11 @@ namespace PelreRel.Views
                 {
                     foreach (FileDownloader fileDownloaderInstance in _instances)
                     {
-                        // Only started downloaders get the flag; queued ones keep their state
-                        // until StartDownload launches them.
-                        if (fileDownloaderInstance._IsStarted == true)
+                        // Queued downloaders get the flag too, so a file that StartDownload
+                        // launches while paused waits as well.
+                        lock (_lockObject)
                         {
-                            lock (_lockObject)
-                            {
-                                fileDownloaderInstance._IsPaused = MainWindowViewModel.Instance.IsDownloadPaused;
-                            }
+                            fileDownloaderInstance._IsPaused = MainWindowViewModel.Instance.IsDownloadPaused;
                         }
                     }
                     // The button text flips only when downloaders exist, so with an empty pool it

@@ -471,7 +471,7 @@ namespace PelreRel.Views
                 {
                     Assistant.LogToFile("OnPayClick: 07");
 
-                    string? cpi_name = data.PacksItem.library_name;
+                    string? cpi_name = data.PacksItem?.library_name;
                     MessageBoxStandardParams messageBoxStandardWindowParams = new MessageBoxStandardParams
                     {
                         ButtonDefinitions = ButtonEnum.Ok,
@@ -513,7 +513,9 @@ namespace PelreRel.Views
                         }
 
                         Assistant.LogToFile("OnPayClick: 11");
-                        JToken[]? charges = payments.SelectToken("charges")!.SelectToken("data")!.ToArray();
+                        // Stripe API versions since 2022-11-15 leave `charges` out of the intent;
+                        // the charge id is then `latest_charge` and the intent's status stands.
+                        JToken[]? charges = payments.SelectToken("charges.data")?.ToArray();
 
                         Assistant.LogToFile("OnPayClick: 12");
                         if (charges != null)
@@ -525,6 +527,8 @@ namespace PelreRel.Views
                             }
                             stripe_order_number = (string?)charges[0].SelectToken("id");
                         }
+                        else
+                            stripe_order_number = (string?)payments.SelectToken("latest_charge");
                         Assistant.LogToFile("OnPayClick: 14");
                     }
 

@@ -191,33 +191,22 @@ namespace CUETools.Codecs.FLAKE
             int wasted = BitOperations.TrailingZeroCount(any);
             bits -= wasted;
             long[] y = new long[n], residual = new long[n], bestResidual = new long[n];
-            for (int i = 0; i < n; i++) y[i] = x[i] >> wasted;
+            for (int i = 0; i < n; i++) residual[i] = y[i] = x[i] >> wasted;
 
             long bestCost = (long)n * bits;
             int bestOrder = -1, bestPartitionOrder = 0;
             int[] bestParams = Array.Empty<int>();
             for (int order = 0; order <= 4 && order < n; order++)
             {
-                bool fits = true;
-                for (int i = order; i < n && fits; i++)
-                {
-                    long r = order switch
-                    {
-                        0 => y[i],
-                        1 => y[i] - y[i - 1],
-                        2 => y[i] - 2 * y[i - 1] + y[i - 2],
-                        3 => y[i] - 3 * y[i - 1] + 3 * y[i - 2] - y[i - 3],
-                        _ => y[i] - 4 * y[i - 1] + 6 * y[i - 2] - 4 * y[i - 3] + y[i - 4],
-                    };
-                    residual[i] = r;
-                    fits = r >= int.MinValue && r <= int.MaxValue;
-                }
-                if (!fits) continue;
+                // The fixed predictor of order k leaves the k-th difference of the samples, which
+                // needs up to k more bits than they do; residuals must fit 32 bits.
+                for (int i = n - 1; i >= order && order > 0; i--) residual[i] -= residual[i - 1];
+                if (bits + order > 32 && residual.AsSpan(order, n - order).ContainsAnyExceptInRange(int.MinValue, int.MaxValue)) continue;
                 long cost = order * bits + PlanRice(residual, n, order, out int partitionOrder, out int[] parameters);
                 if (cost < bestCost)
                 {
                     (bestCost, bestOrder, bestPartitionOrder, bestParams) = (cost, order, partitionOrder, parameters);
-                    (bestResidual, residual) = (residual, bestResidual);
+                    Array.Copy(residual, bestResidual, n);
                 }
             }
 
@@ -240,9 +229,13 @@ namespace CUETools.Codecs.FLAKE
                 w.Write((ulong)k, 4 + method);
                 for (; i < end; i++)
                 {
-                    ulong u = (ulong)((bestResidual[i] << 1) ^ (bestResidual[i] >> 63));
-                    w.WriteUnary(u >> k);
-                    w.Write(u, k);
+                    ulong u = (ulong)((bestResidual[i] << 1) ^ (bestResidual[i] >> 63)), q = u >> k;
+                    if (q + (ulong)k < 56) w.Write((1UL << k) | (u & ((1UL << k) - 1)), (int)q + 1 + k);
+                    else
+                    {
+                        w.WriteUnary(q);
+                        w.Write(u, k);
+                    }
                 }
             }
             return w;
@@ -257,7 +250,10 @@ namespace CUETools.Codecs.FLAKE
             int top = Math.Clamp(CompressionLevel, 0, 8);
             while (top > 0 && (n % (1 << top) != 0 || (n >> top) <= order)) top--;
             ulong[] sums = new ulong[1 << top];
-            for (int i = order; i < n; i++) sums[i / (n >> top)] += (ulong)((residual[i] << 1) ^ (residual[i] >> 63));
+            for (int p = 0, i = order; p < sums.Length; p++)
+            {
+                for (int end = (p + 1) * (n >> top); i < end; i++) sums[p] += (ulong)((residual[i] << 1) ^ (residual[i] >> 63));
+            }
 
             long best = long.MaxValue;
             partitionOrder = 0;
@@ -270,7 +266,8 @@ namespace CUETools.Codecs.FLAKE
                 for (int p = 0; p < count; p++)
                 {
                     long samples = (n >> po) - (p == 0 ? order : 0), partBest = long.MaxValue;
-                    for (int k = 0; k <= 30; k++)
+                    int mean = sums[p] > (ulong)samples ? BitOperations.Log2(sums[p] / (ulong)samples) : 0;
+                    for (int k = Math.Max(0, mean - 1); k <= Math.Min(30, mean + 1); k++)
                     {
                         long cost = samples * (k + 1) + (long)(sums[p] >> k);
                         if (cost < partBest) (partBest, ks[p]) = (cost, k);

@@ -62,7 +62,11 @@ app.UseStaticFiles(new StaticFileOptions
     DefaultContentType = "application/octet-stream"
 });
 
-app.MapMethods("/RSS/CPM/2023.6.xml", new[] { "GET", "HEAD" }, () => Results.File(Path.Combine(dataDir, "news.xml"), "application/rss+xml"));
+// A news.xml in the state folder replaces the committed feed, so a run can try the kill:,
+// download:, update: and store: titles.
+app.MapMethods("/RSS/CPM/2023.6.xml", new[] { "GET", "HEAD" }, () => Results.File(
+    File.Exists(Path.Combine(stateDir, "news.xml")) ? Path.Combine(stateDir, "news.xml") : Path.Combine(dataDir, "news.xml"),
+    "application/rss+xml"));
 shop.Map(app);
 stripe.Map(app);
 
