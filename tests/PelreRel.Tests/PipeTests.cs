@@ -64,5 +64,70 @@ namespace PelreRel.Tests
             Assert.Contains(Standins.ServerOutput, l => l.Contains($"bralevias_p4?user_id=5001&SKU=PSE-0010A&dl_count={before}&"));
             Assert.Empty(Directory.GetFiles(packFolder, "*.wav", SearchOption.AllDirectories));
         }
+        static string DefaultPath()
+        {
+            string folder = Path.Combine(Standins.Root, "bh-packs");
+            Directory.CreateDirectory(folder);
+            Standins.SendFromBH("CHANGED_LOCAL_PATH:::" + folder);
+            Assert.True(Standins.WaitFor(() => DatabaseManager.Instance.Options.default_path == folder));
+            return folder;
+        }
+
+        [AvaloniaFact]
+        public void AddButtonAddsThePackToBHsDatabase()
+        {
+            var window = Standins.SignedInMainWindow();
+            DefaultPath();
+            window.OnAddToDB("FRE-0001");
+            Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l.StartsWith("<< REQUEST_ADDTODB:::") && l.Contains(":::FRE-0001:::"))));
+            Assert.True(Standins.WaitFor(() => !ManagerViewModel.Instance.Items.Single(x => x.PacksItem.SKU == "FRE-0001").IsAddButtonEnable));
+        }
+
+        [AvaloniaFact]
+        public void AddsTheFreePacksOnBHsRequest()
+        {
+            Standins.SignedInMainWindow();
+            Standins.SendFromBH("REQUEST_ADDFREEDB:::true");
+            Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l.StartsWith("<< RESPONSE_ADDFREEDB")), 40));
+            Assert.Contains(Standins.BHOutput, l => l.StartsWith("<< REQUEST_ADDTODB:::") && l.Contains(":::BBC Archive:::5001:::BBC-000:::"));
+        }
+
+        [AvaloniaFact]
+        public void AnswersWhetherAPackCanBeDownloaded()
+        {
+            Standins.SignedInMainWindow();
+            Standins.SendFromBH("REQUEST_ISDOWNLOADING:::PSE-0010A");
+            Standins.SendFromBH("REQUEST_ISDOWNLOADING:::SAL-0020");
+            Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l == "<< RESPONSE_ISDOWNLOADING_NO:::Impacts A:::PSE-0010A")));
+            Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l == "<< RESPONSE_ISDOWNLOADING_0:::")));
+        }
+
+        [AvaloniaFact]
+        public void FollowsBHsServerStoreAndWindowRequests()
+        {
+            var window = Standins.SignedInMainWindow();
+            Standins.SendFromBH("CHANGED_SERVER_NAME:::Europe");
+            Assert.True(Standins.WaitFor(() => OptionViewModel.Instance.ServerIndex == 2));
+            Assert.Equal("Europe", DatabaseManager.Instance.Options.server_name);
+            Standins.SendFromBH("CHANGED_SERVER_NAME:::USA");
+
+            Standins.SendFromBH("REQUEST_GOTO_STORE:::SAL-0020");
+            Assert.True(Standins.WaitFor(() => MainWindowViewModel.Instance.SelTab == 1 && StoreViewModel.Instance.SelectedItem?.PacksItem.SKU == "SAL-0020"));
+
+            Standins.SendFromBH("REQUEST_HIDDEN");
+            Assert.True(Standins.WaitFor(() => !window.IsVisible));
+            Standins.SendFromBH("REQUEST_VISIBLE");
+            Assert.True(Standins.WaitFor(() => window.IsVisible));
+            MainWindowViewModel.Instance.SelTab = 0;
+        }
+
+        [AvaloniaFact]
+        public void SignsOutWhenBHDoes()
+        {
+            Standins.SignedInMainWindow();
+            Standins.SendFromBH("RESPONSE_SIGNEDOUT");
+            Assert.True(Standins.WaitFor(() => !WPServer.Instance.IsSignIn));
+            Assert.True(ManagerViewModel.Instance.IsVisibleSignInState);
+        }
     }
 }

@@ -97,10 +97,14 @@ namespace PelreRel.Tests
         /// </summary>
         public static Views.MainWindow SignedInMainWindow()
         {
+            // A window another test opened without BH connects once BH runs.
+            if (_bh == null)
+                StartBH();
             if (Views.MainWindow.Instance == null)
+                new Views.MainWindow { ShowInTaskbar = true }.Show();
+            else if (!Services.WPServer.Instance.IsSignIn || _bh == null)
             {
                 StartBH();
-                new Views.MainWindow { ShowInTaskbar = true }.Show();
             }
             // Each sign-in ends with the master DB; BH signs in again on every connect.
             Assert.True(WaitFor(() => Services.WPServer.Instance.IsSignIn && BHOutput.Any(l => l.StartsWith(">> RESPONSE_SIGNEDIN"))
