@@ -224,6 +224,8 @@ namespace PelreRel.Services
                     foreach (var item in data)
                     {
                         var braleViaItem = new BraleViasItem(item);
+                        // The copy clears the flag (it is made for new rows); the stored one is kept.
+                        braleViaItem.add2newdb = item.add2newdb;
                         string sku = braleViaItem.SKU;
                         braleViaItem.SKU = Encryption.Decrypt(sku, WPServer.Instance.Token.id, false);
 
@@ -457,6 +459,9 @@ namespace PelreRel.Services
                     return false;
 
                 Assistant.LogToFile("EncryptDatabaseWithServerForBBC : 02");
+                // The file was just downloaded over an earlier copy: pooled connections still hold
+                // the deleted one open and would refuse to write ("readonly database").
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                 using (var database = new CPDbContext(fullPath))
                 {
                     if (database != null)
@@ -761,6 +766,9 @@ namespace PelreRel.Services
                     return false;
 
                 Assistant.LogToFile("EncryptDatabaseWithServer : 02");
+                // The file was just downloaded over an earlier copy: pooled connections still hold
+                // the deleted one open and would refuse to write ("readonly database").
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                 // Database connection
                 using (var database = new CPDbContext(fullPath))
                 {

@@ -675,10 +675,11 @@ namespace PelreRel.Views
                     // were not marked for conversion in OnStartDownload yield null and are not
                     // converted.
                     var converter = _converterInstances.Where(x => x.FilePath.ToLower() == thread.FullPath.ToLower()).FirstOrDefault();
-                    if (converter != null)
+                    if (converter != null && !_isCancelled)
                     {
                         // Each conversion runs on its own thread so it does not hold up the
-                        // completion callback or the next download.
+                        // completion callback or the next download. A cancelled run converts
+                        // nothing, as its folder is about to be deleted.
                         new Thread(new ThreadStart(converter.StartConvert)) { Name = converter.FilePath }.Start();
                     }
                 }

@@ -50,6 +50,12 @@ namespace PelreRel.Views
         {
             try
             {
+                // Downloads still running when the pool is cleared then finish as cancelled, so
+                // their completions clean up instead of recording the pack as localized.
+                lock (_lockObject)
+                {
+                    _isCancelled = true;
+                }
                 RemoveAllFromInternalPool();
             }
             catch (Exception ex)

@@ -691,10 +691,12 @@ namespace PelreRel.Views
             StringBuilder emailBody = new StringBuilder();
             if (PelreRel.ViewModels.PayWithCardViewModel.Instance.IsSinglePack)
             {
-                library_name = PelreRel.ViewModels.PayWithCardViewModel.Instance.PacksItem.library_name;
-                company = PelreRel.ViewModels.PayWithCardViewModel.Instance.PacksItem.company;
-                price = Assistant.GetPrice(PelreRel.ViewModels.PayWithCardViewModel.Instance.PacksItem);
-                emails = PelreRel.ViewModels.PayWithCardViewModel.Instance.PacksItem.emails;
+                // The version chosen in this window is the pack paid for; the bundle (C) goes by A.
+                BraleViasItem packsItem = PelreRel.ViewModels.PayWithCardViewModel.Instance.SelectedVersion == ITEM_VERSION.VersionB ? PelreRel.ViewModels.PayWithCardViewModel.Instance.PacksItem.Child_Items[0] : PelreRel.ViewModels.PayWithCardViewModel.Instance.PacksItem;
+                library_name = packsItem.library_name;
+                company = packsItem.company;
+                price = Assistant.GetPrice(packsItem);
+                emails = packsItem.emails;
                 subject = string.Format("A ElveZo BraleVia Order for '{0}' was just Completed!", library_name.Trim().Replace(Environment.NewLine, " "));
                 emailBody.Append("Library Name: ");
                 emailBody.Append(library_name);
@@ -794,9 +796,10 @@ namespace PelreRel.Views
             StringBuilder emailBody = new StringBuilder();
             if (PelreRel.ViewModels.PayWithCardViewModel.Instance.IsSinglePack)
             {
-                library_name = PelreRel.ViewModels.PayWithCardViewModel.Instance.PacksItem.library_name;
-                company = PelreRel.ViewModels.PayWithCardViewModel.Instance.PacksItem.company;
-                price = Assistant.GetPrice(PelreRel.ViewModels.PayWithCardViewModel.Instance.PacksItem);
+                BraleViasItem packsItem = PelreRel.ViewModels.PayWithCardViewModel.Instance.SelectedVersion == ITEM_VERSION.VersionB ? PelreRel.ViewModels.PayWithCardViewModel.Instance.PacksItem.Child_Items[0] : PelreRel.ViewModels.PayWithCardViewModel.Instance.PacksItem;
+                library_name = packsItem.library_name;
+                company = packsItem.company;
+                price = Assistant.GetPrice(packsItem);
                 subject = string.Format("A ElveZo BraleVia Order for '{0}' was just Failed!", library_name);
                 emailBody.Append("Library Name: ");
                 emailBody.Append(library_name);
@@ -813,7 +816,7 @@ namespace PelreRel.Views
 
                 if (PelreRel.ViewModels.PayWithCardViewModel.Instance.ProductItems.Count == 1)
                 {
-                    subject = string.Format("A ElveZo BraleVia Order for '{0}' was just Failed!", library_name);
+                    subject = string.Format("A ElveZo BraleVia Order for '{0}' was just Failed!", library_name.Trim().Replace(Environment.NewLine, " "));
                     emailBody.Append("Library Name: ");
                     emailBody.Append(library_name);
                     emailBody.Append(Environment.NewLine);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Security.Cryptography;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -122,15 +121,16 @@ namespace PelreRel.Tests
         [AvaloniaFact]
         public void ConvertToWavTurnsAPackFlacIntoAWavWithIxml()
         {
-            // A pack file and its DB as the stand-in server serves them (encoded by libFLAC).
+            // A pack file and its DB from the stand-in server's data (encoded by libFLAC).
+            var root = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(root.FullName, "PelreRel.sln")))
+                root = root.Parent;
+            string pack = Path.Combine(root.FullName, "stubs", "StandinServer", "data", "content", "BBC", "BBC-000");
             string dir = Path.Combine(Standins.Root, "towav-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string flac = Path.Combine(dir, "Bell.flac"), dbFile = Path.Combine(dir, "BBC-000.db");
-            using (var http = new HttpClient())
-            {
-                File.WriteAllBytes(flac, http.GetByteArrayAsync(Standins.Url + "/BBC/BBC-000/SFX/Bell.flac").Result);
-                File.WriteAllBytes(dbFile, http.GetByteArrayAsync(Standins.Url + "/BBC/BBC-000/BBC-000.db").Result);
-            }
+            File.Copy(Path.Combine(pack, "SFX", "Bell.flac"), flac);
+            File.Copy(Path.Combine(pack, "BBC-000.db"), dbFile);
             byte[] streamInfoMd5 = File.ReadAllBytes(flac)[26..42];
             SoundModel sound;
             using (var db = new CPDbContext(dbFile))

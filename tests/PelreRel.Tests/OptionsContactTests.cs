@@ -17,20 +17,12 @@ namespace PelreRel.Tests
 {
     public class OptionsContactTests
     {
-        /// <summary>
-        /// The main window, signed in by the BH stand-in over the pipe as a user's run is.
-        /// </summary>
         static MainWindow SignedIn(int tab)
         {
-            if (MainWindow.Instance == null || !WPServer.Instance.IsSignIn)
-            {
-                Standins.StartBH();
-                new MainWindow().Show();
-            }
-            Assert.True(Standins.WaitFor(() => WPServer.Instance.IsSignIn, 60));
-            MainWindow.Instance.FindControl<TabControl>("SideBar").SelectedIndex = tab;
+            var main = Standins.SignedInMainWindow();
+            main.FindControl<TabControl>("SideBar").SelectedIndex = tab;
             Standins.WaitFor(() => false, 1);
-            return MainWindow.Instance;
+            return main;
         }
 
         static void Click(Window window, Control control)
@@ -47,15 +39,15 @@ namespace PelreRel.Tests
             SignedIn(2);
             var view = OptionView.Instance;
             var keepRunning = view.FindControl<ToggleSwitch>("chkStartAutomatically");
-            bool wanted = keepRunning.IsChecked != true;
-            keepRunning.IsChecked = wanted;
+            bool was = keepRunning.IsChecked == true;
+            keepRunning.IsChecked = !was;
             view.FindControl<ComboBox>("cmbColorTheme").SelectedIndex = 2;
             view.FindControl<ComboBox>("cmbServer").SelectedIndex = 2;
 
             // What a new run reads: the user DB's options and the Settings DB.
             var fresh = new DatabaseManager();
             fresh.CreateUserDB(WPServer.Instance.Token.id);
-            Assert.Equal(wanted, fresh.Options.is_start_auto);
+            Assert.Equal(!was, fresh.Options.is_start_auto);
             Assert.Equal("Europe", fresh.Options.server_name);
             Assert.Equal("2", fresh.GetSettingData().Last_Theme_Color);
             Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l.Contains("CHANGED_SERVER_NAME:::Europe"))));
@@ -65,6 +57,9 @@ namespace PelreRel.Tests
             Standins.WaitFor(() => false, 1);
             var knob = keepRunning.GetVisualDescendants().OfType<Border>().Single(b => b.Name == "SwitchKnobBounds");
             Assert.Equal(SignInViewModel.Instance.CheckMarkColor, ((ISolidColorBrush)knob.Background).Color);
+            // Left as found for the other tests.
+            keepRunning.IsChecked = was;
+            view.FindControl<ComboBox>("cmbServer").SelectedIndex = 1;
         }
 
         [AvaloniaFact]
@@ -106,8 +101,9 @@ namespace PelreRel.Tests
         {
             var about = new Window { Content = new AboutView() };
             about.Show();
-            var texts = about.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text);
-            Assert.Contains("BraleVia Manager version " + typeof(App).Assembly.GetName().Version.ToString(3), texts.First(t => t != null && t.StartsWith("BraleVia Manager version")));
+            var version = about.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text?.StartsWith("BraleVia Manager version") == true);
+            Assert.StartsWith("BraleVia Manager version " + typeof(App).Assembly.GetName().Version.ToString(3), version.Text);
+            Assert.True(version.IsEffectivelyVisible);
         }
     }
 }

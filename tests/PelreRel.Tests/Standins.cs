@@ -97,11 +97,11 @@ namespace PelreRel.Tests
         /// </summary>
         public static Views.MainWindow SignedInMainWindow()
         {
-            // A window another test opened without BH connects once BH runs.
-            if (_bh == null)
-                StartBH();
             if (Views.MainWindow.Instance == null)
+            {
+                StartBH();
                 new Views.MainWindow { ShowInTaskbar = true }.Show();
+            }
             else if (!Services.WPServer.Instance.IsSignIn || _bh == null)
             {
                 StartBH();

@@ -1,0 +1,214 @@
+using System;
+using System.IO;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using PelreRel.Services;
+using PelreRel.ViewModels;
+using PelreRel.Views;
+using Xunit;
+
+namespace PelreRel.Tests
+{
+    /// <summary>
+    /// Store, cart, pay window and EULA (J26-J32) on the program's main window, signed in as the
+    /// stand-in user 5001 the way BH signs in.
+    /// </summary>
+    public class StoreTests
+    {
+        static string Log => Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "CPM", "CPM.log");
+        static bool LoggedSince(string since, string s) => new[] { Log, Path.ChangeExtension(Log, ".old.log") }
+            .Where(File.Exists).SelectMany(File.ReadLines).Any(l => l.Contains(s) && string.CompareOrdinal(l, since) > 0);
+        static string[] Mails(string s) => Directory.Exists(Standins.MailFolder)
+            ? Directory.GetFiles(Standins.MailFolder).Where(f => File.ReadAllText(f).Contains(s)).ToArray() : new string[0];
+
+        /// <summary>
+        /// A new main window per test (each test has its own headless platform), signed in the
+        /// way BH signs in, on the Store tab once the sign-in downloads have rebuilt the store.
+        /// </summary>
+        static MainWindow SignedIn()
+        {
+            string since = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
+            var window = new MainWindow();
+            window.Show();
+            window.WindowState = WindowState.Normal; // it starts minimised for BH
+            window.OnServerMessage(null, "RESPONSE_SIGNEDIN:::demo@example.com:::demo-pass:::5001:::demo:::demo@example.com:::Dana:::Demo:::Demo Sounds:::n5001-standin:::USA");
+            Assert.True(Standins.WaitFor(() => LoggedSince(since, "downloading master db finished!"), 60));
+            MainWindowViewModel.Instance.SelTab = 1;
+            Dispatcher.UIThread.RunJobs();
+            return window;
+        }
+
+        static void Click(Control control)
+        {
+            var window = (Window)control.GetVisualRoot();
+            // Input hits what was last drawn, so a control that has just appeared is drawn first.
+            window.UpdateLayout();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window).Value;
+            window.MouseDown(point, MouseButton.Left);
+            window.MouseUp(point, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        static T Owned<T>(Window owner) where T : Window
+        {
+            Assert.True(Standins.WaitFor(() => owner.OwnedWindows.OfType<T>().Any(), 30));
+            Dispatcher.UIThread.RunJobs();
+            return owner.OwnedWindows.OfType<T>().Single();
+        }
+
+        static Control Row(ListBox list, Func<object, bool> which)
+        {
+            Dispatcher.UIThread.RunJobs();
+            list.UpdateLayout();
+            return list.ContainerFromItem(list.ItemsSource.Cast<object>().Single(which));
+        }
+
+        static void SelectPack(MainWindow w, string sku) =>
+            Click(Row(w.FindControl<StoreView>("viewStoreView").ListBoxItems, i => ((CPItemViewModel)i).PacksItem.SKU == sku));
+
+        static Button StoreButton(MainWindow w, string text) =>
+            w.FindControl<StoreView>("viewStoreView").GetVisualDescendants().OfType<Button>().First(b => b.Content?.ToString().StartsWith(text) == true);
+
+        static string[] Skus => StoreViewModel.Instance.Items.Select(i => i.PacksItem.SKU).ToArray();
+
+        [AvaloniaFact]
+        public void StoreFiltersAndShowsDetailsVersionsAndSalePrice()
+        {
+            var w = SignedIn();
+            var sv = w.FindControl<StoreView>("viewStoreView");
+            Assert.Equal(new[] { "PSE-0010A", "SAL-0020" }, Skus.OrderBy(s => s));
+
+            sv.FindControl<TextBox>("txtTextFilter").Text = "whoosh";
+            Assert.Equal(new[] { "SAL-0020" }, Skus);
+            sv.FindControl<TextBox>("txtTextFilter").Text = "";
+            sv.FindControl<ComboBox>("cmbPrice").SelectedIndex = 4; // Purchased
+            Assert.Equal(new[] { "PSE-0010A" }, Skus);
+            sv.FindControl<ComboBox>("cmbPrice").SelectedIndex = 0;
+            sv.FindControl<ComboBox>("cmbCompany").SelectedItem = StoreViewModel.Instance.Companies.Single(c => c.Name == "Sale Sounds");
+            Assert.Equal(new[] { "SAL-0020" }, Skus);
+            sv.FindControl<ComboBox>("cmbCompany").SelectedIndex = 0;
+
+            SelectPack(w, "SAL-0020");
+            Assert.Equal("Whooshes", StoreViewModel.Instance.Library_Name);
+            Assert.Equal("SALE $15", StoreViewModel.Instance.BuyButtonText);
+
+            SelectPack(w, "PSE-0010A");
+            Assert.Equal("Purchased", StoreViewModel.Instance.BuyButtonText);
+            Click(sv.FindControl<Button>("btnBPack"));
+            Assert.Equal("Impacts B", StoreViewModel.Instance.Library_Name);
+        }
+
+        [AvaloniaFact]
+        public void CartAddsChangesQuantityAndRemoves()
+        {
+            var w = SignedIn();
+            SelectPack(w, "SAL-0020");
+            Click(StoreButton(w, "Add to Cart"));
+            Assert.Equal("1", StoreViewModel.Instance.CartCount);
+            Assert.True(StoreViewModel.Instance.IsVisibleCartCount);
+
+            Click(StoreButton(w, "1"));
+            Assert.Equal(6, MainWindowViewModel.Instance.SelTab);
+            var cart = w.GetVisualDescendants().OfType<CartView>().Single();
+            Click(Row(cart.FindControl<ListBox>("listboxCompany"), c => ((CompanyViewModel)c).Name == "Sale Sounds"));
+            var item = Row(cart.FindControl<ListBox>("ListItems"), p => ((ProductItemViewModel)p).Id == "SAL-0020");
+            item.GetVisualDescendants().OfType<NumericUpDown>().Single().Value = 2;
+            Assert.Equal("Pay $30", CartViewModel.Instance.SelectedCompany.PayButtonText);
+
+            Click(item.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Remove"));
+            Assert.Empty(CartViewModel.Instance.CompanyItems);
+            Assert.Equal("0", MainWindowViewModel.Instance.CartCount);
+        }
+
+        [AvaloniaFact]
+        public void CartPayDeclinedShowsTheBoxAndMailsTheFailure()
+        {
+            var w = SignedIn();
+            BraleViasServer.Instance.DontAgreeOnEULA("SAL-0020");
+            int failed = Mails("Whooshes x 1' was just Failed!").Length;
+            SelectPack(w, "SAL-0020");
+            Click(StoreButton(w, "Add to Cart"));
+            MainWindowViewModel.Instance.SelTab = 6;
+            var cart = w.GetVisualDescendants().OfType<CartView>().Single();
+            var vendor = Row(cart.FindControl<ListBox>("listboxCompany"), c => ((CompanyViewModel)c).Name == "Sale Sounds");
+            Click(vendor.GetVisualDescendants().OfType<Button>().Single());
+            var pay = Owned<PayWithCardWindow>(w);
+            Assert.Equal(new[] { "Visa(...4242) to stripe", "MasterCard(...4444) to stripe", "------------", "Add or Remove Card" },
+                PayWithCardViewModel.Instance.CardInfo.Select(c => c.Title));
+
+            // Declining the EULA removes it and stops the payment; agreeing keeps it.
+            Click(pay.FindControl<Button>("btnPay"));
+            Click(Owned<EULAView>(pay).FindControl<Button>("btnNoAgree"));
+            Assert.False(BraleViasServer.Instance.IsAgreeOnEULA("SAL-0020"));
+            Click(pay.FindControl<Button>("btnPay"));
+            Click(Owned<EULAView>(pay).FindControl<Button>("btnAgree"));
+
+            var box = Owned<MsBoxStandardWindow>(w);
+            Assert.Contains("declined", ((MsBoxStandardViewModel)box.DataContext).ContentMessage);
+            Click(box.FindControl<Button>("OkButton"));
+            Assert.True(BraleViasServer.Instance.IsAgreeOnEULA("SAL-0020"));
+            Assert.True(Standins.WaitFor(() => Mails("Whooshes x 1' was just Failed!").Length > failed));
+            pay.Close();
+        }
+
+        [AvaloniaFact]
+        public void PaySucceededRecordsThePurchaseAndAddsItToTheManager()
+        {
+            var w = SignedIn();
+            int completed = Mails("Impacts B' was just Completed!").Length;
+            SelectPack(w, "PSE-0010A");
+            Click(w.FindControl<StoreView>("viewStoreView").FindControl<Button>("btnBPack"));
+            Click(StoreButton(w, "From $29"));
+            var pay = Owned<PayWithCardWindow>(w);
+            Click(pay.FindControl<Button>("btnBPack"));
+            Assert.Equal("29  (single user license)", PayWithCardViewModel.Instance.Price);
+
+            Standins.PayNext();
+            Click(pay.FindControl<Button>("btnPay"));
+            Standins.WaitFor(() => pay.OwnedWindows.Count > 0, 30);
+            if (pay.OwnedWindows.OfType<EULAView>().Any())
+                Click(Owned<EULAView>(pay).FindControl<Button>("btnAgree"));
+            var box = Owned<MsBoxStandardWindow>(pay);
+            Assert.Equal("Purchase Completed", ((MsBoxStandardViewModel)box.DataContext).ContentTitle);
+            Click(box.FindControl<Button>("OkButton"));
+
+            Assert.False(pay.IsVisible);
+            Assert.Contains("\"PSE-0010B\"", File.ReadAllText(Path.Combine(Standins.State, "purchases.json")));
+            Assert.Equal(3, ManagerViewModel.Instance.Items.Single(i => i.PacksItem.SKU == "PSE-0010B").PacksItem.download_count);
+            // The vendor's address and the two order addresses.
+            Assert.True(Standins.WaitFor(() => Mails("Impacts B' was just Completed!").Length >= completed + 3));
+        }
+
+        [AvaloniaFact]
+        public void EulaIsDrawnAndAgreeUnlocksAtTheEnd()
+        {
+            var w = SignedIn();
+            string rtf = @"{\rtf1\ansi\deff0{\fonttbl{\f0 Arial;}}\f0\fs20{\b Long Licence}\par ";
+            for (int i = 1; i <= 60; i++)
+                rtf += $"Clause {i}: the licensee may use these sounds in any production.\\par ";
+            File.WriteAllText(Path.Combine(Assistant.GetEULAPath("5001"), "LNG.rtf"), rtf + "}");
+            var eula = new EULAView { RtfSource = "LNG-0001", DataContext = new EULAViewModel() };
+            eula.ShowDialog(w);
+            Dispatcher.UIThread.RunJobs();
+            var viewer = eula.FindControl<EULAControl>("rtfViewer");
+            var agree = eula.FindControl<Button>("btnAgree");
+            var scroll = eula.FindControl<ScrollViewer>("scrollViewer");
+            Assert.True(viewer.RichTextDriver.MeasuredHeight > scroll.Viewport.Height);
+            Assert.False(agree.IsEnabled);
+
+            scroll.Offset = new Vector(0, scroll.ScrollBarMaximum.Y);
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(agree.IsEnabled);
+            Click(agree);
+            Assert.True(eula.IsAgree);
+            Assert.False(eula.IsVisible);
+        }
+    }
+}
