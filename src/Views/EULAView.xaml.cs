@@ -43,8 +43,8 @@ namespace PelreRel.Views
             scrollViewer.GetObservable(ScrollViewer.ScrollBarMaximumProperty).Subscribe(newMax => _verticalHeightMax = newMax.Y).DisposeWith(managed);
             scrollViewer.GetObservable(ScrollViewer.OffsetProperty).Subscribe(offset =>
             {
-                // A scroll unlocks Agree only when the offset sits exactly at the tracked scrollbar
-                // maximum and the agreement has loaded; once enabled it is never disabled again here.
+                // Agree unlocks only when the offset sits exactly at the tracked scrollbar maximum
+                // and the agreement has loaded; once enabled it is never disabled again here.
                 if (Math.Abs(_verticalHeightMax - offset.Y) <= double.Epsilon && !_btnAgree.IsEnabled && _isLoadedXML)
                     _btnAgree.IsEnabled = true;
             }).DisposeWith(disposable);
@@ -101,10 +101,6 @@ namespace PelreRel.Views
                 // past the last line.
                 rtfViewer.Height = driver.MeasuredHeight + 20;
                 rtfViewer.RichTextDriver = driver;
-                // An agreement shorter than the view has nothing to scroll: its end is already in
-                // sight, so Agree unlocks at once.
-                if (rtfViewer.Height + rtfViewer.Margin.Top + rtfViewer.Margin.Bottom <= this.FindControl<ScrollViewer>("scrollViewer").Viewport.Height)
-                    _btnAgree.IsEnabled = true;
                 
             }
             catch (Exception ex)

@@ -50,7 +50,10 @@ pack() {
     if [ ! -f "$C/Icons/$p.png" ]; then
         sox "$d/$sku.flac" -n spectrogram -r -x 100 -y 65 -o "$C/Icons/$p.png"
         cp "$C/Icons/$p.png" "$T/Icons/$(hash "$p").png"
-        printf '{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0 Arial;}}\\f0\\fs20{\\b %s End User License Agreement}\\par Stand-in licence for %s packs: use these test tones in any production.\\par}\n' "$company" "$p" > "$C/EULA/$p.rtf"
+        # Long enough to scroll: Agree unlocks only at the end of the agreement.
+        { printf '{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0 Arial;}}\\f0\\fs20{\\b %s End User License Agreement}\\par ' "$company"
+          for i in $(seq 1 40); do printf 'Clause %d: stand-in licence for %s packs; use these test tones in any production.\\par ' "$i" "$p"; done
+          printf '}\n'; } > "$C/EULA/$p.rtf"
     fi
     local alt=No
     [ "$p" = PSE ] && alt=Yes

@@ -79,8 +79,7 @@ namespace PelreRel.Tests
             }
 
             // The tab is hidden for users; the test shows it and presses the view's own buttons.
-            if (MainWindow.Instance == null || !MainWindow.Instance.IsVisible)
-                new MainWindow().Show();
+            Standins.SignedInMainWindow();
             MainWindowViewModel.Instance.IsVisibleUploadTab = true;
             MainWindow.Instance.FindControl<TabControl>("SideBar").SelectedIndex = 7;
             Standins.WaitFor(() => false, 1);

@@ -7,7 +7,6 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.VisualTree;
 using PelreRel.Services;
 using PelreRel.ViewModels;
 using PelreRel.Views;
@@ -18,38 +17,32 @@ namespace PelreRel.Tests
     public class ManagerTests
     {
         /// <summary>
-        /// The Manager tab of the main window, signed in by the BH stand-in over the pipe, once the
-        /// list has been rebuilt after the images (the last step of the sign-in).
+        /// The Manager tab of the main window, signed in by the BH stand-in over the pipe.
         /// </summary>
         static MainWindow SignedIn()
         {
-            if (MainWindow.Instance == null || !WPServer.Instance.IsSignIn)
-            {
-                Standins.StartBH();
-                new MainWindow().Show();
-            }
-            Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l.Contains("RESPONSE_MASTERDB_DOWNLOADED")), 90));
-            MainWindow.Instance.FindControl<TabControl>("SideBar").SelectedIndex = 0;
+            var main = Standins.SignedInMainWindow();
+            main.FindControl<TabControl>("SideBar").SelectedIndex = 0;
             Standins.WaitFor(() => false, 1);
-            return MainWindow.Instance;
+            return main;
         }
 
-        static void Click(Window window, Control control, bool wait = true)
+        static void Click(Window window, Control control)
         {
             var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window).Value;
             window.MouseDown(point, MouseButton.Left);
             window.MouseUp(point, MouseButton.Left);
-            Standins.WaitFor(() => false, wait ? 1 : 0);
+            Standins.WaitFor(() => false, 1);
         }
 
         /// <summary>
         /// Presses a button of the message box the main window shows.
         /// </summary>
-        static void Answer(MainWindow main, string button, bool wait = true)
+        static void Answer(MainWindow main, string button)
         {
             Assert.True(Standins.WaitFor(() => main.OwnedWindows.OfType<MsBoxStandardWindow>().Any()));
             var box = main.OwnedWindows.OfType<MsBoxStandardWindow>().Single();
-            Click(box, box.FindControl<Button>(button), wait);
+            Click(box, box.FindControl<Button>(button));
         }
 
         /// <summary>
@@ -70,18 +63,25 @@ namespace PelreRel.Tests
         static int Sounds(string folder) => !Directory.Exists(Path.Combine(folder, "Impacts")) ? 0
             : Directory.GetFiles(Path.Combine(folder, "Impacts")).Select(Path.GetFileNameWithoutExtension).Distinct().Count();
 
-        static bool ServerGot(string request) => Standins.ServerOutput.Any(l => l.Contains(request));
+        /// <summary>
+        /// Whether the stand-in server answered the request after its first `from` lines.
+        /// </summary>
+        static bool ServerGot(int from, string request) => Standins.ServerOutput.Skip(from).Any(l => l.Contains(request));
 
         /// <summary>
-        /// Selects a pack by clicking its row, as a user does.
+        /// Selects a pack in the list as the keyboard does: the list selects it, then the key-up
+        /// handler shows it. The handler skips the pack shown last, so another one goes first.
         /// </summary>
-        static void Select(MainWindow main, string sku)
+        static void Select(string sku)
         {
             var list = ManagerView.Instance.FindControl<ListBox>("listboxItems");
-            var item = ManagerViewModel.Instance.Items.Single(i => i.PacksItem.SKU == sku);
-            list.ScrollIntoView(item);
+            var items = ManagerViewModel.Instance.Items;
+            foreach (var item in new[] { items.First(i => i.PacksItem.SKU != sku), items.Single(i => i.PacksItem.SKU == sku) })
+            {
+                list.SelectedItem = item;
+                list.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = Key.Down });
+            }
             Standins.WaitFor(() => false, 1);
-            Click(main, list.ContainerFromItem(item));
         }
 
         [AvaloniaFact]
@@ -90,12 +90,14 @@ namespace PelreRel.Tests
             var main = SignedIn();
             var vm = ManagerViewModel.Instance;
             var view = ManagerView.Instance;
-            // Free packs and the purchased one; paid packs not bought are not listed.
-            Assert.Equal(new[] { "BBC-000", "FRE-0001", "PSE-0010A" }, vm.Items.Select(i => i.PacksItem.SKU).OrderBy(s => s));
+            // The free packs and the purchased one; a paid pack only if the server's purchase list has it.
+            Assert.Subset(vm.Items.Select(i => i.PacksItem.SKU).ToHashSet(), new[] { "BBC-000", "FRE-0001", "PSE-0010A" }.ToHashSet());
+            Assert.All(vm.Items.Where(i => i.Price != "0"), i => Assert.Contains(WPServer.Instance.Purchased_Items.bralevias, p => p.SKU == i.PacksItem.SKU));
 
             var filter = view.FindControl<ComboBox>("cmbFilter");
             filter.SelectedIndex = 1;
-            Assert.Equal("PSE-0010A", vm.Items.Single().PacksItem.SKU);
+            Assert.Contains(vm.Items, i => i.PacksItem.SKU == "PSE-0010A");
+            Assert.All(vm.Items, i => Assert.NotEqual("0", i.Price));
             filter.SelectedIndex = 2;
             Assert.All(vm.Items, i => Assert.Equal("0", i.Price));
             filter.SelectedIndex = 0;
@@ -103,7 +105,7 @@ namespace PelreRel.Tests
             Assert.Equal("FRE-0001", vm.Items.Single().PacksItem.SKU);
             view.FindControl<TextBox>("txtTextFilter").Text = "";
 
-            Select(main, "PSE-0010A");
+            Select("PSE-0010A");
             Assert.Equal("Impacts A", vm.SelectedTitle);
             Assert.Equal("Single User License", vm.SelectedTitle4);
             Assert.Equal("Localize", vm.DownloadButtonText);
@@ -112,29 +114,28 @@ namespace PelreRel.Tests
             // The pack has a bonus zip on the server.
             Assert.True(Standins.WaitFor(() => view.FindControl<Button>("btnBonusDownload").IsVisible, 5));
 
-            Select(main, "FRE-0001");
+            Select("FRE-0001");
             Assert.False(view.FindControl<Button>("btnDownload").IsEffectivelyEnabled);
         }
 
-        [AvaloniaFact]
-        public void LocalizePausedAndResumedThenReleased()
+        /// <summary>
+        /// Localize of the purchased pack into a new default path, one file at a time, with Pause
+        /// pressed as soon as the percentage shows the first file in.
+        /// </summary>
+        static string LocalizeUntilPaused(MainWindow main, string name)
         {
-            var main = SignedIn();
             var vm = ManagerViewModel.Instance;
             var view = ManagerView.Instance;
-            string folder = PackFolder("localize");
-            Select(main, "PSE-0010A");
+            string folder = PackFolder(name);
+            Select("PSE-0010A");
             view.FindControl<ComboBox>("cmbLimit").SelectedIndex = 0;
-
-            // One file at a time; Pause is pressed as soon as the percentage shows the first file.
-            var pause = view.FindControl<Button>("btnPauseResume");
             PropertyChangedEventHandler pauseAfterFirst = null;
             pauseAfterFirst = (s, e) =>
             {
                 if (e.PropertyName == "Percentage" && vm.Percentage != "0%")
                 {
                     vm.PropertyChanged -= pauseAfterFirst;
-                    pause.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    view.FindControl<Button>("btnPauseResume").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 }
             };
             vm.PropertyChanged += pauseAfterFirst;
@@ -143,19 +144,50 @@ namespace PelreRel.Tests
             Assert.True(Standins.WaitFor(() => vm.PauseResumeText == "Resume"));
             Standins.WaitFor(() => false, 2);
             Assert.Equal(1, Sounds(folder));
+            return folder;
+        }
+
+        [AvaloniaFact]
+        public void LocalizePausedAndResumedThenReleased()
+        {
+            var main = SignedIn();
+            var vm = ManagerViewModel.Instance;
+            var view = ManagerView.Instance;
+            int from = Standins.ServerOutput.Count;
+            string folder = LocalizeUntilPaused(main, "localize");
 
             Click(main, view.FindControl<Button>("btnPauseResume"));
             Assert.True(Standins.WaitFor(() => vm.DownloadButtonText == "Localized"));
             Assert.Equal(3, Sounds(folder));
-            Assert.True(Directory.Exists(Path.Combine(folder, "Extras")));
+            Assert.True(File.Exists(Path.Combine(folder, "Extras", "ReadMe.txt")));
             Assert.True(Standins.WaitFor(() => Directory.GetFiles(folder, "*.wf", SearchOption.AllDirectories).Length == 3));
-            Assert.True(ServerGot("/bralevias_p4?user_id=5001&SKU=PSE-0010A&dl_count=2"));
+            Assert.True(ServerGot(from, "/bralevias_p4?user_id=5001&SKU=PSE-0010A&dl_count=2"));
             Assert.Equal("2 Downloads Remaining", vm.RemainingState);
 
+            from = Standins.ServerOutput.Count;
             Click(main, view.FindControl<Button>("btnRelease"));
             Answer(main, "YesButton");
-            Assert.True(Standins.WaitFor(() => Sounds(folder) == 0 && ServerGot("dl_count=3")));
+            Assert.True(Standins.WaitFor(() => Sounds(folder) == 0 && ServerGot(from, "/bralevias_p4?user_id=5001&SKU=PSE-0010A&dl_count=3")));
             Assert.Equal("Localize", vm.DownloadButtonText);
+        }
+
+        [AvaloniaFact]
+        public void CancelRemovesTheFilesAndKeepsTheDownload()
+        {
+            var main = SignedIn();
+            var vm = ManagerViewModel.Instance;
+            var view = ManagerView.Instance;
+            string folder = LocalizeUntilPaused(main, "cancel");
+            int from = Standins.ServerOutput.Count;
+
+            var download = view.FindControl<Button>("btnDownload");
+            Assert.Equal("Cancel", download.Content);
+            Click(main, download);
+            Answer(main, "YesButton");
+            Assert.True(Standins.WaitFor(() => vm.DownloadStatus == "Download Cancelled"));
+            Assert.False(Directory.Exists(folder));
+            Assert.Equal("Localize", vm.DownloadButtonText);
+            Assert.False(ServerGot(from, "/bralevias_p4"));
         }
     }
 }

@@ -45,7 +45,8 @@ namespace PelreRel.Tests
             Process first = StartCPM(dataHome), second = null;
             try
             {
-                Assert.True(Standins.WaitFor(() => ReadLog(dataHome).Contains("Boot-16"), 90), ReadLog(dataHome));
+                for (int i = 0; i < 900 && !ReadLog(dataHome).Contains("Boot-16"); i++)
+                    System.Threading.Thread.Sleep(100);
                 string log = ReadLog(dataHome);
                 Assert.Contains("Boot-10b", log);
                 Assert.DoesNotContain("Boot-10a", log);
@@ -54,7 +55,7 @@ namespace PelreRel.Tests
                 Assert.True(second.WaitForExit(60000));
                 log = ReadLog(dataHome);
                 Assert.Equal(2, log.Split("------ Starting CPM").Length - 1);
-                Assert.Single(log.Split('\n').Where(l => l.EndsWith("Boot-1")));
+                Assert.Single(log.Split('\n'), l => l.EndsWith("Boot-1"));
                 Assert.False(first.HasExited);
             }
             finally

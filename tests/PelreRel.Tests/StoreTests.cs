@@ -21,27 +21,30 @@ namespace PelreRel.Tests
     /// </summary>
     public class StoreTests
     {
-        static string Log => Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "CPM", "CPM.log");
-        static bool LoggedSince(string since, string s) => new[] { Log, Path.ChangeExtension(Log, ".old.log") }
-            .Where(File.Exists).SelectMany(File.ReadLines).Any(l => l.Contains(s) && string.CompareOrdinal(l, since) > 0);
         static string[] Mails(string s) => Directory.Exists(Standins.MailFolder)
             ? Directory.GetFiles(Standins.MailFolder).Where(f => File.ReadAllText(f).Contains(s)).ToArray() : new string[0];
 
         /// <summary>
-        /// A new main window per test (each test has its own headless platform), signed in the
-        /// way BH signs in, on the Store tab once the sign-in downloads have rebuilt the store.
+        /// The program's main window, signed in by BH, on the Store tab.
         /// </summary>
         static MainWindow SignedIn()
         {
-            string since = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
-            var window = new MainWindow();
-            window.Show();
+            var window = Standins.SignedInMainWindow();
             window.WindowState = WindowState.Normal; // it starts minimised for BH
-            window.OnServerMessage(null, "RESPONSE_SIGNEDIN:::demo@example.com:::demo-pass:::5001:::demo:::demo@example.com:::Dana:::Demo:::Demo Sounds:::n5001-standin:::USA");
-            Assert.True(Standins.WaitFor(() => LoggedSince(since, "downloading master db finished!"), 60));
             MainWindowViewModel.Instance.SelTab = 1;
             Dispatcher.UIThread.RunJobs();
             return window;
+        }
+
+        /// <summary>
+        /// Agree unlocks once the agreement is scrolled to its end, as a reader does.
+        /// </summary>
+        static void Agree(EULAView eula)
+        {
+            var scroll = eula.FindControl<ScrollViewer>("scrollViewer");
+            Assert.True(Standins.WaitFor(() => scroll.ScrollBarMaximum.Y > 0));
+            scroll.Offset = new Vector(0, scroll.ScrollBarMaximum.Y);
+            Click(eula.FindControl<Button>("btnAgree"));
         }
 
         static void Click(Control control)
@@ -148,7 +151,7 @@ namespace PelreRel.Tests
             Click(Owned<EULAView>(pay).FindControl<Button>("btnNoAgree"));
             Assert.False(BraleViasServer.Instance.IsAgreeOnEULA("SAL-0020"));
             Click(pay.FindControl<Button>("btnPay"));
-            Click(Owned<EULAView>(pay).FindControl<Button>("btnAgree"));
+            Agree(Owned<EULAView>(pay));
 
             var box = Owned<MsBoxStandardWindow>(w);
             Assert.Contains("declined", ((MsBoxStandardViewModel)box.DataContext).ContentMessage);
@@ -156,6 +159,7 @@ namespace PelreRel.Tests
             Assert.True(BraleViasServer.Instance.IsAgreeOnEULA("SAL-0020"));
             Assert.True(Standins.WaitFor(() => Mails("Whooshes x 1' was just Failed!").Length > failed));
             pay.Close();
+            CartViewModel.Instance.RemoveItemCommand.Execute("SAL-0020").Subscribe();
         }
 
         [AvaloniaFact]
@@ -174,7 +178,7 @@ namespace PelreRel.Tests
             Click(pay.FindControl<Button>("btnPay"));
             Standins.WaitFor(() => pay.OwnedWindows.Count > 0, 30);
             if (pay.OwnedWindows.OfType<EULAView>().Any())
-                Click(Owned<EULAView>(pay).FindControl<Button>("btnAgree"));
+                Agree(Owned<EULAView>(pay));
             var box = Owned<MsBoxStandardWindow>(pay);
             Assert.Equal("Purchase Completed", ((MsBoxStandardViewModel)box.DataContext).ContentTitle);
             Click(box.FindControl<Button>("OkButton"));
@@ -190,23 +194,16 @@ namespace PelreRel.Tests
         public void EulaIsDrawnAndAgreeUnlocksAtTheEnd()
         {
             var w = SignedIn();
-            string rtf = @"{\rtf1\ansi\deff0{\fonttbl{\f0 Arial;}}\f0\fs20{\b Long Licence}\par ";
-            for (int i = 1; i <= 60; i++)
-                rtf += $"Clause {i}: the licensee may use these sounds in any production.\\par ";
-            File.WriteAllText(Path.Combine(Assistant.GetEULAPath("5001"), "LNG.rtf"), rtf + "}");
-            var eula = new EULAView { RtfSource = "LNG-0001", DataContext = new EULAViewModel() };
+            var eula = new EULAView { RtfSource = "PSE-0010A", DataContext = new EULAViewModel() };
             eula.ShowDialog(w);
             Dispatcher.UIThread.RunJobs();
             var viewer = eula.FindControl<EULAControl>("rtfViewer");
-            var agree = eula.FindControl<Button>("btnAgree");
             var scroll = eula.FindControl<ScrollViewer>("scrollViewer");
+            Assert.True(Standins.WaitFor(() => viewer.RichTextDriver != null));
             Assert.True(viewer.RichTextDriver.MeasuredHeight > scroll.Viewport.Height);
-            Assert.False(agree.IsEnabled);
+            Assert.False(eula.FindControl<Button>("btnAgree").IsEnabled);
 
-            scroll.Offset = new Vector(0, scroll.ScrollBarMaximum.Y);
-            Dispatcher.UIThread.RunJobs();
-            Assert.True(agree.IsEnabled);
-            Click(agree);
+            Agree(eula);
             Assert.True(eula.IsAgree);
             Assert.False(eula.IsVisible);
         }

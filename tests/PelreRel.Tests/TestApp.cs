@@ -4,6 +4,8 @@ using Avalonia.ReactiveUI;
 
 [assembly: AvaloniaTestApplication(typeof(PelreRel.Tests.TestApp))]
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+// One application and one main window for the whole run, as in the program.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace PelreRel.Tests
 {
