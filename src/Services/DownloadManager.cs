@@ -114,10 +114,12 @@ namespace PelreRel.Services
                         }
                         i++;
                     }
-                } else
+                } else if (_isDownloading)
                 {
-                    DownloadCompleted?.Invoke(false);
+                    // Files that finish together can each find the pool empty; only the first
+                    // of them reports the end.
                     _isDownloading = false;
+                    DownloadCompleted?.Invoke(false);
                 }
             }
         }

@@ -138,6 +138,8 @@ namespace PelreRel.Views
 				}
 				else
 				{
+					// The close waits for the answer: it is held here and made again after OK.
+					e.Cancel = true;
 					if (await MessageBoxManager.GetMessageBoxStandardWindow(new MessageBoxStandardParams
 					{
 						ButtonDefinitions = ButtonEnum.OkCancel,
@@ -167,6 +169,8 @@ namespace PelreRel.Views
 
 						ManagerViewModel.Instance.IsDownloading = false;
 						MainWindowViewModel.Instance.IsDownloadPaused = false;
+						Assistant.IsForceClose = true;
+						Close();
 					}
 				}
 			}
@@ -180,6 +184,7 @@ namespace PelreRel.Views
 				}
 				else
 				{
+					e.Cancel = true;
 					if (await MessageBoxManager.GetMessageBoxStandardWindow(new MessageBoxStandardParams
 					{
 
@@ -203,6 +208,8 @@ namespace PelreRel.Views
 						// Remove the entire directory and its contents.
 						Assistant.DeleteFiles(DownloadManager2.DestPath, true);
 						DownloadManager2 = null;
+						Assistant.IsForceClose = true;
+						Close();
 					}
 				}
 			}

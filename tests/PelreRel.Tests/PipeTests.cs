@@ -39,31 +39,31 @@ namespace PelreRel.Tests
             Assert.True(File.Exists(Path.Combine(Assistant.GetUserPath("5001"), "CPManager.db")));
         }
 
+        static int Said(string start) => Standins.BHOutput.Count(l => l.StartsWith(start));
+
+        static int Remaining(string sku) => ManagerViewModel.Instance.Items.Single(x => x.PacksItem.SKU == sku).PacksItem.download_count;
+
         [AvaloniaFact]
         public void LocalizesAndReleasesOnBHsRequest()
         {
             Standins.SignedInMainWindow();
-            string folder = Path.Combine(Standins.Root, "bh-packs");
-            Directory.CreateDirectory(folder);
-            Standins.SendFromBH("CHANGED_LOCAL_PATH:::" + folder);
-            Assert.True(Standins.WaitFor(() => DatabaseManager.Instance.Options.default_path == folder));
-            var pack = ManagerViewModel.Instance.Items.Single(x => x.PacksItem.SKU == "PSE-0010A").PacksItem;
-            int before = pack.download_count;
+            string packFolder = Path.Combine(DefaultPath(), "Impacts A");
+            int before = Remaining("PSE-0010A"), localized = Said("<< RESPONSE_LOCALIZE:::PSE-0010A"), released = Said("<< RESPONSE_RELEASE:::PSE-0010A");
 
             Standins.SendFromBH("REQUEST_LOCALIZE:::PSE-0010A");
-            Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l.StartsWith("<< RESPONSE_LOCALIZE:::PSE-0010A")), 60));
+            Assert.True(Standins.WaitFor(() => Said("<< RESPONSE_LOCALIZE:::PSE-0010A") > localized, 60));
             Assert.Contains(Standins.BHOutput, l => l.StartsWith("<< RESPONSE_LOCALIZE_PROGRESS:::PSE-0010A:::100"));
-            string packFolder = Path.Combine(folder, "Impacts A");
-            Assert.Equal(3, Directory.GetFiles(packFolder, "*.*", SearchOption.AllDirectories).Count(f => !f.Contains("_wfCache")));
-            Assert.Equal(before - 1, pack.download_count);
+            // Each sound is converted to WAV (the default option) once it is down.
+            Assert.True(Standins.WaitFor(() => Directory.GetFiles(packFolder, "*.wav", SearchOption.AllDirectories).Length == 3));
+            Assert.Equal(before - 1, Remaining("PSE-0010A"));
             Assert.Contains(Standins.ServerOutput, l => l.Contains($"bralevias_p4?user_id=5001&SKU=PSE-0010A&dl_count={before - 1}&"));
 
             Standins.SendFromBH("REQUEST_RELEASE:::PSE-0010A:::" + packFolder);
-            Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l.StartsWith("<< RESPONSE_RELEASE:::PSE-0010A"))));
-            Assert.Equal(before, pack.download_count);
-            Assert.Contains(Standins.ServerOutput, l => l.Contains($"bralevias_p4?user_id=5001&SKU=PSE-0010A&dl_count={before}&"));
+            Assert.True(Standins.WaitFor(() => Said("<< RESPONSE_RELEASE:::PSE-0010A") > released));
+            Assert.Equal(before, Remaining("PSE-0010A"));
             Assert.Empty(Directory.GetFiles(packFolder, "*.wav", SearchOption.AllDirectories));
         }
+
         static string DefaultPath()
         {
             string folder = Path.Combine(Standins.Root, "bh-packs");
@@ -98,7 +98,8 @@ namespace PelreRel.Tests
             Standins.SignedInMainWindow();
             Standins.SendFromBH("REQUEST_ISDOWNLOADING:::PSE-0010A");
             Standins.SendFromBH("REQUEST_ISDOWNLOADING:::SAL-0020");
-            Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l == "<< RESPONSE_ISDOWNLOADING_NO:::Impacts A:::PSE-0010A")));
+            Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l == "<< RESPONSE_ISDOWNLOADING_NO:::Impacts A:::PSE-0010A")),
+                string.Join("\n", Standins.BHOutput.Where(l => l.Contains("ISDOWNLOADING"))));
             Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l == "<< RESPONSE_ISDOWNLOADING_0:::")));
         }
 

@@ -3,8 +3,8 @@ using System.IO;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -31,6 +31,16 @@ namespace PelreRel.Tests
         {
             var window = Standins.SignedInMainWindow();
             window.WindowState = WindowState.Normal; // it starts minimised for BH
+            // Each test starts with an empty cart, emptied the way its Remove buttons do it.
+            foreach (var company in CartViewModel.Instance.CompanyItems.ToList())
+            {
+                CartViewModel.Instance.SelectedCompany = company;
+                foreach (var sku in CartViewModel.Instance.CPItems.Select(p => p.PacksItem.SKU).ToList())
+                    CartViewModel.Instance.RemoveItemCommand.Execute(sku).Subscribe();
+            }
+            var store = window.FindControl<StoreView>("viewStoreView");
+            store.ListBoxItems.SelectedItem = null;
+            store.ListboxItems_SelectionChanged(null, null);
             MainWindowViewModel.Instance.SelTab = 1;
             Dispatcher.UIThread.RunJobs();
             return window;
@@ -159,7 +169,6 @@ namespace PelreRel.Tests
             Assert.True(BraleViasServer.Instance.IsAgreeOnEULA("SAL-0020"));
             Assert.True(Standins.WaitFor(() => Mails("Whooshes x 1' was just Failed!").Length > failed));
             pay.Close();
-            CartViewModel.Instance.RemoveItemCommand.Execute("SAL-0020").Subscribe();
         }
 
         [AvaloniaFact]
