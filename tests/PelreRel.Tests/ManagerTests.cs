@@ -16,22 +16,11 @@ namespace PelreRel.Tests
 {
     public class ManagerTests
     {
-        /// <summary>
-        /// The Manager tab of the main window, signed in by the BH stand-in over the pipe.
-        /// </summary>
-        static MainWindow SignedIn()
-        {
-            var main = Standins.SignedInMainWindow();
-            main.FindControl<TabControl>("SideBar").SelectedIndex = 0;
-            Standins.WaitFor(() => false, 1);
-            return main;
-        }
+        static MainWindow SignedIn() => Standins.SignedInMainWindow(0);
 
         static void Click(Window window, Control control)
         {
-            var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window).Value;
-            window.MouseDown(point, MouseButton.Left);
-            window.MouseUp(point, MouseButton.Left);
+            Standins.Click(control);
             Standins.WaitFor(() => false, 1);
         }
 

@@ -35,9 +35,7 @@ namespace PelreRel.Tests
         {
             var button = window.FindControl<Button>(buttonName);
             Assert.True(button.IsEffectivelyVisible);
-            var point = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window).Value;
-            window.MouseDown(point, MouseButton.Left);
-            window.MouseUp(point, MouseButton.Left);
+            Standins.Click(button);
         }
 
         [AvaloniaTheory]

@@ -17,19 +17,11 @@ namespace PelreRel.Tests
 {
     public class OptionsContactTests
     {
-        static MainWindow SignedIn(int tab)
-        {
-            var main = Standins.SignedInMainWindow();
-            main.FindControl<TabControl>("SideBar").SelectedIndex = tab;
-            Standins.WaitFor(() => false, 1);
-            return main;
-        }
+        static MainWindow SignedIn(int tab) => Standins.SignedInMainWindow(tab);
 
         static void Click(Window window, Control control)
         {
-            var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window).Value;
-            window.MouseDown(point, MouseButton.Left);
-            window.MouseUp(point, MouseButton.Left);
+            Standins.Click(control);
             Standins.WaitFor(() => false, 1);
         }
 

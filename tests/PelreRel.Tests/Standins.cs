@@ -1,4 +1,9 @@
 using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
@@ -111,6 +116,32 @@ namespace PelreRel.Tests
                 && BHOutput.Count(l => l.StartsWith(">> RESPONSE_SIGNEDIN"))
                 == BHOutput.Count(l => l.StartsWith("<< RESPONSE_MASTERDB_DOWNLOADED")), 60));
             return Views.MainWindow.Instance;
+        }
+
+        /// <summary>
+        /// The main window signed in, on one of its side-bar tabs.
+        /// </summary>
+        public static Views.MainWindow SignedInMainWindow(int tab)
+        {
+            var main = SignedInMainWindow();
+            main.FindControl<TabControl>("SideBar").SelectedIndex = tab;
+            WaitFor(() => false, 1);
+            return main;
+        }
+
+        /// <summary>
+        /// A mouse click in the middle of a control, as a user makes it.
+        /// </summary>
+        public static void Click(Control control)
+        {
+            var window = (Window)control.GetVisualRoot();
+            // Input hits what was last drawn, so a control that has just appeared is drawn first.
+            window.UpdateLayout();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window).Value;
+            window.MouseDown(point, MouseButton.Left);
+            window.MouseUp(point, MouseButton.Left);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         }
 
         /// <summary>

@@ -57,17 +57,7 @@ namespace PelreRel.Tests
             Click(eula.FindControl<Button>("btnAgree"));
         }
 
-        static void Click(Control control)
-        {
-            var window = (Window)control.GetVisualRoot();
-            // Input hits what was last drawn, so a control that has just appeared is drawn first.
-            window.UpdateLayout();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window).Value;
-            window.MouseDown(point, MouseButton.Left);
-            window.MouseUp(point, MouseButton.Left);
-            Dispatcher.UIThread.RunJobs();
-        }
+        static void Click(Control control) => Standins.Click(control);
 
         static T Owned<T>(Window owner) where T : Window
         {
