@@ -178,5 +178,24 @@ namespace PelreRel.Tests
             Assert.Equal("Localize", vm.DownloadButtonText);
             Assert.False(ServerGot(from, "/bralevias_p4"));
         }
+        [AvaloniaFact]
+        public void ClosingDuringADownloadAsksFirstAndCancelKeepsTheWindow()
+        {
+            var main = SignedIn();
+            bool keepRunning = OptionViewModel.Instance.IsStartAutomatically;
+            OptionViewModel.Instance.IsStartAutomatically = false;
+            ManagerViewModel.Instance.IsDownloading = true;
+            try
+            {
+                main.Close();
+                Answer(main, "CancelButton");
+                Assert.True(main.IsVisible);
+            }
+            finally
+            {
+                ManagerViewModel.Instance.IsDownloading = false;
+                OptionViewModel.Instance.IsStartAutomatically = keepRunning;
+            }
+        }
     }
 }
