@@ -513,9 +513,7 @@ namespace PelreRel.Views
                         }
 
                         Assistant.LogToFile("OnPayClick: 11");
-                        // Stripe API versions since 2022-11-15 leave `charges` out of the intent;
-                        // the charge id is then `latest_charge` and the intent's status stands.
-                        JToken[]? charges = payments.SelectToken("charges.data")?.ToArray();
+                        JToken[]? charges = payments.SelectToken("charges")!.SelectToken("data")!.ToArray();
 
                         Assistant.LogToFile("OnPayClick: 12");
                         if (charges != null)
@@ -527,8 +525,6 @@ namespace PelreRel.Views
                             }
                             stripe_order_number = (string?)charges[0].SelectToken("id");
                         }
-                        else
-                            stripe_order_number = (string?)payments.SelectToken("latest_charge");
                         Assistant.LogToFile("OnPayClick: 14");
                     }
 
