@@ -63,7 +63,7 @@ pack() {
 }
 
 pack BBC-000 "BBC Archive" "BBC Archive" 0 "" "" "" "" SFX "Rain=whitenoise" "Bell=sine 880"
-pack FRE-0001 "Free Tones Co" "Free Tones" 0 "" "" "" "" Tones "Low=sine 220" "High=sine 660"
+pack FTUS-000 "FreeToUseSounds" "FreeToUseSounds" 0 "" "" "" "" Tones "Low=sine 220" "High=sine 660"
 pack PSE-0010A "Pro Stand-in Effects" "Impacts A" 19 "" acct_standinpse "" "" Impacts "Thud=sine 80" "Knock=square 200" "Crack=pinknoise"
 pack PSE-0010B "Pro Stand-in Effects" "Impacts B" 29 "" acct_standinpse "" "" Impacts "Boom=sine 60" "Slam=triangle 150" "Snap=brownnoise"
 pack SAL-0020 "Sale Sounds" "Whooshes" 30 15 acct_standinsal 2026-01-01 2027-12-31 Whooshes "Swish=pinknoise" "Swoosh=sine 300-1200"
@@ -71,4 +71,4 @@ pack SAL-0020 "Sale Sounds" "Whooshes" 30 15 acct_standinsal 2026-01-01 2027-12-
 (cd "$T" && zip -q -X -r "$OLDPWD/$C/Icons/_Icons_Images.zip" Images Icons)
 sqlite3 "$T/master.db" "$SCHEMA $ALL"
 zip -q -X -j "$C/MasterDB2021.zip" "$T/master.db"
-zip -q -X -j "$C/FreeDBs.zip" content/BBC/BBC-000/BBC-000.db content/FRE/FRE-0001/FRE-0001.db
+zip -q -X -j "$C/FreeDBs.zip" content/BBC/BBC-000/BBC-000.db content/FTUS/FTUS-000/FTUS-000.db

@@ -80,7 +80,7 @@ namespace PelreRel.Tests
             var vm = ManagerViewModel.Instance;
             var view = ManagerView.Instance;
             // The free packs and the purchased one; a paid pack only if the server's purchase list has it.
-            Assert.Subset(vm.Items.Select(i => i.PacksItem.SKU).ToHashSet(), new[] { "BBC-000", "FRE-0001", "PSE-0010A" }.ToHashSet());
+            Assert.Subset(vm.Items.Select(i => i.PacksItem.SKU).ToHashSet(), new[] { "BBC-000", "FTUS-000", "PSE-0010A" }.ToHashSet());
             Assert.All(vm.Items.Where(i => i.Price != "0"), i => Assert.Contains(WPServer.Instance.Purchased_Items.bralevias, p => p.SKU == i.PacksItem.SKU));
 
             var filter = view.FindControl<ComboBox>("cmbFilter");
@@ -90,8 +90,8 @@ namespace PelreRel.Tests
             filter.SelectedIndex = 2;
             Assert.All(vm.Items, i => Assert.Equal("0", i.Price));
             filter.SelectedIndex = 0;
-            view.FindControl<TextBox>("txtTextFilter").Text = "free tones";
-            Assert.Equal("FRE-0001", vm.Items.Single().PacksItem.SKU);
+            view.FindControl<TextBox>("txtTextFilter").Text = "freetousesounds";
+            Assert.Equal("FTUS-000", vm.Items.Single().PacksItem.SKU);
             view.FindControl<TextBox>("txtTextFilter").Text = "";
 
             Select("PSE-0010A");
@@ -103,7 +103,7 @@ namespace PelreRel.Tests
             // The pack has a bonus zip on the server.
             Assert.True(Standins.WaitFor(() => view.FindControl<Button>("btnBonusDownload").IsVisible, 5));
 
-            Select("FRE-0001");
+            Select("FTUS-000");
             Assert.False(view.FindControl<Button>("btnDownload").IsEffectivelyEnabled);
         }
 

@@ -32,7 +32,7 @@ namespace PelreRel.Tests
             Assert.Equal("5001", WPServer.Instance.Token.id);
             var skus = ManagerViewModel.Instance.Items.Select(x => x.PacksItem.SKU).ToList();
             Assert.Contains("PSE-0010A", skus);
-            Assert.Contains("FRE-0001", skus);
+            Assert.Contains("FTUS-000", skus);
             Assert.DoesNotContain("SAL-0020", skus);
             Assert.Contains(StoreViewModel.Instance.Items, x => x.PacksItem.SKU == "SAL-0020");
             Assert.Equal(1, OptionViewModel.Instance.ServerIndex);
@@ -78,18 +78,26 @@ namespace PelreRel.Tests
         {
             var window = Standins.SignedInMainWindow();
             DefaultPath();
-            window.OnAddToDB("FRE-0001");
-            Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l.StartsWith("<< REQUEST_ADDTODB:::") && l.Contains(":::FRE-0001:::"))));
-            Assert.True(Standins.WaitFor(() => !ManagerViewModel.Instance.Items.Single(x => x.PacksItem.SKU == "FRE-0001").IsAddButtonEnable));
+            window.OnAddToDB("FTUS-000");
+            Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l.StartsWith("<< REQUEST_ADDTODB:::") && l.Contains(":::FTUS-000:::"))));
+            Assert.True(Standins.WaitFor(() => !ManagerViewModel.Instance.Items.Single(x => x.PacksItem.SKU == "FTUS-000").IsAddButtonEnable));
         }
 
         [AvaloniaFact]
         public void AddsTheFreePacksOnBHsRequest()
         {
             Standins.SignedInMainWindow();
+            const string bbc = ":::BBC Archive:::5001:::BBC-000:::", ftus = ":::FreeToUseSounds:::5001:::FTUS-000:::";
+            int Sent(string fields) => Standins.BHOutput.Count(l => l.StartsWith("<< REQUEST_ADDTODB:::") && l.Contains(fields));
+            int done = Said("<< RESPONSE_ADDFREEDB"), bbcs = Sent(bbc), ftuses = Sent(ftus);
             Standins.SendFromBH("REQUEST_ADDFREEDB:::true");
-            Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l.StartsWith("<< RESPONSE_ADDFREEDB")), 40));
-            Assert.Contains(Standins.BHOutput, l => l.StartsWith("<< REQUEST_ADDTODB:::") && l.Contains(":::BBC Archive:::5001:::BBC-000:::"));
+            Assert.True(Standins.WaitFor(() => Said("<< RESPONSE_ADDFREEDB") > done, 40));
+            Assert.Equal((bbcs + 1, ftuses + 1), (Sent(bbc), Sent(ftus)));
+
+            // Without BBC-000, only FTUS-000 is sent.
+            Standins.SendFromBH("REQUEST_ADDFREEDB:::false");
+            Assert.True(Standins.WaitFor(() => Said("<< RESPONSE_ADDFREEDB") > done + 1, 40));
+            Assert.Equal((bbcs + 1, ftuses + 2), (Sent(bbc), Sent(ftus)));
         }
 
         [AvaloniaFact]
