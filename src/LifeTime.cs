@@ -14,6 +14,8 @@ namespace PelreRel
         {
             var lifetime = new ClassicDesktopStyleApplicationLifetime() { ShutdownMode = shutdownMode, Args = args};
             builder.SetupWithLifetime(lifetime);
+            // An auto launch starts hidden: the window is set up but not handed to Start to show.
+            if (Assistant.IsAutoLaunch) lifetime.MainWindow = null;
             return lifetime.Start(args);
         }
     }

@@ -188,7 +188,11 @@ namespace PelreRel.Tests
         [System.Runtime.InteropServices.DllImport("libc")]
         static extern int setenv(string name, string value, int overwrite);
 
-        static Process Run(string name, string args, ConcurrentQueue<string> output)
+        /// <summary>
+        /// Starts a stand-in; a pipe folder given (TMPDIR, where .NET keeps named pipes) keeps
+        /// its pipe apart from the shared BH stand-in's.
+        /// </summary>
+        internal static Process Run(string name, string args, ConcurrentQueue<string> output, string pipeFolder = null)
         {
             var psi = new ProcessStartInfo("dotnet", $"\"{ProgramPath(name)}\" {args}")
             {
@@ -196,6 +200,8 @@ namespace PelreRel.Tests
                 RedirectStandardOutput = true,
                 UseShellExecute = false
             };
+            if (pipeFolder != null)
+                psi.Environment["TMPDIR"] = pipeFolder;
             var process = Process.Start(psi);
             process.OutputDataReceived += (s, e) => { if (e.Data != null) output.Enqueue(e.Data); };
             process.BeginOutputReadLine();

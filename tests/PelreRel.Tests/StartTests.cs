@@ -11,15 +11,25 @@ namespace PelreRel.Tests
     /// </summary>
     public class StartTests
     {
-        static Process StartCPM(string dataHome)
+        /// <summary>
+        /// The CPM executable on a virtual display from xvfb-run, or with arguments on the display
+        /// given, with its pipe to BH in the folder given.
+        /// </summary>
+        static Process StartCPM(string dataHome, string args = "", string display = null, string pipeFolder = null)
         {
-            var psi = new ProcessStartInfo("xvfb-run", "-a " + Standins.ProgramPath("CPM"))
+            string cpm = Standins.ProgramPath("CPM");
+            var psi = new ProcessStartInfo(display == null ? "xvfb-run" : cpm, display == null ? "-a " + cpm : args)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
             psi.Environment["XDG_DATA_HOME"] = dataHome;
+            if (display != null)
+            {
+                psi.Environment["DISPLAY"] = display;
+                psi.Environment["TMPDIR"] = pipeFolder;
+            }
             var process = Process.Start(psi);
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
@@ -63,6 +73,46 @@ namespace PelreRel.Tests
                 File.Delete(news);
                 first.Kill(true);
                 second?.Kill(true);
+            }
+        }
+
+        static bool Shown(string display)
+        {
+            var psi = new ProcessStartInfo("xdotool", "search --onlyvisible --name \"BraleVia Manager\"") { RedirectStandardOutput = true };
+            psi.Environment["DISPLAY"] = display;
+            using var xdotool = Process.Start(psi);
+            xdotool.WaitForExit();
+            return xdotool.ExitCode == 0;
+        }
+
+        [Fact]
+        public void AStartFromBHWithAutoLaunchStaysHiddenUntilBHAsksForTheWindow()
+        {
+            // A display and a pipe folder of the test's own, apart from the shared BH stand-in.
+            var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { RedirectStandardOutput = true });
+            string display = ":" + xvfb.StandardOutput.ReadLine(), pipeFolder = Path.Combine(Standins.Root, "auto-pipe");
+            Directory.CreateDirectory(pipeFolder);
+            var bhOutput = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            Process bh = Standins.Run("BHStandin", "", bhOutput, pipeFolder), cpm = null;
+            try
+            {
+                cpm = StartCPM(Path.Combine(Standins.Root, "auto"), "true", display, pipeFolder);
+                Assert.True(Standins.WaitFor(() => bhOutput.Any(l => l.StartsWith("<< RESPONSE_MASTERDB_DOWNLOADED")), 90));
+                Assert.False(Shown(display));
+
+                bh.StandardInput.WriteLine("REQUEST_VISIBLE");
+                Assert.True(Standins.WaitFor(() => Shown(display)));
+                bh.StandardInput.WriteLine("REQUEST_HIDDEN");
+                Assert.True(Standins.WaitFor(() => !Shown(display)));
+                bh.StandardInput.WriteLine("REQUEST_KILL");
+                Assert.True(cpm.WaitForExit(30000));
+            }
+            finally
+            {
+                cpm?.Kill(true);
+                cpm?.WaitForExit();
+                bh.Kill(true);
+                xvfb.Kill();
             }
         }
     }
