@@ -260,6 +260,7 @@ namespace PelreRel.Services
                 foreach (var item in data)
                 {
                     var braleViaItem = new BraleViasItem(item);
+                    braleViaItem.add2newdb = item.add2newdb;
                     string sku = braleViaItem.SKU;
                     braleViaItem.SKU = Encryption.Decrypt(sku, WPServer.Instance.Token.id, false);
                     Items.Add(braleViaItem);

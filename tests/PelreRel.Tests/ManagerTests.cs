@@ -107,6 +107,23 @@ namespace PelreRel.Tests
             Assert.False(view.FindControl<Button>("btnDownload").IsEffectivelyEnabled);
         }
 
+        [AvaloniaFact]
+        public void AddToNewDatabasesIsKeptThroughASignIn()
+        {
+            var main = SignedIn();
+            PackFolder("new-databases");
+            Select("PSE-0010A");
+            var box = ManagerView.Instance.FindControl<CheckBox>("chkAddToNewDB");
+            Assert.False(box.IsChecked);
+            Click(main, box);
+
+            // BH signs in again, as at the next start; the sign-in syncs the packs with the server.
+            Standins.StopBH();
+            SignedIn();
+            Standins.SendFromBH("REQUEST_CREATENEWDATABASE");
+            Assert.True(Standins.WaitFor(() => Standins.BHOutput.Any(l => l.StartsWith("<< REQUEST_ADDTODB:::") && l.Contains(":::PSE-0010A:::"))));
+        }
+
         /// <summary>
         /// Localize of the purchased pack into a new default path, one file at a time, with Pause
         /// pressed as soon as the percentage shows the first file in.
