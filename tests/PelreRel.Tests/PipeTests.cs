@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using PelreRel.Services;
 using PelreRel.ViewModels;
 using Xunit;
@@ -133,10 +135,17 @@ namespace PelreRel.Tests
         [AvaloniaFact]
         public void SignsOutWhenBHDoes()
         {
-            Standins.SignedInMainWindow();
+            var window = Standins.SignedInMainWindow();
+            // The account panel at the bottom of the side bar shows the user only while signed in.
+            var user = window.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text?.StartsWith("User :") == true);
+            Assert.True(user.IsEffectivelyVisible);
             Standins.SendFromBH("RESPONSE_SIGNEDOUT");
             Assert.True(Standins.WaitFor(() => !WPServer.Instance.IsSignIn));
             Assert.True(ManagerViewModel.Instance.IsVisibleSignInState);
+            Assert.False(user.IsEffectivelyVisible);
+
+            Standins.SignedInMainWindow();
+            Assert.True(user.IsEffectivelyVisible);
         }
     }
 }
