@@ -1,5 +1,6 @@
-// Stand-in for the program's servers (STANDINS.md): one process on 127.0.0.1 serving the content
-// files, the shop API, the RSS news feed, a Stripe billing stand-in and an SMTP relay (port 2525).
+// Stand-in for the program's servers, which can't be reached here: one process on 127.0.0.1
+// serving the content files, the shop API, the RSS news feed, a Stripe billing stand-in and an
+// SMTP relay (port 2525).
 using Microsoft.Extensions.FileProviders;
 using StandinServer;
 
