@@ -18,7 +18,7 @@ namespace PelreRel.Tests
         static Process StartCPM(string dataHome, string args = "", string display = null, string pipeFolder = null)
         {
             string cpm = Standins.ProgramPath("CPM");
-            var psi = new ProcessStartInfo(display == null ? "xvfb-run" : cpm, display == null ? "-a " + cpm : args)
+            var psi = new ProcessStartInfo(display == null ? "xvfb-run" : cpm, display == null ? $"-a {cpm} {args}" : args)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -76,6 +76,9 @@ namespace PelreRel.Tests
             }
         }
 
+        /// <summary>
+        /// Whether the main window is on the display, as xdotool sees mapped windows.
+        /// </summary>
         static bool Shown(string display)
         {
             var psi = new ProcessStartInfo("xdotool", "search --onlyvisible --name \"BraleVia Manager\"") { RedirectStandardOutput = true };
