@@ -140,26 +140,28 @@ namespace PelreRel.Services
 
                 if (count != 0)
                 {
-                    foreach (Thread t in _threads)
+                    // The lock is held until the flag is set, so a file that finishes at once
+                    // neither changes the lists under the loop nor reports the end before it.
+                    lock (_lock)
                     {
-                        FileExDownloader item = (FileExDownloader)_instances[i];
-                        if (!item._IsStarted)
+                        foreach (Thread t in _threads)
                         {
-                            lock (_lock)
+                            FileExDownloader item = (FileExDownloader)_instances[i];
+                            if (!item._IsStarted)
                             {
                                 item._Id = i;
                                 t.Start();
                                 _activeDownloadCount++;
                             }
+
+                            if (_activeDownloadCount == _Limit)
+                                break;
+
+                            i++;
                         }
-
-                        if (_activeDownloadCount == _Limit)
-                            break;
-
-                        i++;
+                        DownloadStarting?.Invoke();
+                        _isDownloading = true;
                     }
-                    DownloadStarting?.Invoke();
-                    _isDownloading = true;
                 }
             }
             catch (Exception ex)
@@ -219,7 +221,7 @@ namespace PelreRel.Services
                 }
 
                 var fileConverter = _fileConverters.Where(x => x.FilePath.ToLower() == thread.FullPath.ToLower()).FirstOrDefault();
-                if (fileConverter != null)
+                if (fileConverter != null && isSuccess)
                 {
                     ThreadStart start = new ThreadStart(fileConverter.StartConvert);
                     new Thread(start) { Name = fileConverter.FilePath }.Start();
