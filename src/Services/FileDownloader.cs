@@ -113,7 +113,7 @@ namespace PelreRel.Services
             // _IsPaused is kept: a file started while the downloads are paused waits for Resume.
             _IsStarted = true;
 
-            DownloadStarting(this);
+            DownloadStarting?.Invoke(this);
 
             _IsDownloading = true;
             _IsDownloadSuccessful = false;
@@ -164,7 +164,7 @@ namespace PelreRel.Services
                     }
                 }
 
-                _IsDownloadSuccessful = true;
+                _IsDownloadSuccessful = !_IsCancelled;
                 _IsDownloading = false;
             }
             catch(WebException w) {
@@ -200,7 +200,7 @@ namespace PelreRel.Services
                     st.Close();
 
                 if (!isCriticalException) {
-                    DownloadCompleted( this, _IsDownloadSuccessful );
+                    DownloadCompleted?.Invoke( this, _IsDownloadSuccessful );
                 }
             }
         }
@@ -281,6 +281,7 @@ namespace PelreRel.Services
                 {
                     totalSize = tmp;
                 }
+                resp.Close();
             }
             catch( Exception ex ) {
 

@@ -87,7 +87,7 @@ namespace PelreRel.Services
                 throw new ArgumentException("Empty Url.");
             }
             _IsStarted = true;
-            DownloadStarting(this);
+            DownloadStarting?.Invoke(this);
 
             _IsDownloading = true;
             _IsDownloadSuccessful = false;
@@ -111,7 +111,7 @@ namespace PelreRel.Services
 
                     byte[] barrImage = ReadFully(st, FileExDownloader.BUFFER_SIZE);
 
-                    fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write);
+                    fs = new FileStream(path, FileMode.Create, FileAccess.Write);
                     fs.Write(barrImage, 0, barrImage.Length);
 
                     fs.Close();
@@ -148,11 +148,11 @@ namespace PelreRel.Services
 
                 if (!_IsStop)
                 {
-                    DownloadCompleted(this, _IsDownloadSuccessful, errMsg);
+                    DownloadCompleted?.Invoke(this, _IsDownloadSuccessful, errMsg);
                 }
                 else
                 {
-                    DownloadStoppted(this);
+                    DownloadStoppted?.Invoke(this);
                 }
             }
         }
@@ -212,7 +212,7 @@ namespace PelreRel.Services
                 if (k != _Percent)
                 {
                     _Percent = k;
-                    DownloadProgress(this, _Percent);
+                    DownloadProgress?.Invoke(this, _Percent);
                 }
 
                 if (read == buffer.Length)
@@ -256,6 +256,7 @@ namespace PelreRel.Services
             {
                 totalSize = tmp;
             }
+            resp.Close();
 
             return totalSize;
         }
