@@ -423,6 +423,12 @@ namespace PelreRel.Services
             {
                 Assistant.LogToFile(ex.Message);
             }
+            finally
+            {
+                // The two temp files are made up front; whatever way the method ends, none is kept.
+                File.Delete(tempZipPath);
+                File.Delete(tempNewMasterDBPath);
+            }
             Assistant.LogToFile("DownloadMasterNewDB : 07 finished");
             return false;
         }
@@ -501,6 +507,11 @@ namespace PelreRel.Services
             catch (Exception ex)
             {
                 Assistant.LogToFile(ex.Message);
+            }
+            finally
+            {
+                File.Delete(tempZipPath);
+                File.Delete(tempNewMasterDBPath);
             }
             return false;
         }
@@ -1212,7 +1223,7 @@ namespace PelreRel.Services
                             Assistant.LogToFile(item.SKU + ".png --- " + ex.Message);
                         }
 
-                        item.image_uri = pngImagePath;
+                        item.image_uri = File.Exists(jpgImagePath) && !File.Exists(pngImagePath) ? jpgImagePath : pngImagePath;
                     }
 
                     // Children go through the same rules as their parent, each with its own SKU,
@@ -1260,7 +1271,7 @@ namespace PelreRel.Services
                                     Assistant.LogToFile(sku + ".png --- " + ex.Message);
                                 }
 
-                                citem.image_uri = pngImagePath;
+                                citem.image_uri = File.Exists(jpgImagePath) && !File.Exists(pngImagePath) ? jpgImagePath : pngImagePath;
                             }
                         }
                     }
