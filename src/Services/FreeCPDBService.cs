@@ -104,8 +104,9 @@ namespace PelreRel.Services
                     Directory.Delete(dbExtractedPath, true);
                 }
                 Directory.CreateDirectory(dbExtractedPath);
-                // A zip left behind by an earlier failed run is reused without downloading again.
-                // It is deleted only after a successful extraction.
+                // A zip left behind by an earlier run may be cut short, so it is deleted and the
+                // bundle downloaded again. It is deleted after a successful extraction too.
+                File.Delete(dbZipPath);
                 if (!File.Exists(dbZipPath))
                 {
                     using (var mywebclient = new WebClient())
