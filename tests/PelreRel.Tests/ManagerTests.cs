@@ -1,6 +1,9 @@
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Threading;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -105,6 +108,55 @@ namespace PelreRel.Tests
 
             Select("FTUS-000");
             Assert.False(view.FindControl<Button>("btnDownload").IsEffectivelyEnabled);
+        }
+
+        /// <summary>
+        /// The download manager as Repair runs it, keeping the files already there, and as BH's
+        /// Localize runs it, fetching every file again.
+        /// </summary>
+        [AvaloniaFact]
+        public void DownloadManagerEndsOnceAndWritesWholeFiles()
+        {
+            string folder = Path.Combine(Standins.Root, "download-manager");
+            Directory.CreateDirectory(folder);
+            var urls = Enumerable.Range(0, 20).Select(i => Standins.Url + "/PSE/PSE-0010A/Impacts/kept" + i + ".flac").ToList();
+            foreach (string url in urls)
+                File.WriteAllText(Path.Combine(folder, Path.GetFileName(url)), "kept");
+            var repair = new DownloadManager(4, folder, true);
+            repair.PrepareDownload(urls, urls.Select(u => folder).ToList(), new List<FileConverter>());
+            int ends = 0;
+            repair.DownloadCompleted += isCancel => Interlocked.Increment(ref ends);
+            repair.Start();
+            Assert.True(Standins.WaitFor(() => ends == 1 && !repair.IsDwonloading, 10));
+
+            // A longer file at the target is replaced whole.
+            string url2 = Standins.Url + "/_Common/BraleViaList.tsv", list = Path.Combine(folder, "BraleViaList.tsv");
+            File.WriteAllBytes(list, new byte[1 << 20]);
+            var localize = new DownloadManager(4, folder);
+            localize.PrepareDownload(new[] { url2 }, new[] { folder }, new List<FileConverter>());
+            bool done = false;
+            localize.DownloadCompleted += isCancel => done = true;
+            localize.Start();
+            Assert.True(Standins.WaitFor(() => done));
+            using var http = new HttpClient();
+            Assert.Equal(http.GetByteArrayAsync(url2).Result, File.ReadAllBytes(list));
+        }
+
+        [AvaloniaFact]
+        public void PackImagesCachedAsJpgAreShown()
+        {
+            SignedIn();
+            // The pack and its B version have only a .jpg image in the cache.
+            foreach (string sku in new[] { "PSE-0010A", "PSE-0010B" })
+            {
+                string image = Path.Combine(Assistant.GetImageFolderPath(), sku.getHashData());
+                Assert.True(Standins.WaitFor(() => File.Exists(image + ".png")));
+                File.Copy(image + ".png", image + ".jpg", true);
+                File.Delete(image + ".png");
+            }
+            BraleViasServer.Instance.DownloadImages();
+            var pack = BraleViasServer.Instance.FindItem("PSE-0010A");
+            Assert.All(new[] { pack, pack.Child_Items.Single() }, i => Assert.True(File.Exists(i.image_uri), i.image_uri));
         }
 
         [AvaloniaFact]

@@ -96,7 +96,8 @@ namespace PelreRel.Tests
             Assert.True(Standins.WaitFor(() => Said("<< RESPONSE_ADDFREEDB") > done, 40));
             Assert.Equal((bbcs + 1, ftuses + 1), (Sent(bbc), Sent(ftus)));
 
-            // Without BBC-000, only FTUS-000 is sent.
+            // Without BBC-000, only FTUS-000 is sent; a bundle cut short by an earlier run is fetched again.
+            File.WriteAllBytes(Path.Combine(Assistant.GetWorkingPath(), "Temp", "FreeDBs.zip"), new byte[] { 0x50, 0x4b, 3, 4, 20 });
             Standins.SendFromBH("REQUEST_ADDFREEDB:::false");
             Assert.True(Standins.WaitFor(() => Said("<< RESPONSE_ADDFREEDB") > done + 1, 40));
             Assert.Equal((bbcs + 1, ftuses + 2), (Sent(bbc), Sent(ftus)));
