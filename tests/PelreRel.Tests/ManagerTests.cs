@@ -125,6 +125,8 @@ namespace PelreRel.Tests
             var repair = new DownloadManager(4, folder, true);
             repair.PrepareDownload(urls, urls.Select(u => folder).ToList(), new List<FileConverter>());
             int ends = 0;
+            // The main window's handler updates its view model here; the kept files end meanwhile.
+            repair.DownloadStarting += () => Thread.Sleep(200);
             repair.DownloadCompleted += isCancel => Interlocked.Increment(ref ends);
             repair.Start();
             Assert.True(Standins.WaitFor(() => ends == 1 && !repair.IsDwonloading, 10));

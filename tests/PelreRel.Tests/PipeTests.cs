@@ -98,8 +98,10 @@ namespace PelreRel.Tests
 
             // Without BBC-000, only FTUS-000 is sent; a bundle cut short by an earlier run is fetched again.
             File.WriteAllBytes(Path.Combine(Assistant.GetWorkingPath(), "Temp", "FreeDBs.zip"), new byte[] { 0x50, 0x4b, 3, 4, 20 });
+            int from = Standins.ServerOutput.Count;
             Standins.SendFromBH("REQUEST_ADDFREEDB:::false");
             Assert.True(Standins.WaitFor(() => Said("<< RESPONSE_ADDFREEDB") > done + 1, 40));
+            Assert.Contains(Standins.ServerOutput.Skip(from), l => l.Contains("/_Common/FreeDBs.zip"));
             Assert.Equal((bbcs + 1, ftuses + 2), (Sent(bbc), Sent(ftus)));
         }
 
