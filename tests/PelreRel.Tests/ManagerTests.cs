@@ -142,6 +142,14 @@ namespace PelreRel.Tests
             Assert.True(Standins.WaitFor(() => done));
             using var http = new HttpClient();
             Assert.Equal(http.GetByteArrayAsync(url2).Result, File.ReadAllBytes(list));
+
+            // Either downloader on its own, with no handlers, fetches the file as well.
+            File.Delete(list);
+            new FileExDownloader(url2, folder).StartDownload();
+            Assert.True(File.Exists(list));
+            File.Delete(list);
+            new FileDownloader(url2, folder).StartDownload();
+            Assert.True(File.Exists(list));
         }
 
         [AvaloniaFact]
