@@ -1,6 +1,7 @@
 using PelreRel.Models;
 using Newtonsoft.Json;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Web;
@@ -168,8 +169,9 @@ namespace PelreRel.Services
             
             try
             {
-                Uri endpoint = new Uri(string.Format(url + "/gettoken?username={0}&password={1}", email, HttpUtility.UrlEncode(password)));
-                string _res = httpClient.GetStringAsync(endpoint).Result;
+                Uri endpoint = new Uri(url + "/gettoken");
+                var form = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("username", email), new KeyValuePair<string, string>("password", password) });
+                string _res = httpClient.PostAsync(endpoint, form).Result.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result;
                 if (!_res.Contains("Missing!!!"))
                 {
                     Token = JsonConvert.DeserializeObject<SignInInfo>(_res);

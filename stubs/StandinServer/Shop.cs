@@ -55,7 +55,8 @@ namespace StandinServer
         public void Map(WebApplication app)
         {
             var cp = app.MapGroup("/wp-json/cp");
-            cp.MapGet("/gettoken", (HttpRequest r) => GetToken(r.Query));
+            // Sign-in posts its form, so the password stays out of the request line.
+            cp.MapPost("/gettoken", async (HttpRequest r) => GetToken(await r.ReadFormAsync()));
             cp.MapGet("/getcardinfo", (HttpRequest r) => GetCardInfo(r.Query));
             cp.MapGet("/bralevias_g", (HttpRequest r) => GetPurchases(r.Query));
             cp.MapGet("/bralevias_p", (HttpRequest r) => AddPurchase(r.Query));
@@ -85,9 +86,9 @@ namespace StandinServer
             }
         }
 
-        IResult GetToken(IQueryCollection q)
+        IResult GetToken(IFormCollection f)
         {
-            string name = q["username"].ToString(), password = q["password"].ToString();
+            string name = f["username"].ToString(), password = f["password"].ToString();
             var user = Users.FirstOrDefault(u => (u.email == name || u.username == name) && u.password == password);
             return user == null ? Text("{\"status\":\"Missing!!! username or password is wrong\"}") : Results.Json(SignInInfo(user));
         }

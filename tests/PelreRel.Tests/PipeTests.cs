@@ -41,6 +41,16 @@ namespace PelreRel.Tests
             Assert.True(File.Exists(Path.Combine(Assistant.GetUserPath("5001"), "CPManager.db")));
         }
 
+        [Fact]
+        public void ShopSignInPostsThePasswordAndTakesAnAddressWithAPlus()
+        {
+            // The shop's own sign-in, as WPServer makes it without BH.
+            Assert.Equal("5003", new WPServer().SignIn("tagged+cpm@example.com", "tagged&pass")?.id);
+            Assert.Equal("5001", new WPServer().SignIn("demo@example.com", "demo-pass")?.id);
+            Assert.True(Standins.WaitFor(() => Standins.ServerOutput.Count(l => l.Contains("/gettoken")) >= 2));
+            Assert.DoesNotContain(Standins.ServerOutput, l => l.Contains("demo-pass"));
+        }
+
         static int Said(string start) => Standins.BHOutput.Count(l => l.StartsWith(start));
 
         static int Remaining(string sku) => ManagerViewModel.Instance.Items.Single(x => x.PacksItem.SKU == sku).PacksItem.download_count;
