@@ -911,10 +911,9 @@ namespace PelreRel.Services
                     flacFile.Save();
                 }
 
-                // The original is deleted before the move; if the move then fails, the original is
-                // gone and the finally block deletes the temporary copy too.
-                File.Delete(fileName);
-                File.Move(tempFileName, fileName);
+                // The copy replaces the original in one step; if the move fails, the original is
+                // kept and the finally block deletes the temporary copy.
+                File.Move(tempFileName, fileName, true);
             }
             catch (Exception)
             {
