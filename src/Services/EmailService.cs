@@ -120,7 +120,7 @@ namespace PelreRel.Services
                 }
 
                 Assistant.LogToFile("Send Mail: 03 " + subject_.Trim().Replace(Environment.NewLine, " ").Replace('\n', ' ').Replace('\r', ' '));
-                message.Subject = subject_;
+                message.Subject = subject_.Trim().Replace(Environment.NewLine, " ").Replace('\n', ' ').Replace('\r', ' ');
                 Assistant.LogToFile("Send Mail: 04");
 
                 message.Body = body_;

@@ -162,6 +162,16 @@ namespace PelreRel.Tests
         }
 
         [AvaloniaFact]
+        public void OrderMailWithATwoLineSubjectIsSent()
+        {
+            SignedIn();
+            EmailService.Instance.Init(); // as the pay window does
+            // A subject such as a list of packs, one a line; it is sent on one line.
+            Assert.True(EmailService.Instance.SendMailAsync("bralevias@vendor.example", "manager@vendor.example", "Order for 'Whooshes x 1\nBells x 2'", "Two packs."));
+            Assert.True(Standins.WaitFor(() => Mails("Subject: Order for 'Whooshes x 1 Bells x 2'").Length > 0));
+        }
+
+        [AvaloniaFact]
         public void PaySucceededRecordsThePurchaseAndAddsItToTheManager()
         {
             var w = SignedIn();
