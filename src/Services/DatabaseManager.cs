@@ -897,11 +897,11 @@ namespace PelreRel.Services
             string thePath = "";
             foreach (var path1 in AndyPaths)
             {
-                // This compares against the raw base paths, so the backslash UNC entry never
-                // matches a path that has already been turned into slashes.
-                if (path.StartsWith(path1))
+                // The base paths are compared in slash form, as ReMappingPath hands the path over.
+                string basePath = path1.Replace(@"\", @"/");
+                if (path.StartsWith(basePath))
                 {
-                    var temp = path.Replace(path1, "");
+                    var temp = path.Replace(basePath, "");
                     int end = temp.IndexOf("/");
                     if (end > 0)
                     {

@@ -196,6 +196,29 @@ namespace PelreRel.Tests
             Assert.False(ServerGot(from, "/bralevias_p4"));
         }
         [AvaloniaFact]
+        public void MasterDBMapsAFileServerPathToThePacksFolder()
+        {
+            // A master DB row on the file server's share, as the master DB comes from the server.
+            string share = @"\\fileserver.example\8TB_EXT-CPs\CPM_SKU\SKU_WAV\SMRT_SmartSoundFX\CP_Wavs\PSE-0010A\Impacts";
+            string db = Path.Combine(Standins.Root, "master-" + System.Guid.NewGuid().ToString("N") + ".db");
+            using (var context = new CPDbContext(db))
+            {
+                context.Database.EnsureCreated();
+                context.sound.Add(new Models.SoundModel { path = share + @"\Hit.wav", filename = "Hit.wav", description = "Hit", start = "0",
+                    length = "1", date_added = "2025-01-15", type = "WAV", folder = share });
+                context.SaveChanges();
+            }
+
+            Assert.True(DatabaseManager.Instance.EncryptMasterDBWithServer(db, "master-pass"));
+            using (var context = new CPDbContext(db))
+            {
+                var row = context.sound.Single();
+                Assert.Equal(Assistant.GetCorrectUrl() + "/PSE/PSE-0010A/Impacts/Hit.flac", Encryption.Decrypt(row.path, "master-pass"));
+                Assert.Equal(Assistant.GetCorrectUrl() + "/PSE/PSE-0010A/Impacts", Encryption.Decrypt(row.folder, "master-pass"));
+            }
+        }
+
+        [AvaloniaFact]
         public void ClosingDuringADownloadAsksFirstAndCancelKeepsTheWindow()
         {
             var main = SignedIn();
