@@ -24,9 +24,9 @@ namespace PelreRel.Services
             string connectionString = connectionStringBuilder.ToString();
             var connection = new SqliteConnection(connectionString);
             // Extension loading is allowed only on this catalogue connection; it must be enabled
-            // before the connection is handed to EF.
+            // before the connection is handed to EF, which disposes it with the context.
             connection.EnableExtensions();
-            optionBuilder.UseSqlite(connection);
+            optionBuilder.UseSqlite(connection, true);
         }
     }
 }

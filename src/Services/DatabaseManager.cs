@@ -646,14 +646,13 @@ namespace PelreRel.Services
   
 
         /// <summary>
-        /// Does not call EnsureCreated or Migrate, so the sound table must already exist. The
-        /// context is not disposed here.
+        /// Does not call EnsureCreated or Migrate, so the sound table must already exist.
         /// </summary>
         public bool EncryptDatabase(string fullPath, string password)
         {
             try
             {
-                var database = new CPDbContext(fullPath);
+                using var database = new CPDbContext(fullPath);
                 if (database != null)
                 {
                     var items = database.sound.ToList();
@@ -723,8 +722,11 @@ namespace PelreRel.Services
                                 }
 
                                 //wav to flac
-                                row.filename = Path.ChangeExtension(row.filename, ".flac");
-                                row.type = "FLAC";
+                                if (Path.GetExtension(row.filename).ToLower() == ".wav")
+                                {
+                                    row.filename = Path.ChangeExtension(row.filename, ".flac");
+                                    row.type = "FLAC";
+                                }
 
                             }
                         }
@@ -809,8 +811,11 @@ namespace PelreRel.Services
                                 }
 
                                 //wav to flac
-                                row.filename = Path.ChangeExtension(row.filename, ".flac");
-                                row.type = "FLAC";
+                                if (Path.GetExtension(row.filename).ToLower() == ".wav")
+                                {
+                                    row.filename = Path.ChangeExtension(row.filename, ".flac");
+                                    row.type = "FLAC";
+                                }
                             }
                         }
 

@@ -80,6 +80,7 @@ namespace PelreRel.Services
                 message.Subject = subject_.Trim().Replace(Environment.NewLine, " ").Replace('\n', ' ').Replace('\r', ' ');
                 message.Body = "Library: " + library + Environment.NewLine + "Email: " + from_ + Environment.NewLine + "Message: " + body_ + Environment.NewLine;
                 message.DeliveryNotificationOptions = DeliveryNotificationOptions.OnSuccess | DeliveryNotificationOptions.OnFailure;
+                smtp.SendCompleted += (s, e) => { message.Dispose(); smtp.Dispose(); };
 
                 smtp.SendAsync(message, "OK");
 
@@ -127,6 +128,7 @@ namespace PelreRel.Services
                 Assistant.LogToFile("Send Mail: 05");
 
                 message.DeliveryNotificationOptions = DeliveryNotificationOptions.OnSuccess | DeliveryNotificationOptions.OnFailure;
+                smtp.SendCompleted += (s, e) => { message.Dispose(); smtp.Dispose(); };
 
                 smtp.SendAsync(message, "OK");
                 Assistant.LogToFile("Send Mail: 06");

@@ -107,12 +107,12 @@ namespace PelreRel.Services
 
             var key = hashPass.ToList();
 
-            var cipherTextBytes = Convert.FromBase64String(content);
-
             string plaintext = "";
 
             try
             {
+                var cipherTextBytes = Convert.FromBase64String(content);
+
                 using (Aes aesAlg = Aes.Create())
                 {
                     aesAlg.Key = key.ToArray();

@@ -34,11 +34,11 @@ namespace PelreRel.Services
             try
             {
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
                 Assistant.LogToFile("geoLocation >>> 01 ");
 
-                StreamReader reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8);
+                using StreamReader reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8);
 
                 string responseFromServer = reader.ReadToEnd();
 
@@ -60,19 +60,20 @@ namespace PelreRel.Services
 
         /// <summary>
         /// Switch file format: one "key:value" per CRLF line, and the masterdb line also carries a
-        /// third ":" field holding a message. Keys match in any case, unknown keys are ignored, and
-        /// a line with too few fields throws and ends the parse for every later line.
+        /// third ":" field holding a message, which may itself contain ":". Keys match in any case,
+        /// unknown keys are ignored, and a line with too few fields throws and ends the parse for
+        /// every later line.
         /// </summary>
         private static void GetKillSwitches()
         {
             try
             {
                 Assistant.LogToFile("GetKillSwitches Start >>> ");
-                HttpWebResponse response = (HttpWebResponse)((HttpWebRequest)WebRequest.Create("https://downloads.example/RSS/KillSwitches.txt")).GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)((HttpWebRequest)WebRequest.Create("https://downloads.example/RSS/KillSwitches.txt")).GetResponse();
 
                 Assistant.LogToFile("GetKillSwitches >>> 01 ");
 
-                StreamReader reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8);
+                using StreamReader reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8);
 
                 string responseFromServer = reader.ReadToEnd();
 
@@ -81,13 +82,11 @@ namespace PelreRel.Services
                 string[] strRows = responseFromServer.Split(new string[] { "\r\n" },StringSplitOptions.RemoveEmptyEntries);
                 foreach (var strRow in strRows)
                 {
-                    var strCol = strRow.Split(':');
+                    var strCol = strRow.Split(':', 3);
                     switch (strCol[0].ToLower())
                     {
                         case "geook":
-                            // Only geook is kept untrimmed, so a space after the colon makes the
-                            // "--" prefix check below fail.
-                            GeoLocationOk = strCol[1];
+                            GeoLocationOk = strCol[1].Trim();
                             break;
                         case "masterdb":
                             MasterDBOk = strCol[1].Trim();
@@ -141,8 +140,8 @@ namespace PelreRel.Services
                 // The country is matched by substring against the lowercased code. Apart from the
                 // "all" check, the switch value is not lowercased, so list entries must be written
                 // in lowercase to match. CountryCode is null when the response lacked it, and then
-                // this line throws.
-                if (GeoLocationOk.Contains(GeoPlugin.CountryCode.ToLower()))
+                // no country matches the list.
+                if (GeoPlugin.CountryCode != null && GeoLocationOk.Contains(GeoPlugin.CountryCode.ToLower()))
                 {
                     return false;
                 }
@@ -152,7 +151,7 @@ namespace PelreRel.Services
                 }
             }
 
-            if (GeoLocationOk.Contains(GeoPlugin.CountryCode.ToLower()))
+            if (GeoPlugin.CountryCode != null && GeoLocationOk.Contains(GeoPlugin.CountryCode.ToLower()))
             {
                 return true;
             }

@@ -32,6 +32,7 @@ namespace PelreRel.Services
         public bool CreateClientPipe(ConnectionEventHandler<string, string> onConnected, ConnectionEventHandler<string, string> onDisconnected,
             ConnectionMessageEventHandler<string, string> onServerMessage, PipeExceptionEventHandler onException)
         {
+            ClientPipe?.Stop();
             ClientPipe = null;
             try
             {
