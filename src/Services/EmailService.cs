@@ -80,6 +80,7 @@ namespace PelreRel.Services
                 message.Subject = subject_.Trim().Replace(Environment.NewLine, " ").Replace('\n', ' ').Replace('\r', ' ');
                 message.Body = "Library: " + library + Environment.NewLine + "Email: " + from_ + Environment.NewLine + "Message: " + body_ + Environment.NewLine;
                 message.DeliveryNotificationOptions = DeliveryNotificationOptions.OnSuccess | DeliveryNotificationOptions.OnFailure;
+                smtp.SendCompleted += (s, e) => { message.Dispose(); smtp.Dispose(); };
 
                 smtp.SendAsync(message, "OK");
 
@@ -120,13 +121,14 @@ namespace PelreRel.Services
                 }
 
                 Assistant.LogToFile("Send Mail: 03 " + subject_.Trim().Replace(Environment.NewLine, " ").Replace('\n', ' ').Replace('\r', ' '));
-                message.Subject = subject_;
+                message.Subject = subject_.Trim().Replace(Environment.NewLine, " ").Replace('\n', ' ').Replace('\r', ' ');
                 Assistant.LogToFile("Send Mail: 04");
 
                 message.Body = body_;
                 Assistant.LogToFile("Send Mail: 05");
 
                 message.DeliveryNotificationOptions = DeliveryNotificationOptions.OnSuccess | DeliveryNotificationOptions.OnFailure;
+                smtp.SendCompleted += (s, e) => { message.Dispose(); smtp.Dispose(); };
 
                 smtp.SendAsync(message, "OK");
                 Assistant.LogToFile("Send Mail: 06");
