@@ -268,13 +268,18 @@ namespace PelreRel.Views
 
                         // This is a one-shot 100 ms timer. The cloud check for "B.zip" runs on a
                         // thread-pool thread, so a slow request does not hold up the selection
-                        // change. IsBonusEnabled is set later, from that thread.
+                        // change. IsBonusEnabled is set later, on the UI thread.
                         System.Timers.Timer timer = new() { AutoReset = false, Interval = 100 };
                         timer.Elapsed += (ss, ee) =>
                         {
                             // selItem is captured here. If the user picks another pack within the
-                            // delay, the result still belongs to the pack that started the timer.
-                            ManagerViewModel.Instance.IsBonusEnabled = Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(selItem.SourceNames, "B.zip"));
+                            // delay, the result belongs to the earlier pack and is dropped.
+                            bool isBonus = Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(selItem.SourceNames, "B.zip"));
+                            Dispatcher.UIThread.Post(() =>
+                            {
+                                if (ManagerViewModel.Instance.SelectedItem == selItem)
+                                    ManagerViewModel.Instance.IsBonusEnabled = isBonus;
+                            });
                         };
                         timer.Start();
                     }
@@ -365,8 +370,8 @@ namespace PelreRel.Views
                     };
                     var btnResult = await MessageBoxManager.GetMessageBoxStandardWindow(messageBoxParams).ShowDialog(MainWindow.Instance!);
 
-                    // Closing the dialog in any way other than Cancel goes on with the move.
-                    if (btnResult == ButtonResult.Cancel)
+                    // Only OK goes on with the move; Cancel or closing the dialog keeps the files.
+                    if (btnResult != ButtonResult.Ok)
                         return;
 
                     MoveCPItems(path);
@@ -401,8 +406,8 @@ namespace PelreRel.Views
 
             if (missingState == DownloadMissingState.None)
             {
-                // The new path is stored and persisted only when no files are missing. Every other
-                // outcome leaves downloadpath unchanged.
+                // The new path is stored and persisted when no files are missing, or when only a
+                // few are and a repair follows. Every other outcome leaves downloadpath unchanged.
                 ManagerViewModel.Instance!.SelectedItem!.PacksItem!.downloadpath = path;
                 DatabaseManager.Instance!.UpdateCPItemInDB(ManagerViewModel.Instance!.SelectedItem!.PacksItem);
                 ManagerViewModel.Instance!.SelectedPath = path;
@@ -445,8 +450,11 @@ namespace PelreRel.Views
             }
             else if (missingState == DownloadMissingState.FileSmallMissing)
             {
-                // Repair downloads into the stored downloadpath, not into the folder just chosen,
-                // because downloadpath is not updated on this branch.
+                // The chosen folder is stored and sent as on a full match, so the repair
+                // downloads the few missing files into it.
+                ManagerViewModel.Instance!.SelectedItem!.PacksItem!.downloadpath = path;
+                DatabaseManager.Instance!.UpdateCPItemInDB(ManagerViewModel.Instance!.SelectedItem!.PacksItem);
+                PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.REQUEST_RELINKDB.ToString() + ":::" + path + ":::" + ManagerViewModel.Instance!.SelectedItem.PacksItem.library_name + ":::" + ManagerViewModel.Instance!.SelectedItem.PacksItem.SKU);
                 RepairCPItems();
             }
             else
@@ -549,9 +557,12 @@ namespace PelreRel.Views
 
             };
 
-            // The completion handler resets the item to "Move" and Normal for any isCancel value.
+            // The completion handler resets the item to "Move" and Normal; a cancelled repair
+            // leaves the files missing, so it keeps the item as it was.
             downloadManager.DownloadCompleted += (isCancel) =>
             {
+                if (isCancel)
+                    return;
                 ManagerViewModel.Instance!.MoveButtonText = "Move";
                 ManagerViewModel.Instance!.IsMoveEnabled = true;
                 ManagerViewModel.Instance!.IsMoveVisible = true;
@@ -572,8 +583,8 @@ namespace PelreRel.Views
         }
         private void MoveCPItems(string path)
         {
-            // The list entry is looked up before the worker starts. The tag updates after the move
-            // go to this object, while the path update goes to SelectedItem at completion time.
+            // The list entry is looked up before the worker starts. Every update after the move
+            // goes to this object, even when another pack is selected by then.
             CPItemViewModel item = ManagerViewModel.Instance!.Items!.Where(x => x.PacksItem.SKU == ManagerViewModel.Instance.SelectedItem!.PacksItem.SKU).FirstOrDefault()!;
             string curPath = ManagerViewModel.Instance.SelectedItem.PacksItem.downloadpath!;
             string destPath = Path.Combine(path, Path.GetFileName(curPath)!);
@@ -582,24 +593,44 @@ namespace PelreRel.Views
             MainWindow.Instance!.ShowProgressWindow("Moving Files...", "Please wiat");
 
             BackgroundWorker worker = new BackgroundWorker();
+            bool isCopied = false;
             worker.DoWork += (s, e) =>
             {
                 // The source tree is deleted only after Copy returns. If Copy throws, the delete
                 // is not reached.
                 Assistant.Copy(curPath, destPath);
+                isCopied = true;
                 Directory.Delete(curPath, true);
             };
             // RunWorkerCompleted can run off the UI thread in Avalonia, so every view-model and
             // database update is posted to the dispatcher.
             worker.RunWorkerCompleted += (s, e) =>
             {
-                Dispatcher.UIThread.InvokeAsync(() =>
+                Dispatcher.UIThread.InvokeAsync(async () =>
                 {
+                    // A copy that failed leaves the pack where it was: the source is untouched,
+                    // so the stored path stays and the failure is shown.
+                    if (!isCopied)
+                    {
+                        MainWindow.Instance.HideProgressWindow();
+                        await MessageBoxManager.GetMessageBoxStandardWindow(new MessageBoxStandardParams
+                        {
+                            ButtonDefinitions = ButtonEnum.Ok,
+                            ContentTitle = "BraleVia Manager",
+                            ContentHeader = "The BraleVia could not be moved.",
+                            ContentMessage = e.Error.Message,
+                            Style = Style.DarkMode,
+                            Icon = Icon.Warning
+                        }).ShowDialog(MainWindow.Instance!);
+                        return;
+                    }
+
                     // The stored path is changed only after the copy and delete finish, so the
                     // database never points at a half-copied folder while the move is running.
-                    ManagerViewModel.Instance!.SelectedItem!.PacksItem.downloadpath = destPath;
-                    DatabaseManager.Instance!.UpdateCPItemInDB(ManagerViewModel.Instance.SelectedItem.PacksItem);
-                    ManagerViewModel.Instance.SelectedPath = destPath;
+                    item.PacksItem.downloadpath = destPath;
+                    DatabaseManager.Instance!.UpdateCPItemInDB(item.PacksItem);
+                    if (ManagerViewModel.Instance!.SelectedItem == item)
+                        ManagerViewModel.Instance.SelectedPath = destPath;
 
                     string truncatedPath = Assistant.TruncatePath(destPath);
                     item.Tag = "  " + truncatedPath;
@@ -610,7 +641,7 @@ namespace PelreRel.Views
 
                     MainWindow.Instance.HideProgressWindow();
 
-                    var selItem = ManagerViewModel.Instance!.SelectedItem;
+                    var selItem = item;
                     // The message fields are joined with ":::" in a fixed order: command, new
                     // path, library name, SKU. The receiver depends on this order.
                     PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.REQUEST_MOVEDB.ToString() + ":::" + destPath + ":::" + selItem.PacksItem.library_name + ":::" + selItem.PacksItem.SKU);
