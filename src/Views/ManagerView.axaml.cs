@@ -135,9 +135,8 @@ namespace PelreRel.Views
                 string path = ManagerViewModel.Instance.SelectedItem.PacksItem.downloadpath;
                 try
                 {
-                    // Files are deleted before any state changes. If DeleteFiles throws, the empty
-                    // catch below leaves the UI, database, server record and host application
-                    // unchanged, even if some files were already removed.
+                    // Files are deleted before any state changes. DeleteFiles logs its own
+                    // failures, and an error in a later step is logged by the catch below.
                     Assistant.DeleteFiles(path, false);
                     ManagerViewModel.Instance.DownloadButtonText = "Localize";
                     ManagerViewModel.Instance.IsDownloadButtonEnabled = true;
@@ -151,11 +150,10 @@ namespace PelreRel.Views
                     ManagerViewModel.Instance.SelectedItem.IsUpdateButtonVisible = false;
                     ManagerViewModel.Instance.SelectedItem.IsAddButtonVisible = true;
                     // FirstOrDefault returns null when the selected SKU is missing from the
-                    // purchased list, and reading date_purchased then throws. The empty catch
-                    // swallows that, so the later database, server and host updates are skipped
-                    // after files were already deleted and UI state already changed.
-                    var dtPurchased = WPServer.Instance.Purchased_Items.bralevias.Where(x => x.SKU == ManagerViewModel.Instance.SelectedItem.PacksItem.SKU).FirstOrDefault().date_purchased;
-                    ManagerViewModel.Instance.SelectedItem.Tag = "Purchased: " + dtPurchased.ToShortDateString();
+                    // purchased list; the tag then shows no date, and the database, server and
+                    // host updates below still run.
+                    var dtPurchased = WPServer.Instance.Purchased_Items.bralevias.Where(x => x.SKU == ManagerViewModel.Instance.SelectedItem.PacksItem.SKU).FirstOrDefault()?.date_purchased;
+                    ManagerViewModel.Instance.SelectedItem.Tag = "Purchased: " + dtPurchased?.ToShortDateString();
                     ManagerViewModel.Instance.SelectedItem.TagTip = "";
                     ManagerViewModel.Instance.SelectedItem.IsVisibleTagImg = false;
                     // downloadpath is set to empty rather than null; the path-link handler checks
@@ -175,7 +173,10 @@ namespace PelreRel.Views
                     // pack back to online streaming.
                     PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_RELEASE.ToString() + ":::" + sku + ":::" + mediaUrl);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Assistant.LogToFile(ex.Message);
+                }
             }
         }
 
@@ -208,8 +209,8 @@ namespace PelreRel.Views
                     ManagerViewModel.Instance.SelectedItem.IsRelinkButtonVisible = false;
                     ManagerViewModel.Instance.SelectedItem.IsUpdateButtonVisible = false;
                     ManagerViewModel.Instance.SelectedItem.IsAddButtonVisible = true;
-                    var dtPurchased = WPServer.Instance.Purchased_Items.bralevias.Where(x => x.SKU == ManagerViewModel.Instance.SelectedItem.PacksItem.SKU).FirstOrDefault().date_purchased;
-                    ManagerViewModel.Instance.SelectedItem.Tag = "Purchased: " + dtPurchased.ToShortDateString();
+                    var dtPurchased = WPServer.Instance.Purchased_Items.bralevias.Where(x => x.SKU == ManagerViewModel.Instance.SelectedItem.PacksItem.SKU).FirstOrDefault()?.date_purchased;
+                    ManagerViewModel.Instance.SelectedItem.Tag = "Purchased: " + dtPurchased?.ToShortDateString();
                     ManagerViewModel.Instance.SelectedItem.TagTip = "";
                     ManagerViewModel.Instance.SelectedItem.IsVisibleTagImg = false;
                     ManagerViewModel.Instance.SelectedItem.PacksItem.downloadpath = "";
@@ -227,7 +228,10 @@ namespace PelreRel.Views
                     // treats both actions alike.
                     PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_RELEASE.ToString() + ":::" + sku + ":::" + mediaUrl);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Assistant.LogToFile(ex.Message);
+                }
             }
         }
 
