@@ -272,7 +272,7 @@ namespace PelreRel.Views
                            Style = Style.DarkMode,
                            Icon = Icon.Warning
                        }).ShowDialog(MainWindow.Instance);
-                    if (msgboxResult == ButtonResult.No)
+                    if (msgboxResult != ButtonResult.Yes)
                         return;
                 }
                 else if (freeSpace <= 1)
@@ -311,7 +311,7 @@ namespace PelreRel.Views
                             Icon = Icon.Question
                         }).ShowDialog(MainWindow.Instance);
 
-                    if (msgboxResult == ButtonResult.Cancel)
+                    if (msgboxResult != ButtonResult.Ok)
                         return;
 
                     ManagerViewModel.Instance.IsLimitEnabled = false;
@@ -406,11 +406,16 @@ namespace PelreRel.Views
                 ManagerViewModel.Instance.IsLimitEnabled = true;
                 ManagerViewModel.Instance.IsPauseEnabled = false;
                 ManagerViewModel.Instance.IsDownloading = false;
+                ManagerViewModel.Instance.IsDownloadButtonEnabled = true;
                 return;
             }
 
             if (!DatabaseManager.Instance.CreateSoundDBContext(sqlitePath))
             {
+                ManagerViewModel.Instance.IsPercentageVisible = false;
+                ManagerViewModel.Instance.IsLimitEnabled = true;
+                ManagerViewModel.Instance.IsPauseEnabled = false;
+                ManagerViewModel.Instance.IsDownloadButtonEnabled = true;
                 return;
             }
 
@@ -482,10 +487,15 @@ namespace PelreRel.Views
             _isCancelled = false;
             _isDiskFull = false;
 
-            // An empty sound list leaves IsDownloading true and starts no threads.
+            // An empty sound list starts no threads and gives the controls back.
             if (DatabaseManager.Instance.SoundItems.Count == 0)
             {
                 //didn't approve btn => not create Thread
+                ManagerViewModel.Instance.IsDownloading = false;
+                ManagerViewModel.Instance.IsPercentageVisible = false;
+                ManagerViewModel.Instance.IsLimitEnabled = true;
+                ManagerViewModel.Instance.IsPauseEnabled = false;
+                ManagerViewModel.Instance.IsDownloadButtonEnabled = true;
                 return;
             }
 
@@ -663,6 +673,7 @@ namespace PelreRel.Views
                             var fun = new System.Action(ShowLowOfDiskMsg);
                             fun.Invoke();
                         }
+                        _isCancelled = true;
                         _isDiskFull = true;
                     }
                 }
@@ -697,13 +708,14 @@ namespace PelreRel.Views
 
                 // The cleanup branch is taken only after the last active download reports back, so
                 // the partial files are removed after every writer has stopped. A full disk
-                // triggers it at once, whatever the count.
+                // triggers it at once, whatever the count. A cancelled run is never recorded as
+                // localized, even when CancelDownload has already emptied the pool.
                 if ((_activeDownloadCount == 0 && _isCancelled) || _isDiskFull)
                 {
                     DoworkAfterCancelDownloading();
                     RemoveAllFromInternalPool();
                 }
-                else if (IsCompletedDownloading())
+                else if (!_isCancelled && IsCompletedDownloading())
                 {
 
                     RunAfterDownloading();
