@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -195,6 +196,148 @@ namespace PelreRel.Tests
             Assert.Equal("Localize", vm.DownloadButtonText);
             Assert.False(ServerGot(from, "/bralevias_p4"));
         }
+        [AvaloniaFact]
+        public void ClosingTheLocalizeQuestionStartsNothing()
+        {
+            var main = SignedIn();
+            var vm = ManagerViewModel.Instance;
+            var view = ManagerView.Instance;
+            string folder = PackFolder("closed-question");
+            Select("PSE-0010A");
+            Click(main, view.FindControl<Button>("btnDownload"));
+            // The box is shut with the window's close control, not with one of its buttons.
+            Assert.True(Standins.WaitFor(() => main.OwnedWindows.OfType<MsBoxStandardWindow>().Any()));
+            main.OwnedWindows.OfType<MsBoxStandardWindow>().Single().Close();
+            Standins.WaitFor(() => false, 2);
+            Assert.False(vm.IsDownloading);
+            Assert.False(Directory.Exists(folder));
+            Assert.True(view.FindControl<Button>("btnDownload").IsEffectivelyEnabled);
+        }
+
+        /// <summary>
+        /// Localize of the purchased pack into a new default path, waiting until its waveform
+        /// files, WAV copies and extras are in.
+        /// </summary>
+        static string Localize(MainWindow main, string name)
+        {
+            var vm = ManagerViewModel.Instance;
+            var view = ManagerView.Instance;
+            string folder = PackFolder(name);
+            Select("PSE-0010A");
+            view.FindControl<ComboBox>("cmbLimit").SelectedIndex = 3;
+            Click(main, view.FindControl<Button>("btnDownload"));
+            Answer(main, "OkButton");
+            Assert.True(Standins.WaitFor(() => vm.DownloadButtonText == "Localized"));
+            Assert.True(Standins.WaitFor(() => Directory.GetFiles(folder, "*.wf", SearchOption.AllDirectories).Length == 3
+                && (!OptionViewModel.Instance.IsConvertWav() || Directory.GetFiles(folder, "*.wav", SearchOption.AllDirectories).Length == 3)
+                && File.Exists(Path.Combine(folder, "Extras", "ReadMe.txt"))));
+            return folder;
+        }
+
+        /// <summary>
+        /// What Move runs with the folder chosen and OK pressed; the folder dialog itself does not
+        /// open on the headless platform.
+        /// </summary>
+        static void MoveTo(string folder) => typeof(ManagerView).GetMethod("MoveCPItems", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(ManagerView.Instance, new object[] { folder });
+
+        [AvaloniaFact]
+        public void MoveKeepsThePackWhenTheCopyFailsAndMovesTheRightPack()
+        {
+            var main = SignedIn();
+            var vm = ManagerViewModel.Instance;
+            string folder = Localize(main, "move");
+            var pack = vm.SelectedItem;
+
+            // The chosen folder already holds a file named as the pack, so the copy fails.
+            string blocked = Path.Combine(Standins.Root, "move-blocked");
+            Directory.CreateDirectory(blocked);
+            File.WriteAllText(Path.Combine(blocked, "Impacts A"), "");
+            MoveTo(blocked);
+            Answer(main, "OkButton");
+            Assert.Equal(folder, pack.PacksItem.downloadpath);
+            Assert.Equal(folder, vm.SelectedPath);
+            Assert.Equal(3, Sounds(folder));
+
+            // Another pack is selected while the files move.
+            string dest = Path.Combine(Standins.Root, "move-dest", "Impacts A");
+            Directory.CreateDirectory(Path.GetDirectoryName(dest));
+            int said = Standins.BHOutput.Count;
+            MoveTo(Path.GetDirectoryName(dest));
+            Select("FTUS-000");
+            Assert.True(Standins.WaitFor(() => !MainWindowViewModel.Instance.IsWaitVisible && pack.PacksItem.downloadpath == dest));
+            Assert.True(string.IsNullOrEmpty(vm.SelectedItem.PacksItem.downloadpath));
+            Assert.Equal(3, Sounds(dest));
+            Assert.False(Directory.Exists(folder));
+            Assert.True(Standins.WaitFor(() => Standins.BHOutput.Skip(said).Any(l => l.StartsWith("<< REQUEST_MOVEDB:::" + dest + ":::") && l.EndsWith(":::PSE-0010A"))));
+
+            Select("PSE-0010A");
+            Assert.Equal(dest, vm.SelectedPath);
+            Click(main, ManagerView.Instance.FindControl<Button>("btnRelease"));
+            Answer(main, "YesButton");
+            Assert.True(Standins.WaitFor(() => Sounds(dest) == 0 && pack.PacksItem.downloadpath == ""));
+        }
+
+        [AvaloniaFact]
+        public void ReleaseOfAPackMissingFromThePurchaseListStillUpdatesAll()
+        {
+            var main = SignedIn();
+            var vm = ManagerViewModel.Instance;
+            string folder = Localize(main, "release-unlisted");
+            int before = vm.SelectedItem.PacksItem.download_count;
+            var purchases = WPServer.Instance.Purchased_Items.bralevias;
+            var purchase = purchases.Single(p => p.SKU == "PSE-0010A");
+            purchases.Remove(purchase);
+            try
+            {
+                int from = Standins.ServerOutput.Count, said = Standins.BHOutput.Count;
+                Click(main, ManagerView.Instance.FindControl<Button>("btnRelease"));
+                Answer(main, "YesButton");
+                Assert.True(Standins.WaitFor(() => ServerGot(from, $"/bralevias_p4?user_id=5001&SKU=PSE-0010A&dl_count={before + 1}&")));
+                Assert.True(Standins.WaitFor(() => Standins.BHOutput.Skip(said).Any(l => l.StartsWith("<< RESPONSE_RELEASE:::PSE-0010A:::"))));
+                Assert.Equal(before + 1, vm.SelectedItem.PacksItem.download_count);
+                Assert.Equal(0, Sounds(folder));
+            }
+            finally
+            {
+                purchases.Add(purchase);
+            }
+        }
+
+        [AvaloniaFact]
+        public void CancelWhileSeveralFilesRunRecordsNothing()
+        {
+            var main = SignedIn();
+            var vm = ManagerViewModel.Instance;
+            var view = ManagerView.Instance;
+            string folder = PackFolder("cancel-running");
+            Select("PSE-0010A");
+            view.FindControl<ComboBox>("cmbLimit").SelectedIndex = 3;
+            int before = vm.SelectedItem.PacksItem.download_count;
+            int from = Standins.ServerOutput.Count;
+            // As closing the window during a download does, once the first of the three files is
+            // in and the other two still run.
+            PropertyChangedEventHandler cancelAfterFirst = null;
+            cancelAfterFirst = (s, e) =>
+            {
+                if (e.PropertyName == "Percentage" && vm.Percentage != "0%")
+                {
+                    vm.PropertyChanged -= cancelAfterFirst;
+                    view.CancelDownload();
+                    view.DoworkAfterCancelDownloading();
+                }
+            };
+            vm.PropertyChanged += cancelAfterFirst;
+            Click(main, view.FindControl<Button>("btnDownload"));
+            Answer(main, "OkButton");
+            Assert.True(Standins.WaitFor(() => vm.DownloadStatus == "Download Cancelled"));
+            Standins.WaitFor(() => false, 2);
+            Assert.Equal("Download Cancelled", vm.DownloadStatus);
+            Assert.False(ServerGot(from, "/bralevias_p4"));
+            Assert.Equal(before, vm.SelectedItem.PacksItem.download_count);
+            Assert.Equal(0, Sounds(folder));
+        }
+
         [AvaloniaFact]
         public void ClosingDuringADownloadAsksFirstAndCancelKeepsTheWindow()
         {
