@@ -271,9 +271,8 @@ namespace PelreRel.Views
 
         private void TxtDefaultPath_PointerReleased(object? sender, PointerReleasedEventArgs e)
         {
-            // Open the folder only when a path is set. This check does not catch the "(not set)"
-            // placeholder text.
-            if (OptionViewModel.Instance.DefaultPath != null && OptionViewModel.Instance.DefaultPath != string.Empty)
+            // Open the folder only when a path is set, not for the "(not set)" placeholder text.
+            if (OptionViewModel.Instance.DefaultPath != null && OptionViewModel.Instance.DefaultPath != string.Empty && OptionViewModel.Instance.DefaultPath != "(not set)")
             {
                 Assistant.OpenUrl(OptionViewModel.Instance.DefaultPath);
             }
@@ -327,6 +326,23 @@ namespace PelreRel.Views
                 // Hide the progress window whether DoWork succeeded or threw, because
                 // RunWorkerCompleted is raised in both cases.
                 Dispatcher.UIThread.InvokeAsync(() => MainWindow.Instance.HideProgressWindow());
+                // A refresh that threw rebuilds the emptied lists from what is loaded and says so.
+                if (ee.Error != null)
+                {
+                    Dispatcher.UIThread.InvokeAsync(async () =>
+                    {
+                        StoreViewModel.Instance.Init();
+                        ManagerViewModel.Instance.Init();
+                        await MessageBoxManager.GetMessageBoxStandardWindow(new MessageBoxStandardParams
+                        {
+                            ButtonDefinitions = ButtonEnum.Ok,
+                            ContentTitle = "BraleVia Manager",
+                            ContentMessage = "Refreshing the database failed: " + ee.Error.Message,
+                            Style = Style.DarkMode,
+                            Icon = Icon.Error
+                        }).ShowDialog(MainWindow.Instance);
+                    });
+                }
             };
 
             refreshWorker.RunWorkerAsync();
@@ -413,6 +429,9 @@ namespace PelreRel.Views
                 // Init calls are not wrapped in Dispatcher.
                 downloadWorker.RunWorkerCompleted += delegate (object ss, RunWorkerCompletedEventArgs ee)
                 {
+                    // A download that threw is logged; the views are still rebuilt from what is there.
+                    if (ee.Error != null)
+                        Assistant.LogToFile(ee.Error.Message);
                     StoreViewModel.Instance.Init();
                     ManagerViewModel.Instance.Init();
                     PipeManager.Instance.SendMsgToBH($"{BH_LM_COMMAND.REQUEST_EXISTCPINBHDB}");
@@ -454,7 +473,8 @@ namespace PelreRel.Views
                 Icon = Icon.Question
             }).ShowDialog(MainWindow.Instance);
 
-            if (result == ButtonResult.Cancel)
+            // Only OK clears: closing the box without a button gives None, which keeps the path.
+            if (result != ButtonResult.Ok)
                 return;
 
             // Keep the old folder so its cache files can still be removed after the setting is
