@@ -101,6 +101,8 @@ namespace PelreRel.Views
             }
             else
             {
+                // A fresh selection starts on version A, so the row's own version goes back to A.
+                selItem.IsVersionB = false;
                 // The theme index comes from a string setting. If it doesn't parse, theme 0 is
                 // used. With no setting loaded, the new row keeps its current colours.
                 if (SignInViewModel.Instance.Setting != null)
@@ -194,20 +196,29 @@ namespace PelreRel.Views
                     StoreViewModel.Instance.HasExtras = false;
                     // The cloud file checks run on a thread-pool timer 100 ms later, so selection
                     // isn't blocked by the network. With AutoReset false it fires once. The
-                    // callback writes view-model properties off the UI thread and closes over this
-                    // item, so a quick reselect can let an older check land after a newer one.
+                    // results are written on the UI thread, and only while this row is still
+                    // selected on version A, so an older check can't overwrite a newer one.
                     System.Timers.Timer timer = new System.Timers.Timer();
                     timer.AutoReset = false;
                     timer.Interval = 100; // in millisecond;
                     timer.Elapsed += new System.Timers.ElapsedEventHandler((ss, ee) =>
                     {
                         // check available files
-                        if (StoreViewModel.Instance.IsDebugMode)
+                        bool isDebugMode = StoreViewModel.Instance.IsDebugMode;
+                        bool hasFlac = isDebugMode && Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(item.SKU, ".flac"));
+                        bool hasDb = isDebugMode && Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(item.SKU, ".db"));
+                        bool hasZip = Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(item.SKU, ".zip"));
+                        Dispatcher.UIThread.Post(() =>
                         {
-                            StoreViewModel.Instance.IsEnabledPreviewButton = Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(item.SKU, ".flac"));
-                            StoreViewModel.Instance.IsEnabledViewInElveZo = Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(item.SKU, ".db"));
-                        }
-                        StoreViewModel.Instance.HasExtras = Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(item.SKU, ".zip"));
+                            if (StoreViewModel.Instance.SelectedItem != selItem || StoreViewModel.Instance.SelectedVersion != 0)
+                                return;
+                            if (isDebugMode)
+                            {
+                                StoreViewModel.Instance.IsEnabledPreviewButton = hasFlac;
+                                StoreViewModel.Instance.IsEnabledViewInElveZo = hasDb;
+                            }
+                            StoreViewModel.Instance.HasExtras = hasZip;
+                        });
                     });
                     timer.Start();
 
@@ -225,8 +236,8 @@ namespace PelreRel.Views
             MainWindowViewModel.Instance.IsViewInBHProcessing = false;
             StoreViewModel.Instance.OpacityAPack = 1;
             StoreViewModel.Instance.OpacityBPack = 0.4;
-            // A fresh selection always starts on version A, matching the opacities just set. The
-            // row's own IsVersionB flag is left as it was.
+            // A fresh selection always starts on version A, matching the opacities just set and
+            // the row's own IsVersionB flag reset above.
             StoreViewModel.Instance.SelectedVersion = 0; // a pack
         }
 
@@ -343,14 +354,24 @@ namespace PelreRel.Views
                 {
                     {
                         // check available files
-                        if (StoreViewModel.Instance.IsDebugMode)
+                        // In this path the preview check looks for a .wav file, while the list
+                        // selection path looks for .flac.
+                        bool isDebugMode = StoreViewModel.Instance.IsDebugMode;
+                        bool hasWav = isDebugMode && Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(item.SKU, ".wav"));
+                        bool hasDb = isDebugMode && Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(item.SKU, ".db"));
+                        bool hasZip = Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(item.SKU, ".zip"));
+                        // Written on the UI thread, and only while this version is still the one shown.
+                        Dispatcher.UIThread.Post(() =>
                         {
-                            // In this path the preview check looks for a .wav file, while the list
-                            // selection path looks for .flac.
-                            StoreViewModel.Instance.IsEnabledPreviewButton = Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(item.SKU, ".wav"));
-                            StoreViewModel.Instance.IsEnabledViewInElveZo = Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(item.SKU, ".db"));
-                        }
-                        StoreViewModel.Instance.HasExtras = Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(item.SKU, ".zip"));
+                            if (StoreViewModel.Instance.SelectedItem != item2 || StoreViewModel.Instance.SelectedVersion != (isApck ? 0 : 1))
+                                return;
+                            if (isDebugMode)
+                            {
+                                StoreViewModel.Instance.IsEnabledPreviewButton = hasWav;
+                                StoreViewModel.Instance.IsEnabledViewInElveZo = hasDb;
+                            }
+                            StoreViewModel.Instance.HasExtras = hasZip;
+                        });
                     }
                 });
                 timer.Start();
