@@ -138,7 +138,8 @@ namespace PelreRel.Views
 				}
 				else
 				{
-					// The close waits for the answer: it is held here and made again after OK.
+					// The close waits for the answer: it is held here and made again only after OK;
+					// Cancel or closing the box (None) keeps the window and the download.
 					e.Cancel = true;
 					if (await MessageBoxManager.GetMessageBoxStandardWindow(new MessageBoxStandardParams
 					{
@@ -148,7 +149,7 @@ namespace PelreRel.Views
 						ContentMessage = "If pressing OK button then it will be remove all the items downloaded already.",
 						Style = Style.DarkMode,
 						Icon = Enums.Icon.Warning
-					}).ShowDialog(this) == ButtonResult.Cancel)
+					}).ShowDialog(this) != ButtonResult.Ok)
 					{
 						e.Cancel = true;
 						return;
@@ -195,7 +196,7 @@ namespace PelreRel.Views
 						ContentMessage = "Pressing the 'OK' will be remove all the files downloaded already from this BraleVia",
 						Style = Style.DarkMode,
 						Icon = Enums.Icon.Warning
-					}).ShowDialog(this) == ButtonResult.Cancel)
+					}).ShowDialog(this) != ButtonResult.Ok)
 					{
 						e.Cancel = true;
 						return;
@@ -498,7 +499,7 @@ namespace PelreRel.Views
 					System.Timers.Timer timer2 = new System.Timers.Timer()
 					{
 						AutoReset = false,
-						Interval = 1000,
+						Interval = delay,
 					};
 					timer2.Elapsed += (ss, ee) =>
 					{
@@ -575,16 +576,18 @@ namespace PelreRel.Views
 
 				}
 			}
-			isFirstOpened = true;
 
 
+			// F12 is hooked on the first open only: an auto launch runs this from the constructor
+			// and the Opened event runs it again, as does every Show after a Hide.
+			if (isFirstOpened == false)
 			this.KeyDown += (s, b) => 
 			{
 				if (b.Key == Key.F12) 
 				{
 					var currentTimeSpan = DateTime.Now.Ticks;
 
-					if (currentTimeSpan - lastF12TimeSpan < 1000)
+					if (currentTimeSpan - lastF12TimeSpan < TimeSpan.TicksPerSecond)
 					{
 						lastF12TimeSpan = currentTimeSpan;
 
@@ -613,6 +616,7 @@ namespace PelreRel.Views
 					lastF12TimeSpan = DateTime.Now.Ticks;
 				}
 			};
+			isFirstOpened = true;
 			this.Focusable= true;
 			this.Focus();
 		}
@@ -1275,6 +1279,9 @@ namespace PelreRel.Views
 					_download_item.PacksItem.download_count++;
 					DatabaseManager.Instance?.UpdateCPItemInDB(_download_item.PacksItem);
 					WPServer.Instance.UpdateDownloadPath(SignInViewModel.Instance.Setting.User_Id, _download_item.PacksItem.SKU, "", _download_item.PacksItem.download_count.ToString());
+					// The views are bound to these view models, so they are changed on the UI thread.
+					Avalonia.Threading.Dispatcher.UIThread.Invoke(() =>
+					{
 					ManagerViewModel.Instance.RemainingState = _download_item.PacksItem.download_count.ToString();
 					var purchasedItem = WPServer.Instance.Purchased_Items.bralevias.Where(x => x.SKU == _download_item.PacksItem.SKU).FirstOrDefault();
 					_download_item.Tag = purchasedItem != null ? "Purchased: " + purchasedItem.date_purchased.ToShortDateString() : "";
@@ -1294,6 +1301,7 @@ namespace PelreRel.Views
 						ManagerViewModel.Instance.IsDownloadEnabled = true;
 						ManagerViewModel.Instance.DownloadButtonText = "Localize";
 					}
+					});
 				}
 			};
 			_worker.RunWorkerAsync();
