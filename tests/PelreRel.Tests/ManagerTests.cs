@@ -207,6 +207,14 @@ namespace PelreRel.Tests
                 main.Close();
                 Answer(main, "CancelButton");
                 Assert.True(main.IsVisible);
+
+                // Closing the box itself, with no button, keeps the window and the download too.
+                main.Close();
+                Assert.True(Standins.WaitFor(() => main.OwnedWindows.OfType<MsBoxStandardWindow>().Any()));
+                main.OwnedWindows.OfType<MsBoxStandardWindow>().Single().Close();
+                Standins.WaitFor(() => false, 1);
+                Assert.True(main.IsVisible);
+                Assert.True(ManagerViewModel.Instance.IsDownloading);
             }
             finally
             {

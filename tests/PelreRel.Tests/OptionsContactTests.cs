@@ -52,6 +52,19 @@ namespace PelreRel.Tests
             // Left as found for the other tests.
             keepRunning.IsChecked = was;
             view.FindControl<ComboBox>("cmbServer").SelectedIndex = 1;
+
+            // Closing the "Clear the 'Local Path'" box without a button keeps the path.
+            string root = Path.Combine(Standins.Root, "options-path");
+            Directory.CreateDirectory(root);
+            Standins.SendFromBH("CHANGED_LOCAL_PATH:::" + root);
+            Assert.True(Standins.WaitFor(() => DatabaseManager.Instance.Options.default_path == root));
+            var main = MainWindow.Instance;
+            Click(main, view.FindControl<Button>("btnClearFolder"));
+            Assert.True(Standins.WaitFor(() => main.OwnedWindows.OfType<MsBoxStandardWindow>().Any()));
+            main.OwnedWindows.OfType<MsBoxStandardWindow>().Single().Close();
+            Standins.WaitFor(() => false, 1);
+            Assert.Equal(root, DatabaseManager.Instance.Options.default_path);
+            Assert.Equal(root, OptionViewModel.Instance.DefaultPath);
         }
 
         [AvaloniaFact]

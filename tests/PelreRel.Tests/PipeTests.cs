@@ -1,7 +1,9 @@
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using PelreRel.Services;
 using PelreRel.ViewModels;
@@ -60,10 +62,27 @@ namespace PelreRel.Tests
             Assert.Equal(before - 1, Remaining("PSE-0010A"));
             Assert.Contains(Standins.ServerOutput, l => l.Contains($"bralevias_p4?user_id=5001&SKU=PSE-0010A&dl_count={before - 1}&"));
 
-            Standins.SendFromBH("REQUEST_RELEASE:::PSE-0010A:::" + packFolder);
-            Assert.True(Standins.WaitFor(() => Said("<< RESPONSE_RELEASE:::PSE-0010A") > released));
+            // The release changes the pack's row and the manager's view models on the UI thread.
+            var row = ManagerViewModel.Instance.Items.Single(x => x.PacksItem.SKU == "PSE-0010A");
+            bool offThread = false;
+            PropertyChangedEventHandler changed = (s, e) => offThread |= !Dispatcher.UIThread.CheckAccess();
+            row.PropertyChanged += changed;
+            ManagerViewModel.Instance.PropertyChanged += changed;
+            try
+            {
+                Standins.SendFromBH("REQUEST_RELEASE:::PSE-0010A:::" + packFolder);
+                Assert.True(Standins.WaitFor(() => Said("<< RESPONSE_RELEASE:::PSE-0010A") > released));
+            }
+            finally
+            {
+                row.PropertyChanged -= changed;
+                ManagerViewModel.Instance.PropertyChanged -= changed;
+            }
             Assert.Equal(before, Remaining("PSE-0010A"));
             Assert.Empty(Directory.GetFiles(packFolder, "*.wav", SearchOption.AllDirectories));
+            Assert.StartsWith("Purchased: ", row.Tag);
+            Assert.False(row.IsVisibleTagImg);
+            Assert.False(offThread);
         }
 
         static string DefaultPath()

@@ -98,14 +98,67 @@ namespace PelreRel.Tests
             Assert.Equal(new[] { "SAL-0020" }, Skus);
             sv.FindControl<ComboBox>("cmbCompany").SelectedIndex = 0;
 
-            SelectPack(w, "SAL-0020");
-            Assert.Equal("Whooshes", StoreViewModel.Instance.Library_Name);
-            Assert.Equal("SALE $15", StoreViewModel.Instance.BuyButtonText);
+            // The cloud checks for extras answer on the UI thread, for a pack and for a version.
+            bool offThread = false;
+            System.ComponentModel.PropertyChangedEventHandler changed = (s, e) => offThread |= !Dispatcher.UIThread.CheckAccess();
+            StoreViewModel.Instance.PropertyChanged += changed;
+            try
+            {
+                SelectPack(w, "SAL-0020");
+                Assert.Equal("Whooshes", StoreViewModel.Instance.Library_Name);
+                Assert.Equal("SALE $15", StoreViewModel.Instance.BuyButtonText);
+                Assert.True(Standins.WaitFor(() => StoreViewModel.Instance.HasExtras));
 
-            SelectPack(w, "PSE-0010A");
-            Assert.Equal("Purchased", StoreViewModel.Instance.BuyButtonText);
-            Click(sv.FindControl<Button>("btnBPack"));
-            Assert.Equal("Impacts B", StoreViewModel.Instance.Library_Name);
+                SelectPack(w, "PSE-0010A");
+                Assert.Equal("Purchased", StoreViewModel.Instance.BuyButtonText);
+                Click(sv.FindControl<Button>("btnBPack"));
+                Assert.Equal("Impacts B", StoreViewModel.Instance.Library_Name);
+                Assert.True(Standins.WaitFor(() => StoreViewModel.Instance.HasExtras));
+            }
+            finally
+            {
+                StoreViewModel.Instance.PropertyChanged -= changed;
+            }
+            Assert.False(offThread);
+        }
+
+        /// <summary>
+        /// A bundle shown again while the cart holds a pack starts on version A: its price and
+        /// what Add to Cart adds. BH signs in the buyer, who owns no bundle, for this.
+        /// </summary>
+        [AvaloniaFact]
+        public void ReselectedBundleStartsOnVersionAWhileTheCartHoldsAPack()
+        {
+            var w = SignedIn();
+            int done = Standins.BHOutput.Count(l => l.StartsWith("<< RESPONSE_MASTERDB_DOWNLOADED"));
+            Standins.SendFromBH("RESPONSE_SIGNEDIN:::buyer@example.com:::buyer-pass:::5002:::buyer:::buyer@example.com:::Bo:::Buyer:::Buyer Sounds:::n5002-standin:::USA");
+            try
+            {
+                Assert.True(Standins.WaitFor(() => Standins.BHOutput.Count(l => l.StartsWith("<< RESPONSE_MASTERDB_DOWNLOADED")) > done, 60));
+                Assert.True(Standins.WaitFor(() => !ManagerViewModel.Instance.Items.Any(i => i.PacksItem.SKU == "PSE-0010A")
+                    && Skus.Contains("PSE-0010A")));
+                var sv = w.FindControl<StoreView>("viewStoreView");
+                SelectPack(w, "SAL-0020");
+                Click(StoreButton(w, "Add to Cart"));
+                SelectPack(w, "PSE-0010A");
+                Assert.Equal("Price $19", StoreViewModel.Instance.BuyButtonText);
+                Click(sv.FindControl<Button>("btnBPack"));
+                Assert.Equal("Price $29", StoreViewModel.Instance.BuyButtonText);
+
+                SelectPack(w, "SAL-0020");
+                SelectPack(w, "PSE-0010A");
+                Assert.Equal("Impacts A", StoreViewModel.Instance.Library_Name);
+                Assert.Equal("Price $19", StoreViewModel.Instance.BuyButtonText);
+                Click(StoreButton(w, "Add to Cart"));
+                var ids = CartViewModel.Instance.CartItems.Values.SelectMany(p => p).Select(p => p.Id).ToList();
+                Assert.Contains("PSE-0010A", ids);
+                Assert.DoesNotContain("PSE-0010B", ids);
+            }
+            finally
+            {
+                // The next test's sign-in starts BH again, which signs in its own user.
+                Standins.StopBH();
+            }
         }
 
         [AvaloniaFact]
