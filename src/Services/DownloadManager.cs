@@ -108,6 +108,9 @@ namespace PelreRel.Services
                         if (!item._IsStarted)
                         {
                             item._Id = id;
+                            // Marked before the thread runs, so the next file to end does not
+                            // start the same thread again.
+                            item._IsStarted = true;
                             t.Start();
                             _activeDownloadCount++;
                             break;
@@ -150,6 +153,7 @@ namespace PelreRel.Services
                             if (!item._IsStarted)
                             {
                                 item._Id = i;
+                                item._IsStarted = true;
                                 t.Start();
                                 _activeDownloadCount++;
                             }

@@ -27,6 +27,8 @@ namespace PelreRel.Views
                             fileDownloaderInstance.ProgressValueIndex = instanceCounter;
                             if (fileDownloaderInstance._IsStarted == false)
                             {
+                                // Marked before the thread runs, so it is never started twice.
+                                fileDownloaderInstance._IsStarted = true;
                                 mainThread.Start();
                                 _activeDownloadCount++;
                             }
