@@ -297,7 +297,12 @@ namespace PelreRel.ViewModels
         public bool IsDownloadEnabled
         {
             get => _IsDownloadEnabled;
-            set => this.RaiseAndSetIfChanged(ref _IsDownloadEnabled, value);
+            set
+            {
+                this.RaiseAndSetIfChanged(ref _IsDownloadEnabled, value);
+                // IsMoveEnabled reads this value, so its binding is told too.
+                this.RaisePropertyChanged(nameof(IsMoveEnabled));
+            }
         }
         public bool IsMoveVisible
         {
@@ -558,10 +563,11 @@ namespace PelreRel.ViewModels
                     }else if (item.price != "0")
                         {
                         // A paid pack with no download path shows the purchase date recorded for
-                        // its SKU in the server's purchased list.
-                        var v2 = WPServer.Instance.Purchased_Items.bralevias.Where(x => x.SKU == item.SKU).FirstOrDefault().date_purchased;
+                        // its SKU in the server's purchased list; one the list lacks keeps its company.
+                        var v2 = WPServer.Instance.Purchased_Items?.bralevias.Where(x => x.SKU == item.SKU).FirstOrDefault()?.date_purchased;
 
-                        v.Tag = "Purchased: " + v2.ToShortDateString();
+                        if (v2 != null)
+                            v.Tag = "Purchased: " + v2.Value.ToShortDateString();
                     }
                     // An exception while building stops the loop. Packs added before it are still
                     // published below, because Items is built after the catch.
@@ -569,7 +575,7 @@ namespace PelreRel.ViewModels
 
                 }
             }
-            catch { }
+            catch (Exception e) { Assistant.LogToFile("ManagerViewModel.Init: " + e.Message); }
             #endregion
 
             // Items is a copy, so filtering never removes entries from _AllItems.
