@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Reactive;
 
 using Avalonia.Media.Imaging;
@@ -51,8 +52,8 @@ namespace PelreRel.ViewModels
         }
         public ReactiveCommand<String, Unit> RemoveItemCommand { get; }
         /// <summary>
-        /// Removes an item of the selected vendor by SKU. The shared cart count is decremented even
-        /// when no item matched the SKU.
+        /// Removes an item of the selected vendor by SKU. The shared cart count is decremented only
+        /// when an item was removed.
         /// </summary>
         public void RemoveItem(String sku)
         {
@@ -73,8 +74,8 @@ namespace PelreRel.ViewModels
                             SelectedCompany.Tag = CartItem.Count + " Item" + (CartItem.Count > 1 ? "s" : "");
                             // Subtracts price times quantity; a price of 25 with Qty 2 takes 50
                             // off the vendor total.
-                            SelectedCompany.TotalPrice -= Convert.ToInt32(Assistant.GetPrice(item.PacksItem)) * Convert.ToInt32(item.Qty);
-                            SelectedCompany.PayButtonText = "Pay $" + Convert.ToInt32(SelectedCompany.TotalPrice);
+                            SelectedCompany.TotalPrice -= Convert.ToDecimal(Assistant.GetPrice(item.PacksItem), CultureInfo.InvariantCulture) * Convert.ToInt32(item.Qty);
+                            SelectedCompany.PayButtonText = "Pay $" + SelectedCompany.TotalPrice.ToString(CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -95,7 +96,7 @@ namespace PelreRel.ViewModels
             }
             // The count is stored as text; Convert.ToInt32 throws on text that is not a number.
             int _CartCount = Convert.ToInt32(MainWindowViewModel.Instance.CartCount);
-            _CartCount--;
+            if (item != null) _CartCount--;
             MainWindowViewModel.Instance.CartCount = _CartCount.ToString();
 
             OnPropertyChanged();
@@ -107,9 +108,10 @@ namespace PelreRel.ViewModels
         public void RemoveCompanyItem(String name, String sku)
         {
             CompanyViewModel key = CompanyItems.Where(x => x.Name == name).FirstOrDefault();
+            ProductItemViewModel item = null;
             if (CartItems.TryGetValue(key, out List<ProductItemViewModel> CartItem))
             {
-                ProductItemViewModel item = CartItem.Where(x => x.PacksItem.SKU == sku).FirstOrDefault();
+                item = CartItem.Where(x => x.PacksItem.SKU == sku).FirstOrDefault();
                 if (item != null)
                 {
 
@@ -124,8 +126,8 @@ namespace PelreRel.ViewModels
                     if (CartItem.Count > 0)
                     {
                         key.Tag = CartItem.Count + " Item" + (CartItem.Count > 1 ? "s" : "");
-                        key.TotalPrice -= Convert.ToInt32(Assistant.GetPrice(item.PacksItem)) * Convert.ToInt32(item.Qty);
-                        key.PayButtonText = "Pay $" + Convert.ToInt32(key.TotalPrice);
+                        key.TotalPrice -= Convert.ToDecimal(Assistant.GetPrice(item.PacksItem), CultureInfo.InvariantCulture) * Convert.ToInt32(item.Qty);
+                        key.PayButtonText = "Pay $" + key.TotalPrice.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -141,7 +143,7 @@ namespace PelreRel.ViewModels
             }
 
             int _CartCount = Convert.ToInt32(MainWindowViewModel.Instance.CartCount);
-            _CartCount--;
+            if (item != null) _CartCount--;
             MainWindowViewModel.Instance.CartCount = _CartCount.ToString();
 
             OnPropertyChanged();
@@ -185,17 +187,17 @@ namespace PelreRel.ViewModels
 
             // Rebuilt from every item rather than adjusted, so quantity changes are counted; items
             // at 10×1 and 5×3 give 25.
-            int tprice = 0;
+            decimal tprice = 0;
             if (CartItems.TryGetValue(SelectedCompany, out List<ProductItemViewModel> CartItem))
             {
                 foreach(ProductItemViewModel item in CartItem)
                 {
-                    tprice += Convert.ToInt32(Assistant.GetPrice(item.PacksItem)) * Convert.ToInt32(item.Qty);
+                    tprice += Convert.ToDecimal(Assistant.GetPrice(item.PacksItem), CultureInfo.InvariantCulture) * Convert.ToInt32(item.Qty);
                 }
             }
 
-            SelectedCompany.TotalPrice = Convert.ToInt32(tprice);
-            SelectedCompany.PayButtonText = "Pay $" + Convert.ToInt32(SelectedCompany.TotalPrice);
+            SelectedCompany.TotalPrice = tprice;
+            SelectedCompany.PayButtonText = "Pay $" + SelectedCompany.TotalPrice.ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -304,8 +306,8 @@ namespace PelreRel.ViewModels
                     company.Tag = CartItem.Count + " Items";
                     // Adds the unit price once; quantity is only counted when OnPropertyChanged
                     // recomputes the total.
-                    company.TotalPrice += Convert.ToInt32(itemVM.Price);
-                    company.PayButtonText = "Pay $" + company.TotalPrice;
+                    company.TotalPrice += Convert.ToDecimal(itemVM.Price, CultureInfo.InvariantCulture);
+                    company.PayButtonText = "Pay $" + company.TotalPrice.ToString(CultureInfo.InvariantCulture);
 
                     if (SelectedCompany != null)
                     {
@@ -327,9 +329,9 @@ namespace PelreRel.ViewModels
                     Id = 0,
                     Name = cpItem.Company,
                     Tag = "1 Item",
-                    TotalPrice = Convert.ToInt32(itemVM.Price),
+                    TotalPrice = Convert.ToDecimal(itemVM.Price, CultureInfo.InvariantCulture),
                     PrefixSKU = cpItem.PacksItem.SKU.Substring(0, cpItem.PacksItem.SKU.IndexOf('-')),
-                    PayButtonText = "Pay $" + Convert.ToInt32(itemVM.Price)
+                    PayButtonText = "Pay $" + itemVM.Price
                 };
 
                 // The dictionary and CompanyItems are added to together so both keep the same

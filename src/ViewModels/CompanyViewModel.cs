@@ -49,9 +49,9 @@ namespace PelreRel.ViewModels
             }
         }
         /// <summary>
-        /// Whole dollars only, since every caller converts prices to int before storing them.
+        /// Dollars and cents, read from the prices as the server writes them.
         /// </summary>
-        public int TotalPrice
+        public decimal TotalPrice
         {
             get { return _TotalPrice; }
             set { this.RaiseAndSetIfChanged(ref _TotalPrice, value); }
@@ -64,7 +64,7 @@ namespace PelreRel.ViewModels
 
         private String _Tag = "";
         private Bitmap _Image;
-        private int _TotalPrice;
+        private decimal _TotalPrice;
         private String _PayButtonText = "Pay";
 
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -84,9 +85,11 @@ namespace PelreRel.ViewModels
 					IsVisibleWhenQty1 = true;
 				}
 				Tag = "Price: $" + Price + price_subfix;
-				// Price and Qty must both parse as integers, or Convert.ToInt32 throws. For
-				// example Price "20" with Qty "3" gives "$60".
-				TotalPrice = "$" + (Convert.ToInt32(Price) * Convert.ToInt32(Qty)).ToString();
+				// Price is read as the server writes it, whatever the culture; a Price or Qty that
+				// does not parse counts as 0. For example Price "20" with Qty "3" gives "$60".
+				decimal.TryParse(Price, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal price);
+				int.TryParse(Qty, out int qty);
+				TotalPrice = "$" + (price * qty).ToString(CultureInfo.InvariantCulture);
 				OnPropertyChanged?.Invoke();
 			}
 		}
