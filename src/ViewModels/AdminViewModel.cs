@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Security;
 using System.Reactive.Linq;
@@ -106,15 +107,14 @@ namespace PelreRel.ViewModels
             }
             set
             {
-                // Listeners are notified before the lists are rebuilt. Setting null leaves the
-                // previous user's items in place.
+                // Listeners are notified before the lists are rebuilt. Setting null empties them.
                 this.RaiseAndSetIfChanged(ref _SelectedUser, value);
+                // Cleared before the record lookup, so a user with no purchase record shows an
+                // empty list.
+                PurchasedItems.Clear();
+                UnPurchasedItems.Clear();
                 if (value != null)
                 {
-                    // Cleared before the record lookup, so a user with no purchase record shows an
-                    // empty list.
-                    PurchasedItems.Clear();
-                    UnPurchasedItems.Clear();
                     UserModel sel_user = value as UserModel;
                     if (sel_user != null)
                     {
@@ -126,10 +126,10 @@ namespace PelreRel.ViewModels
                                 // SKUs the catalogue cannot find give null and are skipped.
                                 PelreRel.Models.BraleViasItem ci = PelreRel.Services.BraleViasServer.Instance.FindItem(pp.SKU);
                                 float price = 0;
-                                // Only packs whose price parses, in the current culture, to above
+                                // Only packs whose price parses, as the server writes it, to above
                                 // zero are listed. For example "9.99" is kept, while "0", "-1" or
                                 // an empty price are dropped.
-                                if (ci != null && ci.price != null && float.TryParse(ci.price, out price) && !(price <= 0))
+                                if (ci != null && ci.price != null && float.TryParse(ci.price, CultureInfo.InvariantCulture, out price) && !(price <= 0))
                                 {
                                     CPItemViewModel cpitem = new CPItemViewModel()
                                     {

@@ -5,6 +5,7 @@ using ReactiveUI;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -419,11 +420,11 @@ namespace PelreRel.ViewModels
                     // This keeps free packs out of the store and out of the company list.
                     if (item.price is not null)
                     {
-                        if (float.TryParse(item.price, out float prc))
+                        if (float.TryParse(item.price, CultureInfo.InvariantCulture, out float prc))
                         {
                             if (prc > 0)
                             {
-                                var list = companies.Where(x => x.Name.Contains(item.company)).ToList();
+                                var list = companies.Where(x => x.Name == item.company).ToList();
 
                                 if (list.Count == 0)
                                 {
@@ -517,7 +518,7 @@ namespace PelreRel.ViewModels
                 //quickly remove old items <= 0
                 if (i.price is not null)
                 {
-                    if (float.TryParse(i.price, out float prc))
+                    if (float.TryParse(i.price, CultureInfo.InvariantCulture, out float prc))
                     {
                         if (prc > 0)
                         {
@@ -550,14 +551,14 @@ namespace PelreRel.ViewModels
                                 {
                                     // Parsing cannot fail here, because Init kept only packs whose
                                     // price string parsed as a float.
-                                    if (float.Parse(pac.Price) <= price)
+                                    if (float.Parse(pac.Price, CultureInfo.InvariantCulture) <= price)
                                     {
                                         result.Add(pac);
                                     }
                                 }
                                 else if (price > 0 && company != "All Companies")
                                 {
-                                    if (pac.Company == company && float.Parse(pac.Price) <= price)
+                                    if (pac.Company == company && float.Parse(pac.Price, CultureInfo.InvariantCulture) <= price)
                                     {
                                         result.Add(pac);
                                     }
