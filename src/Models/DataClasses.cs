@@ -364,8 +364,9 @@ namespace PelreRel.Models
 #pragma warning disable CS8605 // Unboxing a possibly null value.
             foreach (XmlNode node in nodesToCheck2)
             {
+                // An empty or non-numeric TRACK_COUNT counts as none.
                 if (node["TRACK_COUNT"] != null)
-                    track_count = Convert.ToInt32(node["TRACK_COUNT"].InnerText);
+                    int.TryParse(node["TRACK_COUNT"].InnerText, out track_count);
             }
 #pragma warning restore CS8605 // Unboxing a possibly null value.
 
@@ -379,8 +380,8 @@ namespace PelreRel.Models
                 // With no TRACK_COUNT, track_count stays zero and the loop never stops early, so
                 // every track is listed.
                 if (track == track_count + 1) break;
-                // A track without CHANNEL_INDEX throws a null reference here.
-                retValue += "TRK" + node["CHANNEL_INDEX"].InnerText.ToString();
+                // A track without CHANNEL_INDEX is listed with no index.
+                retValue += "TRK" + node["CHANNEL_INDEX"]?.InnerText;
                 if (node["NAME"] != null)
                 {
                     retValue += "=" + node["NAME"].InnerText.ToString();
@@ -447,9 +448,10 @@ namespace PelreRel.Models
             data = System.Text.Encoding.UTF8.GetBytes(sXml);
             len = data.Length;
             ixml = new iXML();
-            // A failed load is ignored; later reads then throw because the document holds no
-            // nodes.
-            ixml.loadFromMemory(data);
+            // A failed load starts from the document the default constructor builds: reads return
+            // empty, and the first setter writes a valid chunk in place of the unreadable one.
+            if (!ixml.loadFromMemory(data))
+                ixml.loadFromMemory(new iXmlChunk().data);
         }
 
 
@@ -463,9 +465,10 @@ namespace PelreRel.Models
             {
                 if (len == 0) return "";
                 // Null bytes, such as padding added by Align, are removed and a utf-16 declaration
-                // is reported as utf-8.
+                // is reported as utf-8; the text after the declaration is kept as it is.
                 string sHdr = System.Text.Encoding.UTF8.GetString(data);
-                sHdr = Assistant.ReplaceString(sHdr, "utf-16", "utf-8", StringComparison.InvariantCultureIgnoreCase);
+                int hdrEnd = sHdr.IndexOf("?>") + 1;
+                sHdr = Assistant.ReplaceString(sHdr.Substring(0, hdrEnd), "utf-16", "utf-8", StringComparison.InvariantCultureIgnoreCase) + sHdr.Substring(hdrEnd);
                 sHdr = sHdr.Replace("\0", "");
 
                 return sHdr;
@@ -473,13 +476,16 @@ namespace PelreRel.Models
             set
             {
                 string sHdr = value;
-                sHdr = Assistant.ReplaceString(sHdr, "utf-16", "utf-8", StringComparison.InvariantCultureIgnoreCase);
+                // Only the declaration's utf-16 is changed, not element values after it.
+                int hdrEnd = sHdr.IndexOf("?>") + 1;
+                sHdr = Assistant.ReplaceString(sHdr.Substring(0, hdrEnd), "utf-16", "utf-8", StringComparison.InvariantCultureIgnoreCase) + sHdr.Substring(hdrEnd);
                 sHdr = Assistant.ReplaceString(sHdr, " standalone=\"yes\"", "", StringComparison.InvariantCultureIgnoreCase);
 
-                // Only data and len change; the parsed iXML object is not reloaded from the new
-                // text.
+                // The parsed iXML object is reloaded from the new text, so later setters build on
+                // it.
                 data = System.Text.Encoding.UTF8.GetBytes(sHdr);
                 len = data.Length;
+                ixml.loadFromMemory(data);
             }
         }
 

@@ -94,13 +94,16 @@ namespace PelreRel.ViewModels
             this.RaiseAndSetIfChanged(ref _UserEmailText, value);
         }
 
+        // Loaded on first read and kept, so each binding read shares one bitmap.
+        private Bitmap _SignInImage;
         public Bitmap SignInImage
         {
-            get => new Bitmap(Assistant.GetAssetFullPathFromName("BH-SignInIcon.png"));
+            get => _SignInImage ??= new Bitmap(Assistant.GetAssetFullPathFromName("BH-SignInIcon.png"));
         }
+        private Bitmap _BraleViaImage;
         public Bitmap BraleViaImage
         {
-            get => new Bitmap(Assistant.GetAssetFullPathFromName("BH-BraleViaIconLarge.png"));
+            get => _BraleViaImage ??= new Bitmap(Assistant.GetAssetFullPathFromName("BH-BraleViaIconLarge.png"));
         }
         private Avalonia.Media.Color _CheckMarkColor= Avalonia.Media.Colors.White;
         public Avalonia.Media.Color CheckMarkColor
