@@ -160,6 +160,17 @@ namespace PelreRel.Tests
             Assert.Equal(sound.track_title, ixml.MediaTrackTitle);
             Assert.Equal(sound.library, ixml.MediaLibraryName);
             Assert.Equal(sound.manufacturer, ixml.MediaLibraryManufacturerName);
+
+            // The chunk's text is replaced, then a tag is set: both are kept.
+            ixml.Xml = ixml.Xml.Replace(sound.description, "Bell, struck twice");
+            ixml.TAKE = "2";
+            Assert.Equal(("Bell, struck twice", "2"), (ixml.BWF_Description, ixml.TAKE));
+
+            // A chunk whose XML does not load (a bare ampersand) still takes a tag.
+            var bad = System.Text.Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><BWFXML><PROJECT>R&D</PROJECT></BWFXML>");
+            var unread = new iXmlChunk(new Chunk(0, "iXML", bad));
+            unread.BWF_Description = sound.description;
+            Assert.Equal(sound.description, unread.BWF_Description);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Avalonia;
@@ -8,6 +9,7 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using PelreRel.Models;
 using PelreRel.Services;
 using PelreRel.ViewModels;
 using PelreRel.Views;
@@ -128,6 +130,58 @@ namespace PelreRel.Tests
             Click(item.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Remove"));
             Assert.Empty(CartViewModel.Instance.CompanyItems);
             Assert.Equal("0", MainWindowViewModel.Instance.CartCount);
+        }
+
+        [AvaloniaFact]
+        public void CartTotalsAPriceWithCents()
+        {
+            var w = SignedIn();
+            var pack = BraleViasServer.Instance.FindItem("SAL-0020");
+            string sale = pack.sale;
+            pack.sale = "14.50";
+            try
+            {
+                SelectPack(w, "SAL-0020");
+                Click(StoreButton(w, "Add to Cart"));
+                MainWindowViewModel.Instance.SelTab = 6;
+                var cart = w.GetVisualDescendants().OfType<CartView>().Single();
+                Click(Row(cart.FindControl<ListBox>("listboxCompany"), c => ((CompanyViewModel)c).Name == "Sale Sounds"));
+                var item = Row(cart.FindControl<ListBox>("ListItems"), p => ((ProductItemViewModel)p).Id == "SAL-0020");
+                item.GetVisualDescendants().OfType<NumericUpDown>().Single().Value = 2;
+                Assert.Equal("$29.00", ((ProductItemViewModel)item.DataContext).TotalPrice);
+                Assert.Equal("Pay $29.00", CartViewModel.Instance.SelectedCompany.PayButtonText);
+            }
+            finally
+            {
+                pack.sale = sale;
+            }
+        }
+
+        [AvaloniaFact]
+        public void StoreListsEachCompanyAndFiltersPricesWithCentsInAnyCulture()
+        {
+            var w = SignedIn();
+            var sv = w.FindControl<StoreView>("viewStoreView");
+            // A pack of a company whose name is part of another's, priced with cents, in a
+            // culture that writes a period between thousands.
+            var pack = new BraleViasItem(BraleViasServer.Instance.FindItem("SAL-0020")) { SKU = "SAL-0021", company = "Sale", price = "49.99" };
+            var culture = CultureInfo.CurrentCulture;
+            BraleViasServer.Instance.Items.Add(pack);
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                StoreViewModel.Instance.Init();
+                Assert.Contains(StoreViewModel.Instance.Companies, c => c.Name == "Sale");
+                sv.FindControl<ComboBox>("cmbPrice").SelectedIndex = 1; // Under $50
+                Assert.Equal(new[] { "PSE-0010A", "SAL-0020", "SAL-0021" }, Skus.OrderBy(s => s));
+                sv.FindControl<ComboBox>("cmbPrice").SelectedIndex = 0;
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                BraleViasServer.Instance.Items.Remove(pack);
+                StoreViewModel.Instance.Init();
+            }
         }
 
         [AvaloniaFact]
