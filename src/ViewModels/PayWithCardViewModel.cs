@@ -5,6 +5,7 @@ using PelreRel.Services;
 using Newtonsoft.Json;
 using ReactiveUI;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace PelreRel.ViewModels
 {
@@ -250,7 +251,7 @@ namespace PelreRel.ViewModels
 
             Image = item.Image;
             Title = item.Name;
-            Price = item.TotalPrice.ToString();
+            Price = item.TotalPrice.ToString(CultureInfo.InvariantCulture);
             IsVisibleQtyPanel = false;
 
 

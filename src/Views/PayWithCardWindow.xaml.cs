@@ -9,6 +9,7 @@ using PelreRel.ViewModels;
 using Newtonsoft.Json.Linq;
 using Stripe;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -119,7 +120,7 @@ namespace PelreRel.Views
                 else
                     PayWithCardViewModel.Instance.IsVisiblePSEMark = false;
 
-                pwc.PricePer = "$" + Assistant.GetPrice(item) + " x " + quantity.ToString() + " = $" + (Convert.ToInt32(Assistant.GetPrice(item)) * quantity).ToString();
+                pwc.PricePer = "$" + Assistant.GetPrice(item) + " x " + quantity.ToString() + " = $" + (Convert.ToDecimal(Assistant.GetPrice(item), CultureInfo.InvariantCulture) * quantity).ToString(CultureInfo.InvariantCulture);
             }
             else
             {
@@ -370,7 +371,7 @@ namespace PelreRel.Views
                     }
 
                     double amount;
-                    if (double.TryParse(price, out amount))
+                    if (double.TryParse(price, NumberStyles.Float, CultureInfo.InvariantCulture, out amount))
                     {
                         totalPrice = (amount * (double)100.0).ToString();
                     }
@@ -378,7 +379,7 @@ namespace PelreRel.Views
             }
             else
             {
-                totalPrice = (Convert.ToDouble(data.Price) * 100.0).ToString();
+                totalPrice = (Convert.ToDouble(data.Price, CultureInfo.InvariantCulture) * 100.0).ToString();
             }
 
             if (totalPrice == "0")
