@@ -30,7 +30,7 @@ namespace PelreRel.Services
         }
         private string _destPath = "";
 
-        public bool IsDwonloading
+        public bool IsDownloading
         {
             get
             {
@@ -189,8 +189,7 @@ namespace PelreRel.Services
 
         private void download_DownloadProgress(FileExDownloader thread, int nPercent)
         {
-            var id = thread._Id;
-            DownloadProgress?.Invoke(id, nPercent);
+            DownloadProgress?.Invoke(thread._Id, nPercent);
         }
 
         private void download_DownloadCompleted(FileExDownloader thread, bool isSuccess, string err)
@@ -227,8 +226,7 @@ namespace PelreRel.Services
                 var fileConverter = _fileConverters.Where(x => x.FilePath.ToLower() == thread.FullPath.ToLower()).FirstOrDefault();
                 if (fileConverter != null && isSuccess)
                 {
-                    ThreadStart start = new ThreadStart(fileConverter.StartConvert);
-                    new Thread(start) { Name = fileConverter.FilePath }.Start();
+                    new Thread(fileConverter.StartConvert) { Name = fileConverter.FilePath }.Start();
                 }
             }
             catch (Exception ex)

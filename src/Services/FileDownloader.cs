@@ -42,15 +42,12 @@ namespace PelreRel.Services
         public string FileName 
         {
             get {
-                string name;
                 if( _DocumentUrl.Equals( string.Empty ) ) {
                     throw new System.ArgumentException( "Please supply a document url." );
                 }
                 int startIndex = _DocumentUrl.LastIndexOf( "/" ) + 1;
                 int length = _DocumentUrl.Length - startIndex;
-                name = _DocumentUrl.Substring( startIndex , length );
-
-                return name;
+                return _DocumentUrl.Substring( startIndex , length );
               } 
         }
 
@@ -135,21 +132,21 @@ namespace PelreRel.Services
                         proxy.Credentials = CredentialCache.DefaultCredentials;
                     }
 
-                    HttpWebRequest hwRqst = (HttpWebRequest)WebRequest.Create(_DocumentUrl);
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_DocumentUrl);
 
-                    hwRqst.Timeout = 10000;
+                    request.Timeout = 10000;
 
                     if (proxy != null)
-                        hwRqst.Proxy = proxy;
+                        request.Proxy = proxy;
 
                     GetFileSizeFromOnline();
-                    HttpWebResponse hwResponse = (HttpWebResponse)hwRqst.GetResponse();
-                    st = hwResponse.GetResponseStream();
+                    HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                    st = response.GetResponseStream();
 
-                    byte[] barrImage = ReadFully(st, 32768);
+                    byte[] data = ReadFully(st, 32768);
 
                     fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write);
-                    fs.Write(barrImage, 0, barrImage.Length);
+                    fs.Write(data, 0, data.Length);
 
                     if (!_IsBackground && DownloadProgress != null) {
                         DownloadProgress( ProgressValueIndex, 100 );
@@ -231,10 +228,10 @@ namespace PelreRel.Services
 
                 if (!_IsBackground) {
 
-                    int k = CalcPercentage(_TotalFileSize, read);
+                    int percent = CalcPercentage(_TotalFileSize, read);
 
                     if( DownloadProgress != null )
-                        DownloadProgress( ProgressValueIndex, k );
+                        DownloadProgress( ProgressValueIndex, percent );
 
                 }
 

@@ -35,7 +35,7 @@ namespace PelreRel.Services
 
         public event _delDownloadStarting DownloadStarting;
 
-        public event _delDownloadStopped DownloadStoppted;
+        public event _delDownloadStopped DownloadStopped;
 
         public event _delDownloadCompleted DownloadCompleted;
 
@@ -45,15 +45,13 @@ namespace PelreRel.Services
         {
             get
             {
-                string name;
                 if (_DocumentUrl.Equals(string.Empty))
                 {
                     throw new ArgumentException("Please supply a document url.");
                 }
                 int startIndex = _DocumentUrl.LastIndexOf("/") + 1;
                 int length = _DocumentUrl.Length - startIndex;
-                name = _DocumentUrl.Substring(startIndex, length);
-                return name;
+                return _DocumentUrl.Substring(startIndex, length);
             }
         }
 
@@ -104,15 +102,15 @@ namespace PelreRel.Services
                 {
                     _TotalSize = GetFileSizeFromUrl(_DocumentUrl);
 
-                    HttpWebRequest hwRqst = (HttpWebRequest)WebRequest.Create(_DocumentUrl);
-                    HttpWebResponse hwResponse = (HttpWebResponse)hwRqst.GetResponse();
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_DocumentUrl);
+                    HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
-                    st = hwResponse.GetResponseStream();
+                    st = response.GetResponseStream();
 
-                    byte[] barrImage = ReadFully(st, FileExDownloader.BUFFER_SIZE);
+                    byte[] data = ReadFully(st, FileExDownloader.BUFFER_SIZE);
 
                     fs = new FileStream(path, FileMode.Create, FileAccess.Write);
-                    fs.Write(barrImage, 0, barrImage.Length);
+                    fs.Write(data, 0, data.Length);
 
                     fs.Close();
                     st.Close();
@@ -152,7 +150,7 @@ namespace PelreRel.Services
                 }
                 else
                 {
-                    DownloadStoppted?.Invoke(this);
+                    DownloadStopped?.Invoke(this);
                 }
             }
         }
@@ -207,11 +205,11 @@ namespace PelreRel.Services
 
                 read += chunk;
 
-                int k = CalcPercentage(read, _TotalSize);
+                int percent = CalcPercentage(read, _TotalSize);
 
-                if (k != _Percent)
+                if (percent != _Percent)
                 {
-                    _Percent = k;
+                    _Percent = percent;
                     DownloadProgress?.Invoke(this, _Percent);
                 }
 
@@ -250,7 +248,7 @@ namespace PelreRel.Services
 
             WebRequest wr = HttpWebRequest.Create(url);
             wr.Method = "HEAD";
-            WebResponse resp = (HttpWebResponse)wr.GetResponse();
+            WebResponse resp = wr.GetResponse();
             long tmp = 0;
             if (long.TryParse(resp.Headers.Get("Content-Length"), out tmp))
             {

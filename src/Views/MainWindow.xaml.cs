@@ -113,7 +113,7 @@ namespace PelreRel.Views
 
 		private void BtnCancelDownloading_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
 		{
-			if (DownloadManager2 != null && DownloadManager2.IsDwonloading)
+			if (DownloadManager2 != null && DownloadManager2.IsDownloading)
 			{
 				MainWindowViewModel.Instance.ProgressTitle = "Download Canceling...";
 				DownloadManager2.Stop();
@@ -175,7 +175,7 @@ namespace PelreRel.Views
 					}
 				}
 			}
-			else if (DownloadManager2 != null && DownloadManager2.IsDwonloading)
+			else if (DownloadManager2 != null && DownloadManager2.IsDownloading)
 			{
 				Assistant.LogToFile("MainWindow_Closing: 02");
 				if (isClosable == true || OptionViewModel.Instance.IsStartAutomatically == true)
@@ -1025,7 +1025,7 @@ namespace PelreRel.Views
 					{
 						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_ISDOWNLOADING_YES.ToString());
 					}
-					else if (this.DownloadManager2 != null && this.DownloadManager2.IsDwonloading)
+					else if (this.DownloadManager2 != null && this.DownloadManager2.IsDownloading)
 					{
 						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_ISDOWNLOADING_YES.ToString());
 					}

@@ -130,7 +130,7 @@ namespace PelreRel.Tests
             repair.DownloadStarting += () => Thread.Sleep(200);
             repair.DownloadCompleted += isCancel => Interlocked.Increment(ref ends);
             repair.Start();
-            Assert.True(Standins.WaitFor(() => ends == 1 && !repair.IsDwonloading, 10));
+            Assert.True(Standins.WaitFor(() => ends == 1 && !repair.IsDownloading, 10));
 
             // A longer file at the target is replaced whole.
             string url2 = Standins.Url + "/_Common/BraleViaList.tsv", list = Path.Combine(folder, "BraleViaList.tsv");
