@@ -30,32 +30,32 @@ namespace PelreRel.Services
         /// <returns></returns>
         public bool ConvertFlac2Wave(string flacFileName, iXmlChunk ixml, string outputFileName = "")
         {
-            bool rslt = false;
-            string _outputName = outputFileName;
+            bool result = false;
+            string wavFileName = outputFileName;
             if(outputFileName == "")
             {
-                _outputName = Path.ChangeExtension(flacFileName, ".wav");
+                wavFileName = Path.ChangeExtension(flacFileName, ".wav");
             }
             try
             {
                 using (var reader = new CSCore.Codecs.FLAC.FlacFile(flacFileName))
                 {
-                    WaveFormatModel _wf = new WaveFormatModel(reader.WaveFormat.SampleRate, reader.WaveFormat.BitsPerSample, reader.WaveFormat.Channels);
+                    WaveFormatModel waveFormat = new WaveFormatModel(reader.WaveFormat.SampleRate, reader.WaveFormat.BitsPerSample, reader.WaveFormat.Channels);
 
-                    if (File.Exists(_outputName))
+                    if (File.Exists(wavFileName))
                     {
-                        File.Delete(_outputName);
+                        File.Delete(wavFileName);
                     }
 
-                    if (File.Exists(_outputName))
+                    if (File.Exists(wavFileName))
                     {
-                        File.Delete(_outputName);
+                        File.Delete(wavFileName);
                     }
 
                     // Header layout fixes the patch offsets used below: RIFF size at 4, fmt body
                     // 16 bytes from 20 to 36, "data" tag at 36 and its size at 40. Adding any
                     // field before "data" moves offset 40.
-                    using (BinaryWriter writer = new BinaryWriter(File.Open(_outputName, FileMode.Create)))
+                    using (BinaryWriter writer = new BinaryWriter(File.Open(wavFileName, FileMode.Create)))
                     {
                         int read;
                         uint iDataSize = 16;
@@ -67,12 +67,12 @@ namespace PelreRel.Services
 
                         writer.Write(bufStart);
                         writer.Write(iDataSize);
-                        writer.Write(_wf.wFormatTag);
-                        writer.Write(_wf.nChannels);
-                        writer.Write(_wf.nSamplesPerSec);
-                        writer.Write(_wf.nAvgBytesPerSec);
-                        writer.Write(_wf.nBlockAlign);
-                        writer.Write(_wf.wBitsPerSample);
+                        writer.Write(waveFormat.wFormatTag);
+                        writer.Write(waveFormat.nChannels);
+                        writer.Write(waveFormat.nSamplesPerSec);
+                        writer.Write(waveFormat.nAvgBytesPerSec);
+                        writer.Write(waveFormat.nBlockAlign);
+                        writer.Write(waveFormat.wBitsPerSample);
                         writer.Write(bufData);
 
                         // From here iDataSize counts PCM bytes only; it is reused after holding
@@ -101,7 +101,7 @@ namespace PelreRel.Services
 
                         // Block align rounded up to even, e.g. 3 for 24-bit mono becomes 4, while
                         // 4 for 16-bit stereo stays 4.
-                        int alignmentPadding = (_wf.nBlockAlign % 2 != 0) ? _wf.nBlockAlign + 1 : _wf.nBlockAlign;
+                        int alignmentPadding = (waveFormat.nBlockAlign % 2 != 0) ? waveFormat.nBlockAlign + 1 : waveFormat.nBlockAlign;
 
                         ixml.aligment = alignmentPadding;
                         // iXML chunk may not be aligned and need correction
@@ -122,18 +122,18 @@ namespace PelreRel.Services
                         writer.Seek(40, SeekOrigin.Begin);
                         writer.Write(iDataSize);
 
-                        rslt = true;
+                        result = true;
                     }
                 }
             } catch(Exception e)
             {
                 // Any failure returns false; a partly written output file stays on disk and
                 // LastError is not set on this path.
-                rslt = false;
+                result = false;
                 Assistant.LogToFile(e.ToString());
             }
 
-            return rslt;
+            return result;
         }
 
         /// <summary>
@@ -145,12 +145,12 @@ namespace PelreRel.Services
         /// <returns></returns>
         public bool ConvertWave2Flac(string wavFileName, DataTable details, string outputFileName = "")
         {
-            bool rslt = false;
-            string _outputFileName = outputFileName;
+            bool result = false;
+            string flacFileName = outputFileName;
 
             if (outputFileName == "")
             {
-                _outputFileName = Path.ChangeExtension(wavFileName, ".flac");
+                flacFileName = Path.ChangeExtension(wavFileName, ".flac");
             }
 
             try
@@ -158,7 +158,7 @@ namespace PelreRel.Services
                 // The encoder must be disposed, which finishes the FLAC stream, before the file is
                 // reopened for tagging below.
                 using (var src = new CUETools.Codecs.WAVReader(wavFileName, null))
-                    using (var dst = new CUETools.Codecs.FLAKE.FlakeWriter(_outputFileName, null, src.PCM))
+                    using (var dst = new CUETools.Codecs.FLAKE.FlakeWriter(flacFileName, null, src.PCM))
                     {
                         dst.CompressionLevel = compressionLevel;
                         // Buffer holds 0x10000 samples per read in the source PCM format; the -1
@@ -169,15 +169,15 @@ namespace PelreRel.Services
                     }
 
                 // Now write files parameters
-                using (FLACVorbisCommentWriter FLACWriter = new FLACVorbisCommentWriter())
+                using (FLACVorbisCommentWriter flacWriter = new FLACVorbisCommentWriter())
                 {
                     // If the fresh file cannot be opened the tags are silently skipped and the
                     // method still returns true.
-                    if (FLACWriter.Open(_outputFileName))
+                    if (flacWriter.Open(flacFileName))
                     {
-                        FLACWriter.FillFromDetails(details);
+                        flacWriter.FillFromDetails(details);
 
-                        if (FLACWriter.Write() == false)
+                        if (flacWriter.Write() == false)
                         {
                             // Only a tag write failure sets LastError; exceptions are logged but
                             // leave LastError unchanged.
@@ -188,15 +188,15 @@ namespace PelreRel.Services
                 }
 
 
-                rslt = true;
+                result = true;
             }
             catch (Exception e)
             {
-                rslt = false;
+                result = false;
                 Assistant.LogToFile(e.ToString());
 
             }
-            return rslt;
+            return result;
         }
     }
 
@@ -281,16 +281,16 @@ namespace PelreRel.Services
             if (_TempPath.Length == 0)
             {
                 // Get Temp path and delete all temp files there
-                string TempFileName = System.IO.Path.GetTempFileName();
+                string tempFileName = System.IO.Path.GetTempFileName();
                 try
                 {
-                    File.Delete(TempFileName);
+                    File.Delete(tempFileName);
                 }
                 catch (Exception)
                 {
-                    Assistant.LogToFile("*** Error FlacWriter: Couldn't delete temp. file  " + TempFileName);
+                    Assistant.LogToFile("*** Error FlacWriter: Couldn't delete temp. file  " + tempFileName);
                 }
-                _TempPath = System.IO.Path.GetDirectoryName(TempFileName);
+                _TempPath = System.IO.Path.GetDirectoryName(tempFileName);
                 // Ensures a trailing separator so the folder name can be appended by simple
                 // concatenation.
                 if (!_TempPath.EndsWith(Path.DirectorySeparatorChar.ToString())) _TempPath += Path.DirectorySeparatorChar;
@@ -316,7 +316,7 @@ namespace PelreRel.Services
         /// <returns></returns>
         public static bool CheckFieldInList(string fieldName)
         {
-            bool rslt = false;
+            bool result = false;
 
             // A null fieldName throws here.
             string fieldToCheck = fieldName.ToLower().Replace(" ", "_");
@@ -340,13 +340,13 @@ namespace PelreRel.Services
                 case "notes":
                 case "unique_id":
                 case "cue_number":
-                    rslt = true;
+                    result = true;
                     break;
                 default:
                     break;
             }
 
-            return rslt;
+            return result;
         }
 
         /// <summary>
@@ -377,12 +377,12 @@ namespace PelreRel.Services
 
         public string GetFlacParameter(FlacVorbisCommentParameterType type)
         {
-            string rslt = "";
+            string result = "";
 
             if (!open)
             {
                 Assistant.LogToFile("*** Error: FlacWriter: try to get Flac Vorbis comment field for not opened file");
-                return (rslt);
+                return (result);
             }
 
 
@@ -408,8 +408,7 @@ namespace PelreRel.Services
                 return false;
             }
 
-            // This sets the tag type's own enum value as the bit, while Open sets literal masks;
-            // the two agree only if the enum values equal those masks.
+            // This sets the tag type's own enum value as the bit, as Open does.
             fields |= (ulong)type;  // set flag that field was setted
 
             if (flacTags.ContainsKey(type))
@@ -484,7 +483,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.ALBUM, pair.Value.ToString());
                                     }
-                                    fields |= 0x00000001;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.ALBUM;
                                     break;
 
                                 case "ARTIST":
@@ -496,7 +495,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.ARTIST, pair.Value.ToString());
                                     }
-                                    fields |= 0x00000002;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.ARTIST;
                                     break;
 
                                 case "COMMENT":
@@ -508,7 +507,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.COMMENT, pair.Value.ToString());
                                     }
-                                    fields |= 0x00000020;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.COMMENT;
                                     break;
 
                                 case "COMPOSER":
@@ -520,7 +519,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.COMPOSER, pair.Value.ToString());
                                     }
-                                    fields |= 0x00000200;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.COMPOSER;
                                     break;
 
                                 case "CONTACT":
@@ -532,7 +531,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.CONTACT, pair.Value.ToString());
                                     }
-                                    fields |= 0x00000010;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.CONTACT;
                                     break;
 
                                 case "COPYRIGHT":
@@ -544,7 +543,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.COPYRIGHT, pair.Value.ToString());
                                     }
-                                    fields |= 0x00001000;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.COPYRIGHT;
                                     break;
 
                                 case "DATE":
@@ -556,7 +555,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.DATE, pair.Value.ToString());
                                     }
-                                    fields |= 0x00000008;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.DATE;
                                     break;
 
                                 case "DESCRIPTION":
@@ -568,7 +567,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.DESCRIPTION, pair.Value.ToString());
                                     }
-                                    fields |= 0x00000004;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.DESCRIPTION;
                                     break;
 
                                 case "GENRE":
@@ -580,7 +579,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.GENRE, pair.Value.ToString());
                                     }
-                                    fields |= 0x00000400;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.GENRE;
                                     break;
 
                                 case "ISRC":
@@ -592,7 +591,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.ISRC, pair.Value.ToString());
                                     }
-                                    fields |= 0x00008000;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.ISRC;
                                     break;
 
                                 case "LICENSE":
@@ -604,7 +603,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.LICENSE, pair.Value.ToString());
                                     }
-                                    fields |= 0x00004000;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.LICENSE;
                                     break;
 
                                 case "LOCATION":
@@ -616,7 +615,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.LOCATION, pair.Value.ToString());
                                     }
-                                    fields |= 0x00000040;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.LOCATION;
                                     break;
 
                                 case "ORGANIZATION":
@@ -628,7 +627,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.ORGANIZATION, pair.Value.ToString());
                                     }
-                                    fields |= 0x00002000;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.ORGANIZATION;
                                     break;
 
                                 case "PUBLISHER":
@@ -640,7 +639,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.PUBLISHER, pair.Value.ToString());
                                     }
-                                    fields |= 0x00000080;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.PUBLISHER;
                                     break;
 
                                 case "TITLE":
@@ -652,7 +651,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.TITLE, pair.Value.ToString());
                                     }
-                                    fields |= 0x00000100;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.TITLE;
                                     break;
 
                                 case "TRACKNUMBER":
@@ -664,7 +663,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.TRACKNUMBER, pair.Value.ToString());
                                     }
-                                    fields |= 0x00010000;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.TRACKNUMBER;
                                     break;
 
                                 case "VERSION":
@@ -676,7 +675,7 @@ namespace PelreRel.Services
                                     {
                                         flacTags.Add(FlacVorbisCommentParameterType.VERSION, pair.Value.ToString());
                                     }
-                                    fields |= 0x00000800;
+                                    fields |= (ulong)FlacVorbisCommentParameterType.VERSION;
                                     break;
 
                                 default:
@@ -748,8 +747,7 @@ namespace PelreRel.Services
                         if (flacTags.ContainsKey(FlacVorbisCommentParameterType.DESIGNER) && flacTags[FlacVorbisCommentParameterType.DESIGNER] != String.Empty)
                         {
                             flacTags[FlacVorbisCommentParameterType.ARTIST] = flacTags[FlacVorbisCommentParameterType.DESIGNER];
-                            // 0x02 is the ARTIST bit, matching the mask set for ARTIST in Open.
-                            fields |= 0x02;
+                            fields |= (ulong)FlacVorbisCommentParameterType.ARTIST;
                         }
                     }
                 }
