@@ -272,20 +272,20 @@ namespace PelreRel.Services
 
                 if (System.IO.File.Exists(dbPath))
                 {
-                    bool isEncryptDB = false;
+                    bool isEncrypted = false;
                     // The match is case-insensitive on "bbc-000" anywhere in the name. Those packs
                     // use a separate encryption routine.
                     if (dbName.ToLower().Contains("bbc-000"))
                     {
-                        isEncryptDB = DatabaseManager.Instance.EncryptDatabaseWithServerForBBC(dbPath, dbName);
+                        isEncrypted = DatabaseManager.Instance.EncryptDatabaseWithServerForBBC(dbPath, dbName);
                     }
                     else
                     {
-                        isEncryptDB = DatabaseManager.Instance.EncryptDatabaseWithServer(dbPath, dbName);
+                        isEncrypted = DatabaseManager.Instance.EncryptDatabaseWithServer(dbPath, dbName);
                     }
                     // An unencrypted copy is never left behind: if encryption reports failure the
                     // file is deleted and "" is returned.
-                    if (isEncryptDB)
+                    if (isEncrypted)
                     {
                         return dbPath;
                     }
@@ -700,18 +700,18 @@ namespace PelreRel.Services
         /// </summary>
         public string DownloadEULAFromBraleVias(string name)
         {
-            string zipUrl = String.Format("{0}/_Common/EULA/{1}.rtf", Assistant.GetCorrectUrl(), name);
-            string zipPath = Path.Combine(Assistant.GetEULAPath(WPServer.Instance.Token.id), name + ".rtf");
+            string eulaUrl = String.Format("{0}/_Common/EULA/{1}.rtf", Assistant.GetCorrectUrl(), name);
+            string eulaPath = Path.Combine(Assistant.GetEULAPath(WPServer.Instance.Token.id), name + ".rtf");
             try
             {
                 bool isDownloadError = false;
-                if (!File.Exists(zipPath))
+                if (!File.Exists(eulaPath))
                 {
                     try
                     {
                         using (WebClient wc = new WebClient())
                         {
-                            wc.DownloadFile(zipUrl, zipPath);
+                            wc.DownloadFile(eulaUrl, eulaPath);
                         }
                     }
                     catch(Exception e)
@@ -723,12 +723,12 @@ namespace PelreRel.Services
                     {
                         using (WebClient wc = new WebClient())
                         {
-                            wc.DownloadFile(zipUrl, zipPath);
+                            wc.DownloadFile(eulaUrl, eulaPath);
                         }
                     }
                 }
-                if (File.Exists(zipPath))
-                    return zipPath;
+                if (File.Exists(eulaPath))
+                    return eulaPath;
             }
             catch (Exception ex)
             {
@@ -918,7 +918,7 @@ namespace PelreRel.Services
                 Items = new ObservableCollection<BraleViasItem>();
                 #region New Code
 
-                string jsonString = "";
+                string tsvString = "";
                 try
                 {
                     bool isDownloadError = false;
@@ -926,7 +926,7 @@ namespace PelreRel.Services
                     {
                         using (WebClient wc = new WebClient())
                         {
-                            jsonString = wc.DownloadString(itemListUrl);
+                            tsvString = wc.DownloadString(itemListUrl);
                         }
                     }
                     catch (Exception e)
@@ -940,7 +940,7 @@ namespace PelreRel.Services
                         {
                             using (WebClient wc = new WebClient())
                             {
-                                jsonString = wc.DownloadString(itemListUrl);
+                                tsvString = wc.DownloadString(itemListUrl);
                             }
                         }
                         catch (Exception e)
@@ -950,9 +950,9 @@ namespace PelreRel.Services
                         }
                     }
                     // When both attempts fail, the string stays empty and Items stays empty.
-                    if (jsonString != string.Empty)
+                    if (tsvString != string.Empty)
                     {
-                        var dt = ReadItemsFromString(jsonString);
+                        var dt = ReadItemsFromString(tsvString);
 
                         int index = 1;
 
@@ -1091,10 +1091,10 @@ namespace PelreRel.Services
                             {
                                 item.image_uri = defaultImagePath;
 
-                                bool isdo = true;
+                                bool isKept = true;
                                 // A sale is recorded only when both dates are present and now
                                 // falls between them inclusively. Every priced row is kept in the
-                                // catalogue whether or not its sale is current, because isdo is
+                                // catalogue whether or not its sale is current, because isKept is
                                 // true on every path.
                                 if (sale_start_date != string.Empty && sale_end_date != string.Empty)
                                 {
@@ -1108,15 +1108,15 @@ namespace PelreRel.Services
                                             sale_start_date = startdate,
                                             sale_end_date = enddate
                                         });
-                                        isdo = true;
+                                        isKept = true;
                                     }
                                 }
                                 else
                                 {
-                                    isdo = true;
+                                    isKept = true;
                                 }
 
-                                if (isdo)
+                                if (isKept)
                                 {
                                     temp_items.Add(item);
                                 }
