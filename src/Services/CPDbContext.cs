@@ -21,8 +21,7 @@ namespace PelreRel.Services
 
             // The path goes through the builder so that special characters in it are escaped.
             SqliteConnectionStringBuilder connectionStringBuilder = new SqliteConnectionStringBuilder { DataSource = ConnectionString };
-            string connectionString = connectionStringBuilder.ToString();
-            var connection = new SqliteConnection(connectionString);
+            var connection = new SqliteConnection(connectionStringBuilder.ToString());
             // Extension loading is allowed only on this catalogue connection; it must be enabled
             // before the connection is handed to EF, which disposes it with the context.
             connection.EnableExtensions();

@@ -152,7 +152,7 @@ namespace PelreRel.Services
                 var setting = this.SettingContext.Settings.OrderBy(b => b.Id).LastOrDefault();
                 if (setting != null)
                 {
-                    var setting2 =  new SettingModel() {
+                    return new SettingModel() {
                         Signed_In = setting.Signed_In,
                         Id = setting.Id,
                         User_Id = setting.User_Id,
@@ -161,7 +161,6 @@ namespace PelreRel.Services
                         Last_Download_Path = setting.Last_Download_Path,
                         Last_Theme_Color = setting.Last_Theme_Color
                     };
-                    return setting2;
                 }
             }
             catch(Exception ex)
@@ -299,15 +298,15 @@ namespace PelreRel.Services
         {
             var removeList = new List<string>();
             // search database from
-            foreach (var item1 in this.LMDbContext.CPItems)
+            foreach (var storedItem in this.LMDbContext.CPItems)
             {
-                if(item1.price == "0")
+                if(storedItem.price == "0")
                 {
-                    string sku = Encryption.Decrypt(item1.SKU, WPServer.Instance.Token.id, false);
+                    string sku = Encryption.Decrypt(storedItem.SKU, WPServer.Instance.Token.id, false);
 
-                    var getItem = items.Where(x => x.SKU == sku).FirstOrDefault();
+                    var listedItem = items.Where(x => x.SKU == sku).FirstOrDefault();
 
-                    if (getItem == null)
+                    if (listedItem == null)
                     {
                         removeList.Add(sku);
                     }
@@ -316,8 +315,8 @@ namespace PelreRel.Services
 
             foreach(var oneSku in removeList)
             {
-                var xSku = Encryption.Encrypt(oneSku, WPServer.Instance.Token.id);
-                var item = this.LMDbContext.CPItems.Where(x => x.SKU == xSku).FirstOrDefault();
+                var encryptedSku = Encryption.Encrypt(oneSku, WPServer.Instance.Token.id);
+                var item = this.LMDbContext.CPItems.Where(x => x.SKU == encryptedSku).FirstOrDefault();
                 if (item != null)
                 {
                     // remove from the database
@@ -863,10 +862,10 @@ namespace PelreRel.Services
                     // Split with RemoveEmptyEntries needs text before the marker to give two
                     // pieces. A path that starts with "CP_Wav/" gives one piece and is not mapped
                     // here.
-                    string[] separator = oldPath.Split("CP_Wav/", StringSplitOptions.RemoveEmptyEntries);
-                    if (separator.Length >= 2)
+                    string[] parts = oldPath.Split("CP_Wav/", StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length >= 2)
                     {
-                        newPath = curSite + @"/" + prefix + @"/" + separator[1];
+                        newPath = curSite + @"/" + prefix + @"/" + parts[1];
                     }
                 }
 
@@ -888,14 +887,14 @@ namespace PelreRel.Services
         {
             if (path.Contains("CP_Wav/"))
             {
-                string[] separator = path.Split("CP_Wav/", StringSplitOptions.RemoveEmptyEntries);
-                if (separator.Length >= 2)
+                string[] parts = path.Split("CP_Wav/", StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length >= 2)
                 {
-                    int end = separator[1].IndexOf("/");
+                    int end = parts[1].IndexOf("/");
                     // end > 0 rejects a segment that starts with "/", which would give an empty
                     // SKU.
                     if (end > 0)
-                        return separator[1].Substring(0, end + 1);
+                        return parts[1].Substring(0, end + 1);
                 }
             }
 
@@ -906,11 +905,11 @@ namespace PelreRel.Services
                 string basePath = path1.Replace(@"\", @"/");
                 if (path.StartsWith(basePath))
                 {
-                    var temp = path.Replace(basePath, "");
-                    int end = temp.IndexOf("/");
+                    var rest = path.Replace(basePath, "");
+                    int end = rest.IndexOf("/");
                     if (end > 0)
                     {
-                        thePath = temp.Substring(0, end + 1);
+                        thePath = rest.Substring(0, end + 1);
                         return thePath;
                     }
                 }

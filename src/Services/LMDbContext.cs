@@ -25,8 +25,7 @@ namespace PelreRel.Services
         protected override void OnConfiguring(DbContextOptionsBuilder optionBuilder)
         {
             SqliteConnectionStringBuilder connectionStringBuilder = new SqliteConnectionStringBuilder { DataSource = ConnectionString };
-            string connectionString = connectionStringBuilder.ToString();
-            var connection = new SqliteConnection(connectionString);
+            var connection = new SqliteConnection(connectionStringBuilder.ToString());
             optionBuilder.UseSqlite(connection);
         }
         /// <summary>

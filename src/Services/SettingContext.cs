@@ -26,8 +26,7 @@ namespace PelreRel.Services
             // The builder quotes the path, so a file path containing characters such as ';' or '='
             // still yields a valid connection string.
             SqliteConnectionStringBuilder connectionStringBuilder = new SqliteConnectionStringBuilder { DataSource = ConnectionString };
-            string connectionString = connectionStringBuilder.ToString();
-            var connection = new SqliteConnection(connectionString);
+            var connection = new SqliteConnection(connectionStringBuilder.ToString());
             optionBuilder.UseSqlite(connection);
         }
     }
