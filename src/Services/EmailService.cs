@@ -39,10 +39,10 @@ namespace PelreRel.Services
 
         public void Init()
         {
-            MailjetModel md = WPServer.Instance.GetMailjetMetadata();
+            MailjetModel metadata = WPServer.Instance.GetMailjetMetadata();
            
-            UserName = md.u;
-            Password = md.p;
+            UserName = metadata.u;
+            Password = metadata.p;
         }
 
         public void Clear()
@@ -104,7 +104,7 @@ namespace PelreRel.Services
                 smtp.Port = Port;
                 smtp.Timeout = Timeout;
                 smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
-                smtp.SendCompleted += Ss_SendCompleted;
+                smtp.SendCompleted += Smtp_SendCompleted;
                 smtp.EnableSsl = true;
                 smtp.Credentials = new NetworkCredential(UserName, Password);
                 Assistant.LogToFile("Send Mail: 01");
@@ -143,7 +143,7 @@ namespace PelreRel.Services
             return false;
         }
 
-        private void Ss_SendCompleted(object sender, AsyncCompletedEventArgs e)
+        private void Smtp_SendCompleted(object sender, AsyncCompletedEventArgs e)
         {
             Assistant.LogToFile("User State : " + e.UserState?.ToString());
             Assistant.LogToFile("Error : " + e.Error?.ToString());

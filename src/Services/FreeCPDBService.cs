@@ -32,7 +32,7 @@ namespace PelreRel.Services
                 Assistant.LogToFile("FreeCPDBService: 01 >>> Downloading Free DB");
                 // A fresh handle is created on every run. AddToDB resets it and waits on it, so it
                 // must exist before that step starts.
-                ManualResetEvent = new ManualResetEvent(false);
+                AddedDBInBH = new ManualResetEvent(false);
                 DownloadFreeDB();
                 Assistant.LogToFile("FreeCPDBService: 02 >>> Encrypting Free DB");
                 EncryptDB();
@@ -52,7 +52,7 @@ namespace PelreRel.Services
         private static List<string> _freeNewDBList = new List<string>();
 
         public static bool IsWorking = false;
-        public static ManualResetEvent ManualResetEvent = null;
+        public static ManualResetEvent AddedDBInBH = null;
         public static bool IsBBCSFX = false;
 
         static Dictionary<string, string> _freeDBDispName = new Dictionary<string, string>()
@@ -93,7 +93,7 @@ namespace PelreRel.Services
         private static void DownloadFreeDB()
         {
             string dbZipPath = Path.Combine(Assistant.GetWorkingPath(), @"Temp", "FreeDBs.zip");
-            string dbExtractedPath = Path.Combine(Assistant.GetWorkingPath(), @"Temp", "freeDBs"); ;
+            string dbExtractedPath = Path.Combine(Assistant.GetWorkingPath(), @"Temp", "freeDBs");
             string url = Assistant.GetCorrectUrl() + @"/_Common/FreeDBs.zip";
             try
             {
@@ -109,9 +109,9 @@ namespace PelreRel.Services
                 File.Delete(dbZipPath);
                 if (!File.Exists(dbZipPath))
                 {
-                    using (var mywebclient = new WebClient())
+                    using (var webClient = new WebClient())
                     {
-                        mywebclient.DownloadFile(new Uri(url), dbZipPath);
+                        webClient.DownloadFile(new Uri(url), dbZipPath);
                     }
                 }
 
@@ -142,16 +142,16 @@ namespace PelreRel.Services
             {
                 try
                 {
-                    string _fileName = Path.GetFileNameWithoutExtension(dbFile);
+                    string fileName = Path.GetFileNameWithoutExtension(dbFile);
                     // The file name, compared in any case, picks the encryption routine, so
                     // "BBC-000.db" and "bbc-000.db" take the same path.
-                    if (_fileName.ToLower() == "bbc-000")
+                    if (fileName.ToLower() == "bbc-000")
                     {
-                        PelreRel.Services.DatabaseManager.Instance.EncryptDatabaseWithServerForBBC(dbFile, _fileName);
+                        PelreRel.Services.DatabaseManager.Instance.EncryptDatabaseWithServerForBBC(dbFile, fileName);
                     }
                     else
                     {
-                        PelreRel.Services.DatabaseManager.Instance.EncryptDatabaseWithServer(dbFile, _fileName);
+                        PelreRel.Services.DatabaseManager.Instance.EncryptDatabaseWithServer(dbFile, fileName);
                     }
                 }
                 catch (Exception ex)
@@ -167,10 +167,10 @@ namespace PelreRel.Services
             {
                 try
                 {
-                    string _fileName = Path.GetFileNameWithoutExtension(dbFile);
+                    string fileName = Path.GetFileNameWithoutExtension(dbFile);
                     // The BBC catalogue is skipped unless the caller asked for it. It is still
                     // encrypted above and still deleted below.
-                    if (_fileName.ToLower() == "bbc-000" && !IsBBCSFX)
+                    if (fileName.ToLower() == "bbc-000" && !IsBBCSFX)
                     {
                         continue;
                     }
@@ -178,38 +178,37 @@ namespace PelreRel.Services
                     // stripped of invalid path characters, so each user gets a different name for
                     // the same catalogue.
                     string encId = Assistant.ReplaceInvalidChars(Encryption.Encrypt(Path.GetFileNameWithoutExtension(dbFile), WPServer.Instance.Token.id));
-                    string _destPath = Path.Combine(Assistant.GetDatabasePath(WPServer.Instance.Token.id), encId + ".db");
+                    string destPath = Path.Combine(Assistant.GetDatabasePath(WPServer.Instance.Token.id), encId + ".db");
                     // if db already exists, remove it & add new file
-                    if (File.Exists(_destPath))
+                    if (File.Exists(destPath))
                     {
-                        File.Delete(_destPath);
+                        File.Delete(destPath);
                     }
-                    File.Move(dbFile, _destPath);
+                    File.Move(dbFile, destPath);
 
-                    string dbFilePath = _destPath;
-                    string _userLibName = Path.GetFileName(dbFilePath).Replace(".db", "");
+                    string dbFilePath = destPath;
                     // The display-name lookup is case-sensitive, unlike the BBC checks. A
                     // catalogue whose name is not a key in the table is moved into the store but
                     // never sent for import.
-                    if (_freeDBDispName.ContainsKey(_fileName))
+                    if (_freeDBDispName.ContainsKey(fileName))
                     {
-                        string _dispName = _freeDBDispName[_fileName];
+                        string displayName = _freeDBDispName[fileName];
 
                         string userID = WPServer.Instance.Token?.id;
-                        string userLibId = _fileName;
+                        string userLibId = fileName;
                         string version = Assistant.GetVersion();
                         if (File.Exists(dbFilePath))
                         {
                             // Each import request is sent on its own, then waits up to 5 seconds
                             // for the handle to be set. On timeout the loop moves on without an
                             // error.
-                            ManualResetEvent.Reset();
+                            AddedDBInBH.Reset();
                             // The message is fields joined by ":::", in the order path, display
                             // name, user id, library id, display name again, an empty field, and
                             // version. A ":::" inside any value would shift the fields.
                             PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.REQUEST_ADDTODB.ToString() + ":::" +
-                                                            dbFilePath + ":::" + _dispName + ":::" + userID + ":::" + userLibId + ":::" + _dispName + ":::" + "" + ":::" + version);
-                            ManualResetEvent.WaitOne(TimeSpan.FromSeconds(5));
+                                                            dbFilePath + ":::" + displayName + ":::" + userID + ":::" + userLibId + ":::" + displayName + ":::" + "" + ":::" + version);
+                            AddedDBInBH.WaitOne(TimeSpan.FromSeconds(5));
                         }
                     }
                 }

@@ -980,7 +980,7 @@ namespace PelreRel.Views
 					ManagerViewModel.Instance.DisableCPItem(tokens[1]);
 					if (FreeCPDBService.IsWorking == true)
 					{
-						FreeCPDBService.ManualResetEvent.Set();
+						FreeCPDBService.AddedDBInBH.Set();
 					}
 				}
 				else if (token == BH_LM_COMMAND.REQUEST_ADDTODBFROMDOWNLOADED.ToString())
