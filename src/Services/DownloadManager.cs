@@ -71,23 +71,23 @@ namespace PelreRel.Services
             _activeDownloadCount = 0;
             _downloadedFiles = 0;
 
-            FileExDownloader thread = null;
+            FileExDownloader downloader = null;
             foreach (var path in sourcePaths)
             {
                 var outPath = destPaths[i];
                 i++;
                 
-                thread = new FileExDownloader(path, outPath, _isNoDownloadIfExist);
-                ThreadStart start = new ThreadStart(thread.StartDownload);
+                downloader = new FileExDownloader(path, outPath, _isNoDownloadIfExist);
+                ThreadStart start = new ThreadStart(downloader.StartDownload);
 
-                thread.DownloadStarting += download_DownloadStarting;
-                thread.DownloadCompleted += download_DownloadCompleted;
-                thread.DownloadProgress += download_DownloadProgress;
+                downloader.DownloadStarting += download_DownloadStarting;
+                downloader.DownloadCompleted += download_DownloadCompleted;
+                downloader.DownloadProgress += download_DownloadProgress;
 
                 Thread t = new Thread(start) { Name = path };
                
                 _threads.Add(t);
-                _instances.Add(thread);
+                _instances.Add(downloader);
             }
         }
 
@@ -187,12 +187,12 @@ namespace PelreRel.Services
             }
         }
 
-        private void download_DownloadProgress(FileExDownloader thread, int nPercent)
+        private void download_DownloadProgress(FileExDownloader downloader, int nPercent)
         {
-            DownloadProgress?.Invoke(thread._Id, nPercent);
+            DownloadProgress?.Invoke(downloader._Id, nPercent);
         }
 
-        private void download_DownloadCompleted(FileExDownloader thread, bool isSuccess, string err)
+        private void download_DownloadCompleted(FileExDownloader downloader, bool isSuccess, string err)
         {
             try
             {
@@ -201,10 +201,10 @@ namespace PelreRel.Services
                     _activeDownloadCount--;
                     _downloadedFiles++;
 
-                    removeFromInternalPool(thread);
+                    removeFromInternalPool(downloader);
                 }
 
-                var id = thread._Id;
+                var id = downloader._Id;
                 if (!_isStop)
                 {
                     DownloadTotalProgress?.Invoke((_downloadedFiles * 100) / _totalFiles);
@@ -223,7 +223,7 @@ namespace PelreRel.Services
                     }
                 }
 
-                var fileConverter = _fileConverters.Where(x => x.FilePath.ToLower() == thread.FullPath.ToLower()).FirstOrDefault();
+                var fileConverter = _fileConverters.Where(x => x.FilePath.ToLower() == downloader.FullPath.ToLower()).FirstOrDefault();
                 if (fileConverter != null && isSuccess)
                 {
                     new Thread(fileConverter.StartConvert) { Name = fileConverter.FilePath }.Start();
@@ -235,12 +235,12 @@ namespace PelreRel.Services
             }
         }
 
-        private void removeFromInternalPool(FileExDownloader thread)
+        private void removeFromInternalPool(FileExDownloader downloader)
         {
             var i = 0;
             foreach (var item in _instances)
             {
-                if (item == thread)
+                if (item == downloader)
                 {
                     _threads.Remove(_threads[i]);
                     _instances.Remove(item);
@@ -256,7 +256,7 @@ namespace PelreRel.Services
             _threads.Clear();
         }
 
-        private void download_DownloadStarting(FileExDownloader thread)
+        private void download_DownloadStarting(FileExDownloader downloader)
         {
 
         }

@@ -10,9 +10,9 @@ namespace PelreRel.Services
     public class FileDownloader
     {
         public delegate void _delDownloadProgress( int id, int percent );
-        public delegate void _delDiskFullExceptionHandler( FileDownloader thread, bool isShowMsg );
-        public delegate void _delDownloadCompleted( FileDownloader thread, bool isSuccess );
-        public delegate void _delDownloadStarting( FileDownloader thread);
+        public delegate void _delDiskFullExceptionHandler( FileDownloader downloader, bool isShowMsg );
+        public delegate void _delDownloadCompleted( FileDownloader downloader, bool isSuccess );
+        public delegate void _delDownloadStarting( FileDownloader downloader);
 
         public bool _IsDownloading = false;
         public bool _IsDownloadSuccessful = false;
@@ -273,10 +273,10 @@ namespace PelreRel.Services
                 WebRequest wr = WebRequest.Create( url );
                 wr.Method = "HEAD";
                 WebResponse resp = wr.GetResponse();
-                long tmp = 0;
-                if (long.TryParse(resp.Headers.Get("Content-Length"), out tmp))
+                long contentLength = 0;
+                if (long.TryParse(resp.Headers.Get("Content-Length"), out contentLength))
                 {
-                    totalSize = tmp;
+                    totalSize = contentLength;
                 }
                 resp.Close();
             }

@@ -7,13 +7,13 @@ namespace PelreRel.Services
 {
     public class FileExDownloader
     {
-        public delegate void _delDownloadProgress(FileExDownloader thread, int nPercent);
+        public delegate void _delDownloadProgress(FileExDownloader downloader, int nPercent);
 
-        public delegate void _delDownloadCompleted(FileExDownloader thread, bool isSuccess, string err);
+        public delegate void _delDownloadCompleted(FileExDownloader downloader, bool isSuccess, string err);
 
-        public delegate void _delDownloadStarting(FileExDownloader thread);
+        public delegate void _delDownloadStarting(FileExDownloader downloader);
 
-        public delegate void _delDownloadStopped(FileExDownloader thread);
+        public delegate void _delDownloadStopped(FileExDownloader downloader);
 
         private const int BUFFER_SIZE = 32768;
 
@@ -249,10 +249,10 @@ namespace PelreRel.Services
             WebRequest wr = HttpWebRequest.Create(url);
             wr.Method = "HEAD";
             WebResponse resp = wr.GetResponse();
-            long tmp = 0;
-            if (long.TryParse(resp.Headers.Get("Content-Length"), out tmp))
+            long contentLength = 0;
+            if (long.TryParse(resp.Headers.Get("Content-Length"), out contentLength))
             {
-                totalSize = tmp;
+                totalSize = contentLength;
             }
             resp.Close();
 
