@@ -5,7 +5,7 @@ namespace PelreRel.Models
     /// <summary>
     /// Observable list of packs so bound views update when items are added or removed.
     /// </summary>
-    public  class CouldPacksItems : ObservableCollection<BraleViasItem>
+    public  class CloudPacksItems : ObservableCollection<BraleViasItem>
     {
     }
 }
