@@ -40,7 +40,7 @@ namespace PelreRel.Models
         /// <summary>
         /// The number of bytes to align to
         /// </summary>
-        public int aligment;
+        public int alignment;
 
         public Chunk()
         {
@@ -48,11 +48,11 @@ namespace PelreRel.Models
             len = 0;
             data = null;
             position = 0;
-            aligment = 0;
+            alignment = 0;
         }
 
         /// <summary>
-        /// Shares the data array with the source rather than copying it, and leaves aligment at
+        /// Shares the data array with the source rather than copying it, and leaves alignment at
         /// zero.
         /// </summary>
         public Chunk(Chunk source)
@@ -80,12 +80,12 @@ namespace PelreRel.Models
         /// alignment 6 becomes 8 bytes; with alignment 4 it becomes 8 as well, and an 8-byte chunk
         /// is left alone.
         /// </summary>
-        public virtual void Align(int newAligment = 0)
+        public virtual void Align(int newAlignment = 0)
         {
-            aligment = newAligment > 0 ? newAligment : aligment;
-            int align = aligment;
+            alignment = newAlignment > 0 ? newAlignment : alignment;
+            int align = alignment;
             // Any other value is used as the divisor as is; zero or less means no padding.
-            if (aligment == 3 || aligment == 6)
+            if (alignment == 3 || alignment == 6)
             {
                 align = 2;
             }

@@ -103,7 +103,7 @@ namespace PelreRel.Services
                         // 4 for 16-bit stereo stays 4.
                         int alignmentPadding = (_wf.nBlockAlign % 2 != 0) ? _wf.nBlockAlign + 1 : _wf.nBlockAlign;
 
-                        ixml.aligment = alignmentPadding;
+                        ixml.alignment = alignmentPadding;
                         // iXML chunk may not be aligned and need correction
                         ixml.Align(0);
                         ixml.Save(writer);
