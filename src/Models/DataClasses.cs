@@ -70,8 +70,8 @@ namespace PelreRel.Models
         /// </summary>
         public bool KeyExists(string strKey)
         {
-            XmlNode node2 = xmlDoc.SelectSingleNode(sBWFXMLNode);
-            if (node2 == null)
+            XmlNode bwfxmlNode = xmlDoc.SelectSingleNode(sBWFXMLNode);
+            if (bwfxmlNode == null)
             {
                 XmlNode node = xmlDoc.DocumentElement;
                 if (node == null) return false;
@@ -84,7 +84,7 @@ namespace PelreRel.Models
             }
 
 #pragma warning disable CS8605 // Unboxing a possibly null value.
-            foreach (XmlNode keyToFind in node2)
+            foreach (XmlNode keyToFind in bwfxmlNode)
             {
                 if (keyToFind.Name == strKey)
 
@@ -215,9 +215,9 @@ namespace PelreRel.Models
             try
             {
                 StringBuilder sb = new StringBuilder();
-                StringWriter stw = new StringWriter(sb);
-                xmlDoc.Save(stw);
-                stw.Flush();
+                StringWriter writer = new StringWriter(sb);
+                xmlDoc.Save(writer);
+                writer.Flush();
 
                 return sb.ToString();
 
@@ -327,25 +327,25 @@ namespace PelreRel.Models
             }
 
             XmlElement newElem = xmlDoc.CreateElement("ATTR");
-            XmlElement newElem2 = xmlDoc.CreateElement("NAME");
-            newElem2.InnerText = strKey;
+            XmlElement nameElem = xmlDoc.CreateElement("NAME");
+            nameElem.InnerText = strKey;
 
-            newElem.AppendChild(newElem2);
+            newElem.AppendChild(nameElem);
             string dataType = int.TryParse(strValue, out _) ? "int" : "string";
-            XmlElement newElem3 = xmlDoc.CreateElement("TYPE");
-            newElem3.InnerText = dataType;
-            newElem.AppendChild(newElem3);
+            XmlElement typeElem = xmlDoc.CreateElement("TYPE");
+            typeElem.InnerText = dataType;
+            newElem.AppendChild(typeElem);
 
-            XmlElement newElem4 = xmlDoc.CreateElement("VALUE");
-            newElem4.InnerText = strValue;
-            newElem.AppendChild(newElem4);
+            XmlElement valueElem = xmlDoc.CreateElement("VALUE");
+            valueElem.InnerText = strValue;
+            newElem.AppendChild(valueElem);
 
-            XmlNode node2 = xmlDoc.SelectSingleNode(sSteinbergRoot);
+            XmlNode attrListNode = xmlDoc.SelectSingleNode(sSteinbergRoot);
 
-            if (node2 == null)
+            if (attrListNode == null)
                 return string.Empty;
 
-            node2.AppendChild(newElem);
+            attrListNode.AppendChild(newElem);
 
             return strValue;
         }
@@ -356,13 +356,13 @@ namespace PelreRel.Models
         /// </summary>
         public string GetTrackNameValue(string strKey)
         {
-            XmlNodeList nodesToCheck2 = xmlDoc.SelectNodes("BWFXML/TRACK_LIST");
-            if (nodesToCheck2 == null) return string.Empty;
+            XmlNodeList trackListNodes = xmlDoc.SelectNodes("BWFXML/TRACK_LIST");
+            if (trackListNodes == null) return string.Empty;
 
             int track = 1;
             int track_count = 0;
 #pragma warning disable CS8605 // Unboxing a possibly null value.
-            foreach (XmlNode node in nodesToCheck2)
+            foreach (XmlNode node in trackListNodes)
             {
                 // An empty or non-numeric TRACK_COUNT counts as none.
                 if (node["TRACK_COUNT"] != null)
@@ -432,8 +432,8 @@ namespace PelreRel.Models
 
             string sXml = System.Text.Encoding.UTF8.GetString(source.data);
             sXml = Assistant.ReplaceString(sXml, "encording", "encoding", StringComparison.InvariantCultureIgnoreCase);
-            char[] v = new char[1] { ' ' };
-            string[] parts = sXml.Split(v);
+            char[] separator = new char[1] { ' ' };
+            string[] parts = sXml.Split(separator);
             // The declaration is added only when the text has at least three space-separated parts
             // and the first is not "<?xml", so very short XML gets none.
             if (parts.Length > 2 && parts[0].ToLower() != "<?xml")
