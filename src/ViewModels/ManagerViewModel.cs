@@ -388,7 +388,7 @@ namespace PelreRel.ViewModels
         /// <summary>
         /// Reflects only the filtered list. A pack hidden by the current filter does not count.
         /// </summary>
-        public bool ThereIsNo { get { if (_Items.Count == 0) return true; return false; } }
+        public bool HasNoItems { get { if (_Items.Count == 0) return true; return false; } }
         public Bitmap CompanyMarkImage
         {
             get => _CompanyMarkImage; 
@@ -447,8 +447,8 @@ namespace PelreRel.ViewModels
                 {
                     // With no selection the large default icon is shown. AddToNewDB is cleared
                     // without touching any pack, because _SelectedItem is already null.
-                    string s = System.IO.Path.Combine(Assistant.GetRootPath(), "Assets", "BH-BraleViaIconLarge.png");
-                    CompanyMarkImage = new Bitmap(s);
+                    string iconPath = System.IO.Path.Combine(Assistant.GetRootPath(), "Assets", "BH-BraleViaIconLarge.png");
+                    CompanyMarkImage = new Bitmap(iconPath);
                     AddToNewDB = false;
                 }
             }
@@ -491,8 +491,6 @@ namespace PelreRel.ViewModels
             if (SignInViewModel.Instance == null || SignInViewModel.Instance.Setting == null || SignInViewModel.Instance.Setting.User_Id == null|| SignInViewModel.Instance.Setting.User_Id==string.Empty) 
                 return;
 
-            string s = SignInViewModel.Instance.Setting.User_Id;
-
            
             this._AllItems = new ObservableCollection<CPItemViewModel>();
 
@@ -505,7 +503,7 @@ namespace PelreRel.ViewModels
                     // For free packs (price "0") the company is the title, the library name the
                     // description and the short description the tag. Paid packs use library name,
                     // short description and company.
-                    CPItemViewModel v = new CPItemViewModel 
+                    CPItemViewModel viewItem = new CPItemViewModel 
                     { Id = item.Id, 
                         Title = item.price == "0" ? item.company : item.library_name, 
                         ImageUri = item.image_uri, 
@@ -526,52 +524,52 @@ namespace PelreRel.ViewModels
                     // either the path or what is missing.
                     if (item.price != "0" && item.downloadpath!=null && item.downloadpath!=string.Empty)
                     {
-                        DownloadMissingState dms = Assistant.IsMissing(item.downloadpath, item.total_file_count, 0.1, 0.7);
+                        DownloadMissingState missingState = Assistant.IsMissing(item.downloadpath, item.total_file_count, 0.1, 0.7);
                         // A pack counts as present when all files are there, when only small files
                         // are missing, or when its SKU starts with "BHST".
-                        if (dms == DownloadMissingState.AllGood || item.SKU.StartsWith("BHST") || dms == DownloadMissingState.FileSmallMissing)
+                        if (missingState == DownloadMissingState.AllGood || item.SKU.StartsWith("BHST") || missingState == DownloadMissingState.FileSmallMissing)
                         {
-                            string v3 = Assistant.TruncatePath(item.downloadpath);
+                            string shortPath = Assistant.TruncatePath(item.downloadpath);
                             // The two leading spaces separate the path text from the status image
                             // shown beside it.
-                            v.Tag = "  " + v3;
-                            v.TagImg = MainWindowViewModel.Instance.StatusImg;
-                            v.TagTip = item.downloadpath;
-                            v.IsVisibleTagImg = true;
-                            v.Status = CPItemStatus.Normal;
+                            viewItem.Tag = "  " + shortPath;
+                            viewItem.TagImg = MainWindowViewModel.Instance.StatusImg;
+                            viewItem.TagTip = item.downloadpath;
+                            viewItem.IsVisibleTagImg = true;
+                            viewItem.Status = CPItemStatus.Normal;
 
                         }
                         else
                         {
-                            if (dms == DownloadMissingState.LocationMissing)
+                            if (missingState == DownloadMissingState.LocationMissing)
                             {
-                                v.Tag = "  Location Missing";
-                                v.Status = CPItemStatus.LocationMissing;
+                                viewItem.Tag = "  Location Missing";
+                                viewItem.Status = CPItemStatus.LocationMissing;
                             }
                             else
                             {
-                                v.Tag = "  Files Missing";
-                                v.Status = CPItemStatus.FilesMissing;
+                                viewItem.Tag = "  Files Missing";
+                                viewItem.Status = CPItemStatus.FilesMissing;
                             }
                             // Both missing states use the alert image and keep the stored path as
                             // the tooltip.
-                            v.TagImg = MainWindowViewModel.Instance.AlertImg;
-                            v.TagTip = item.downloadpath;
-                            v.IsVisibleTagImg = true;
+                            viewItem.TagImg = MainWindowViewModel.Instance.AlertImg;
+                            viewItem.TagTip = item.downloadpath;
+                            viewItem.IsVisibleTagImg = true;
                         }
 
                     }else if (item.price != "0")
                         {
                         // A paid pack with no download path shows the purchase date recorded for
                         // its SKU in the server's purchased list; one the list lacks keeps its company.
-                        var v2 = WPServer.Instance.Purchased_Items?.bralevias.Where(x => x.SKU == item.SKU).FirstOrDefault()?.date_purchased;
+                        var purchaseDate = WPServer.Instance.Purchased_Items?.bralevias.Where(x => x.SKU == item.SKU).FirstOrDefault()?.date_purchased;
 
-                        if (v2 != null)
-                            v.Tag = "Purchased: " + v2.Value.ToShortDateString();
+                        if (purchaseDate != null)
+                            viewItem.Tag = "Purchased: " + purchaseDate.Value.ToShortDateString();
                     }
                     // An exception while building stops the loop. Packs added before it are still
                     // published below, because Items is built after the catch.
-                    this._AllItems.Add(v);
+                    this._AllItems.Add(viewItem);
 
                 }
             }
@@ -612,18 +610,18 @@ namespace PelreRel.ViewModels
             // The current list is emptied first and then replaced by a new collection, so the view
             // is rebound to fresh contents.
             Items.Clear();
-            ObservableCollection<CPItemViewModel> out_data = new ObservableCollection<CPItemViewModel>();
+            ObservableCollection<CPItemViewModel> filtered = new ObservableCollection<CPItemViewModel>();
 
-            if (_AllItems == null) { Items = out_data; return; }
+            if (_AllItems == null) { Items = filtered; return; }
 
             // Sorts by whole-number price, and a price that does not parse counts as 0. For
             // example "49" ranks above "9", and "12.5" ranks with the free packs.
-            var one = _AllItems.OrderByDescending(x => int.TryParse(x.Price, out int price) ? price : 0);
+            var sorted = _AllItems.OrderByDescending(x => int.TryParse(x.Price, out int price) ? price : 0);
 
             if (SelectedFilterId == 0)
             {
-                if (one != null)
-                    foreach (var v in one)
+                if (sorted != null)
+                    foreach (var v in sorted)
                     {
                         // Case-insensitive substring match over seven text fields. An empty filter
                         // keeps every pack in this group.
@@ -636,14 +634,14 @@ namespace PelreRel.ViewModels
                             || v.PacksItem.library_name.ToLower().Contains(TextFilter.ToLower())
                             || v.PacksItem.library_title.ToLower().Contains(TextFilter.ToLower()))
                         {
-                            out_data.Add(v);
+                            filtered.Add(v);
                         }
                     }
             }
             else if (SelectedFilterId == 1)
             {
-                if (one != null)
-                    foreach (var v in one)
+                if (sorted != null)
+                    foreach (var v in sorted)
                     {
                         if (v.Price != "0")
                         {
@@ -656,7 +654,7 @@ namespace PelreRel.ViewModels
                             || v.PacksItem.library_name.ToLower().Contains(TextFilter.ToLower())
                             || v.PacksItem.library_title.ToLower().Contains(TextFilter.ToLower()))
                             {
-                                out_data.Add(v);
+                                filtered.Add(v);
                             }
                         }
 
@@ -665,7 +663,7 @@ namespace PelreRel.ViewModels
             else if (SelectedFilterId == 2)
             {
 
-                foreach (var v in one)
+                foreach (var v in sorted)
                 {
                     if (v.Price == "0")
                     {
@@ -678,14 +676,14 @@ namespace PelreRel.ViewModels
                         || v.PacksItem.library_name.ToLower().Contains(TextFilter.ToLower())
                         || v.PacksItem.library_title.ToLower().Contains(TextFilter.ToLower()))
                         {
-                            out_data.Add(v);
+                            filtered.Add(v);
                         }
                     }
 
                 }
             }
 
-            Items = out_data;
+            Items = filtered;
         }
 
         /// <summary>
