@@ -219,14 +219,14 @@ namespace PelreRel.ViewModels
             set
             {
                 this.RaiseAndSetIfChanged(ref _SelectedPriceItem, value);
-                string f = TextFilter;
+                string filter = TextFilter;
                 var company = "All Companies";
                 if (SelectedCompanyItem != null)
                     company = SelectedCompanyItem.Name;
                 int price = 0;
                 if (value != null)
                     price = value.Value;
-                FilterItems(f, price, company);
+                FilterItems(filter, price, company);
             }
         }
 
@@ -242,14 +242,14 @@ namespace PelreRel.ViewModels
             {
                 this.RaiseAndSetIfChanged(ref _SelectedCompanyItem, value);
 
-                string f = TextFilter;
+                string filter = TextFilter;
                 var company = "All Companies";
                 if (value != null)
                     company = value.Name;
                 int price = 0;
                 if (SelectedPriceItem != null)
                     price = SelectedPriceItem.Value;
-                FilterItems(f, price, company);
+                FilterItems(filter, price, company);
             }
         }
 
@@ -381,10 +381,10 @@ namespace PelreRel.ViewModels
         /// </summary>
         public DateTime GetDateAdded(string date_added)
         {
-            DateTime dateAdd = new DateTime(2011, 1, 1);
+            DateTime dateAdded = new DateTime(2011, 1, 1);
             if (!string.IsNullOrEmpty(date_added) && !string.IsNullOrWhiteSpace(date_added))
-                dateAdd = Assistant.ConvertDateTime(date_added);
-            return dateAdd;
+                dateAdded = Assistant.ConvertDateTime(date_added);
+            return dateAdded;
         }
 
         /// <summary>
@@ -420,9 +420,9 @@ namespace PelreRel.ViewModels
                     // This keeps free packs out of the store and out of the company list.
                     if (item.price is not null)
                     {
-                        if (float.TryParse(item.price, CultureInfo.InvariantCulture, out float prc))
+                        if (float.TryParse(item.price, CultureInfo.InvariantCulture, out float parsedPrice))
                         {
-                            if (prc > 0)
+                            if (parsedPrice > 0)
                             {
                                 var list = companies.Where(x => x.Name == item.company).ToList();
 
@@ -471,7 +471,7 @@ namespace PelreRel.ViewModels
 
             // Each Value follows the rule on SelectedPriceItem. For example, "Under $50" keeps a
             // 49.99 pack and also a 50.00 pack, because the comparison is <=.
-            var pc = new ObservableCollection<PriceModel>
+            var priceChoices = new ObservableCollection<PriceModel>
             {
                 new PriceModel() {Price = "Any Price", Value=0},
                 new PriceModel() {Price = "Under $50", Value=50 },
@@ -479,7 +479,7 @@ namespace PelreRel.ViewModels
                 new PriceModel() {Price = "Under $250", Value=250 },
                 new PriceModel() {Price = "Purchased", Value =-1 }
             };
-            Prices = new ObservableCollection<PriceModel>(pc);
+            Prices = new ObservableCollection<PriceModel>(priceChoices);
 
             Items = new ObservableCollection<CPItemViewModel>(_allItems);
 
@@ -512,73 +512,73 @@ namespace PelreRel.ViewModels
             // result.
             Items.Clear();
             var result = new ObservableCollection<CPItemViewModel>();
-            foreach (var pac in _allItems)
+            foreach (var viewItem in _allItems)
             {
-                var i = pac.PacksItem;
+                var pack = viewItem.PacksItem;
                 //quickly remove old items <= 0
-                if (i.price is not null)
+                if (pack.price is not null)
                 {
-                    if (float.TryParse(i.price, CultureInfo.InvariantCulture, out float prc))
+                    if (float.TryParse(pack.price, CultureInfo.InvariantCulture, out float parsedPrice))
                     {
-                        if (prc > 0)
+                        if (parsedPrice > 0)
                         {
-                            if (i.company.ToLower().Contains(filter.ToLower())
-                                    || i.keywords.ToLower().Contains(filter.ToLower())
-                                    || i.details_long.ToLower().Contains(filter.ToLower())
-                                    || i.details_short.ToLower().Contains(filter.ToLower())
-                                    || i.library_name.ToLower().Contains(filter.ToLower())
-                                    || i.short_description.ToLower().Contains(filter.ToLower()))
+                            if (pack.company.ToLower().Contains(filter.ToLower())
+                                    || pack.keywords.ToLower().Contains(filter.ToLower())
+                                    || pack.details_long.ToLower().Contains(filter.ToLower())
+                                    || pack.details_short.ToLower().Contains(filter.ToLower())
+                                    || pack.library_name.ToLower().Contains(filter.ToLower())
+                                    || pack.short_description.ToLower().Contains(filter.ToLower()))
                             {
                                 // Reapplies the title rule from Init, using the second child
                                 // item's name.
-                                if (i.Child_Items.Count > 1)
+                                if (pack.Child_Items.Count > 1)
                                 {
-                                    pac.Title = i.Child_Items[1].library_name;
+                                    viewItem.Title = pack.Child_Items[1].library_name;
 
                                 }
                                 if (price == 0 && company == "All Companies")
                                 {
-                                    result.Add(pac);
+                                    result.Add(viewItem);
                                 }
                                 else if (price == 0 && company != "All Companies")
                                 {
-                                    if (pac.Company == company)
+                                    if (viewItem.Company == company)
                                     {
-                                        result.Add(pac);
+                                        result.Add(viewItem);
                                     }
                                 }
                                 else if (price > 0 && company == "All Companies")
                                 {
                                     // Parsing cannot fail here, because Init kept only packs whose
                                     // price string parsed as a float.
-                                    if (float.Parse(pac.Price, CultureInfo.InvariantCulture) <= price)
+                                    if (float.Parse(viewItem.Price, CultureInfo.InvariantCulture) <= price)
                                     {
-                                        result.Add(pac);
+                                        result.Add(viewItem);
                                     }
                                 }
                                 else if (price > 0 && company != "All Companies")
                                 {
-                                    if (pac.Company == company && float.Parse(pac.Price, CultureInfo.InvariantCulture) <= price)
+                                    if (viewItem.Company == company && float.Parse(viewItem.Price, CultureInfo.InvariantCulture) <= price)
                                     {
-                                        result.Add(pac);
+                                        result.Add(viewItem);
                                     }
                                 }
                                 else if (price < 0 && company == "All Companies")
                                 {
                                     // "Purchased" means at least one local database record has the
                                     // same SKU.
-                                    if (DatabaseManager.Instance!.Items!.Where(x => x.SKU == i.SKU).Count() > 0)
+                                    if (DatabaseManager.Instance!.Items!.Where(x => x.SKU == pack.SKU).Count() > 0)
                                     {
-                                        result.Add(pac);
+                                        result.Add(viewItem);
                                     }
                                 }
                                 else if (price < 0 && company != "All Companies")
                                 {
                                     // With a company selected, the local database record must also
                                     // carry that company name.
-                                    if (DatabaseManager.Instance!.Items!.Where(x => x.SKU == i.SKU && x.company == company).Count() > 0)
+                                    if (DatabaseManager.Instance!.Items!.Where(x => x.SKU == pack.SKU && x.company == company).Count() > 0)
                                     {
-                                        result.Add(pac);
+                                        result.Add(viewItem);
                                     }
                                 }
                             }
