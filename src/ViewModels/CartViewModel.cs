@@ -63,15 +63,15 @@ namespace PelreRel.ViewModels
                 // CPItems is a separate copy of the vendor list, so the item is removed here and
                 // again from the CartItems list below.
                 CPItems.Remove(item);
-                if (CartItems.TryGetValue(SelectedCompany, out List<ProductItemViewModel> CartItem))
+                if (CartItems.TryGetValue(SelectedCompany, out List<ProductItemViewModel> vendorItems))
                 {
-                    item = CartItem.Where(x => x.PacksItem.SKU == sku).FirstOrDefault();
+                    item = vendorItems.Where(x => x.PacksItem.SKU == sku).FirstOrDefault();
                     if (item != null)
                     {
-                        CartItem.Remove(item);
-                        if (CartItem.Count > 0)
+                        vendorItems.Remove(item);
+                        if (vendorItems.Count > 0)
                         {
-                            SelectedCompany.Tag = CartItem.Count + " Item" + (CartItem.Count > 1 ? "s" : "");
+                            SelectedCompany.Tag = vendorItems.Count + " Item" + (vendorItems.Count > 1 ? "s" : "");
                             // Subtracts price times quantity; a price of 25 with Qty 2 takes 50
                             // off the vendor total.
                             SelectedCompany.TotalPrice -= Convert.ToDecimal(Assistant.GetPrice(item.PacksItem), CultureInfo.InvariantCulture) * Convert.ToInt32(item.Qty);
@@ -84,10 +84,10 @@ namespace PelreRel.ViewModels
                             String itemName = SelectedCompany.Name;
                             CompanyItems.Remove(SelectedCompany);
 
-                            CompanyViewModel fcitem = CartItems.Keys.Where(x => x.Name == itemName).FirstOrDefault();
-                            if (fcitem != null)
+                            CompanyViewModel companyKey = CartItems.Keys.Where(x => x.Name == itemName).FirstOrDefault();
+                            if (companyKey != null)
                             {
-                                CartItems.Remove(fcitem);
+                                CartItems.Remove(companyKey);
                                 VendorName = "Items";
                             }
                         }
@@ -95,9 +95,9 @@ namespace PelreRel.ViewModels
                 }
             }
             // The count is stored as text; Convert.ToInt32 throws on text that is not a number.
-            int _CartCount = Convert.ToInt32(MainWindowViewModel.Instance.CartCount);
-            if (item != null) _CartCount--;
-            MainWindowViewModel.Instance.CartCount = _CartCount.ToString();
+            int cartCount = Convert.ToInt32(MainWindowViewModel.Instance.CartCount);
+            if (item != null) cartCount--;
+            MainWindowViewModel.Instance.CartCount = cartCount.ToString();
 
             OnPropertyChanged();
         }
@@ -109,13 +109,13 @@ namespace PelreRel.ViewModels
         {
             CompanyViewModel key = CompanyItems.Where(x => x.Name == name).FirstOrDefault();
             ProductItemViewModel item = null;
-            if (CartItems.TryGetValue(key, out List<ProductItemViewModel> CartItem))
+            if (CartItems.TryGetValue(key, out List<ProductItemViewModel> vendorItems))
             {
-                item = CartItem.Where(x => x.PacksItem.SKU == sku).FirstOrDefault();
+                item = vendorItems.Where(x => x.PacksItem.SKU == sku).FirstOrDefault();
                 if (item != null)
                 {
 
-                    CartItem.Remove(item);
+                    vendorItems.Remove(item);
 
                     // Only the selected vendor's items are mirrored in CPItems.
                     if( key == SelectedCompany && CPItems.Count > 0)
@@ -123,28 +123,28 @@ namespace PelreRel.ViewModels
                         CPItems.Remove(item);
                     }
 
-                    if (CartItem.Count > 0)
+                    if (vendorItems.Count > 0)
                     {
-                        key.Tag = CartItem.Count + " Item" + (CartItem.Count > 1 ? "s" : "");
+                        key.Tag = vendorItems.Count + " Item" + (vendorItems.Count > 1 ? "s" : "");
                         key.TotalPrice -= Convert.ToDecimal(Assistant.GetPrice(item.PacksItem), CultureInfo.InvariantCulture) * Convert.ToInt32(item.Qty);
                         key.PayButtonText = "Pay $" + key.TotalPrice.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
                         CompanyItems.Remove(key);
-                        CompanyViewModel fcitem = CartItems.Keys.Where(x => x.Name == name).FirstOrDefault();
-                        if (fcitem != null)
+                        CompanyViewModel companyKey = CartItems.Keys.Where(x => x.Name == name).FirstOrDefault();
+                        if (companyKey != null)
                         {
-                            CartItems.Remove(fcitem);
+                            CartItems.Remove(companyKey);
                             VendorName = "Items";
                         }
                     }
                 }
             }
 
-            int _CartCount = Convert.ToInt32(MainWindowViewModel.Instance.CartCount);
-            if (item != null) _CartCount--;
-            MainWindowViewModel.Instance.CartCount = _CartCount.ToString();
+            int cartCount = Convert.ToInt32(MainWindowViewModel.Instance.CartCount);
+            if (item != null) cartCount--;
+            MainWindowViewModel.Instance.CartCount = cartCount.ToString();
 
             OnPropertyChanged();
         }
@@ -187,16 +187,16 @@ namespace PelreRel.ViewModels
 
             // Rebuilt from every item rather than adjusted, so quantity changes are counted; items
             // at 10×1 and 5×3 give 25.
-            decimal tprice = 0;
-            if (CartItems.TryGetValue(SelectedCompany, out List<ProductItemViewModel> CartItem))
+            decimal totalPrice = 0;
+            if (CartItems.TryGetValue(SelectedCompany, out List<ProductItemViewModel> vendorItems))
             {
-                foreach(ProductItemViewModel item in CartItem)
+                foreach(ProductItemViewModel item in vendorItems)
                 {
-                    tprice += Convert.ToDecimal(Assistant.GetPrice(item.PacksItem), CultureInfo.InvariantCulture) * Convert.ToInt32(item.Qty);
+                    totalPrice += Convert.ToDecimal(Assistant.GetPrice(item.PacksItem), CultureInfo.InvariantCulture) * Convert.ToInt32(item.Qty);
                 }
             }
 
-            SelectedCompany.TotalPrice = tprice;
+            SelectedCompany.TotalPrice = totalPrice;
             SelectedCompany.PayButtonText = "Pay $" + SelectedCompany.TotalPrice.ToString(CultureInfo.InvariantCulture);
         }
 
@@ -245,9 +245,9 @@ namespace PelreRel.ViewModels
             CompanyViewModel company = CartItems.Keys.Where(x => x.Name == cpItem.PacksItem.company).FirstOrDefault();
             if (company != null)
             {
-                if (CartItems.TryGetValue(company, out List<ProductItemViewModel> CartItem))
+                if (CartItems.TryGetValue(company, out List<ProductItemViewModel> vendorItems))
                 {
-                    ProductItemViewModel item = CartItem.Where(x => x.Id == itemVM.Id).FirstOrDefault();
+                    ProductItemViewModel item = vendorItems.Where(x => x.Id == itemVM.Id).FirstOrDefault();
                     if( item != null)
                     {
                         return true;
@@ -293,17 +293,17 @@ namespace PelreRel.ViewModels
             CompanyViewModel company = CartItems.Keys.Where(x => x.Name == cpItem.PacksItem.company).FirstOrDefault();
             if (company != null)
             {
-                if (CartItems.TryGetValue(company, out List<ProductItemViewModel> CartItem))
+                if (CartItems.TryGetValue(company, out List<ProductItemViewModel> vendorItems))
                 {
-                    ProductItemViewModel item = CartItem.Where(x => x.Id == itemVM.Id).FirstOrDefault();
+                    ProductItemViewModel item = vendorItems.Where(x => x.Id == itemVM.Id).FirstOrDefault();
                     if (item != null)
                     {
                         return false;
                     }
-                    CartItem.Add(itemVM);
+                    vendorItems.Add(itemVM);
                     // The list already held an item, so the count here is at least 2 and the
                     // plural is always right.
-                    company.Tag = CartItem.Count + " Items";
+                    company.Tag = vendorItems.Count + " Items";
                     // Adds the unit price once; quantity is only counted when OnPropertyChanged
                     // recomputes the total.
                     company.TotalPrice += Convert.ToDecimal(itemVM.Price, CultureInfo.InvariantCulture);
@@ -315,7 +315,7 @@ namespace PelreRel.ViewModels
                         {
                             // A fresh copy replaces CPItems so the open vendor view shows the new
                             // item.
-                            CPItems = new ObservableCollection<ProductItemViewModel>(CartItem);
+                            CPItems = new ObservableCollection<ProductItemViewModel>(vendorItems);
                         }
                     }
                 }
@@ -378,9 +378,9 @@ namespace PelreRel.ViewModels
                 this.RaiseAndSetIfChanged(ref _SelectedCompany, value);
                 if (value != null)
                 {
-                    if (CartItems.TryGetValue(value, out List<ProductItemViewModel> CartItem))
+                    if (CartItems.TryGetValue(value, out List<ProductItemViewModel> vendorItems))
                     {
-                        CPItems = new ObservableCollection<ProductItemViewModel>(CartItem);
+                        CPItems = new ObservableCollection<ProductItemViewModel>(vendorItems);
                     }
 
                     VendorName = value.Name + " Items:";

@@ -48,7 +48,7 @@ namespace PelreRel.ViewModels
 		public string Description { get; set; }
 
 		private string _Price = "";
-		private string price_subfix = " (single-user license)";
+		private string priceSuffix = " (single-user license)";
 		/// <summary>
 		/// Setting Price also rebuilds Tag and TotalPrice. TotalPrice here ignores Qty, so setting
 		/// Qty after Price gives the correct multi-seat total.
@@ -59,7 +59,7 @@ namespace PelreRel.ViewModels
 			set
 			{
 				this.RaiseAndSetIfChanged(ref _Price, value);
-				Tag = "Price: $" + Price + price_subfix;
+				Tag = "Price: $" + Price + priceSuffix;
 				TotalPrice = "$" + Price;
 				OnPropertyChanged?.Invoke();
 			}
@@ -76,15 +76,15 @@ namespace PelreRel.ViewModels
 				this.RaiseAndSetIfChanged(ref _Qty, value);
 				if (value == "1")
 				{
-					price_subfix = " (single-user license)";
+					priceSuffix = " (single-user license)";
 					IsVisibleWhenQty1 = false;
 				}
 				else
 				{
-					price_subfix = " (multi-seat license)";
+					priceSuffix = " (multi-seat license)";
 					IsVisibleWhenQty1 = true;
 				}
-				Tag = "Price: $" + Price + price_subfix;
+				Tag = "Price: $" + Price + priceSuffix;
 				// Price is read as the server writes it, whatever the culture; a Price or Qty that
 				// does not parse counts as 0. For example Price "20" with Qty "3" gives "$60".
 				decimal.TryParse(Price, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal price);

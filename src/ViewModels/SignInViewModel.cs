@@ -149,16 +149,16 @@ namespace PelreRel.ViewModels
 
             // Unsigned addition, so a sum beyond uint.MaxValue wraps around silently instead of
             // throwing.
-            uint color2 = Assistant.GetHighlightColor(theme_color) + 4408131;
+            uint checkMarkArgb = Assistant.GetHighlightColor(theme_color) + 4408131;
 
 
             if (ManagerViewModel.Instance != null)
             {
                 // The combined value is split into its A, R, G and B bytes to build the colour.
-                byte A = Assistant.GetA(color2);
-                byte R = Assistant.GetR(color2);
-                byte G = Assistant.GetG(color2);
-                byte B = Assistant.GetB(color2);
+                byte A = Assistant.GetA(checkMarkArgb);
+                byte R = Assistant.GetR(checkMarkArgb);
+                byte G = Assistant.GetG(checkMarkArgb);
+                byte B = Assistant.GetB(checkMarkArgb);
                 ManagerViewModel.Instance.CheckMarkColor = new Avalonia.Media.Color(A, R, G, B);
             }
             // Reads the colour back after it has been set above, so this view and ManagerViewModel
