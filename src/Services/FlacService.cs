@@ -103,7 +103,7 @@ namespace PelreRel.Services
                         // 4 for 16-bit stereo stays 4.
                         int alignmentPadding = (waveFormat.nBlockAlign % 2 != 0) ? waveFormat.nBlockAlign + 1 : waveFormat.nBlockAlign;
 
-                        ixml.aligment = alignmentPadding;
+                        ixml.alignment = alignmentPadding;
                         // iXML chunk may not be aligned and need correction
                         ixml.Align(0);
                         ixml.Save(writer);
