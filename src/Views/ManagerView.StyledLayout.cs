@@ -16,7 +16,7 @@ namespace PelreRel.Views
     public partial class ManagerView : UserControl
     {
         /// <summary>
-        /// The second code-built layout: the same tree and names as BuildLayout (ManagerView.5),
+        /// The second code-built layout: the same tree and names as BuildLayout (ManagerView.Layout.cs),
         /// which is the one the constructor calls. This one is not called.
         /// </summary>
         private void InitializeStyledComponent()
@@ -654,7 +654,7 @@ namespace PelreRel.Views
         }
 
         /// <summary>
-        /// The pack list's row template; BuildListItemTemplate (ManagerView.5) builds each row.
+        /// The pack list's row template; BuildListItemTemplate (ManagerView.Layout.cs) builds each row.
         /// </summary>
         private IDataTemplate CreateItemTemplate()
         {

@@ -39,7 +39,7 @@ namespace PelreRel.Views
 
         public ManagerView()
         {
-            // The tree is built in code (ManagerView.5) and its names are registered in this
+            // The tree is built in code (ManagerView.Layout.cs) and its names are registered in this
             // view's NameScope, so the lookups below find them.
             BuildLayout();
             // Six progress bars are collected in a fixed order, so an index into progressBar maps

@@ -22,7 +22,7 @@ namespace PelreRel.Views
 	{
 		/// <summary>
 		/// Builds the whole view in code: styles, view model, left list column and right details
-		/// column. The constructor (ManagerView.axaml.cs) calls this before it looks up the named
+		/// column. The constructor (ManagerView.cs) calls this before it looks up the named
 		/// controls. Controls that need lookup by name are registered in a local NameScope, which is
 		/// attached and completed only at the end.
 		/// </summary>
@@ -695,7 +695,7 @@ namespace PelreRel.Views
 		/// <summary>
 		/// Builds one row of the pack list; its DataContext is the row's CPItemViewModel. Pack image,
 		/// title, description, tag with its status or alert image, and the Add, Relink and Update
-		/// buttons. CreateItemTemplate (ManagerView.4) wraps this in a data template.
+		/// buttons. CreateItemTemplate (ManagerView.StyledLayout.cs) wraps this in a data template.
 		/// </summary>
 		private Control BuildListItemTemplate()
 		{
