@@ -22,7 +22,6 @@ namespace PelreRel.Views
 {
     public partial class ManagerView : UserControl
     {
-        #region Ctor and Init
         #region ListCPItem_SelectionChanged
         /// <summary>
         /// This rebuilds every pack-related control from the selected item. Most resets are skipped
@@ -41,16 +40,16 @@ namespace PelreRel.Views
                     if (Directory.Exists(downloadPath) == true)
                     {
                         // The label appends "GB" to the value returned for the second argument, 1.
-                        double spac = Assistant.GetFreeSpace(downloadPath, 1);
+                        double freeSpace = Assistant.GetFreeSpace(downloadPath, 1);
 
-                        ManagerViewModel.Instance!.AvailableSpace = "Available Free Space: " + spac + "GB";
+                        ManagerViewModel.Instance!.AvailableSpace = "Available Free Space: " + freeSpace + "GB";
                         // Colour bands: 5 or more is the default tint, from 2 up to 5 is orange,
                         // and below 2 is red. For example, 3.5 shows orange.
-                        if (spac >= 5)
+                        if (freeSpace >= 5)
                         {
                             ManagerViewModel.Instance.ColorAvailableSpace = new SolidColorBrush(Color.FromArgb(255, 175, 184, 152));
                         }
-                        else if (spac >= 2)
+                        else if (freeSpace >= 2)
                         {
                             ManagerViewModel.Instance!.ColorAvailableSpace = new SolidColorBrush(Colors.Orange, 0.8);
                         }
@@ -293,7 +292,6 @@ namespace PelreRel.Views
             }
         }
         #endregion ListCPItem_SelectionChanged
-        #endregion Ctor and Init
 
         #region Event handlers
         #region BtnMove_Click
@@ -301,7 +299,7 @@ namespace PelreRel.Views
         {
             if (ManagerViewModel.Instance!.SelectedItem == null)
             {
-                var meesageBoxParams = new MessageBoxStandardParams
+                var messageBoxParams = new MessageBoxStandardParams
                 {
                     ButtonDefinitions = ButtonEnum.Ok,
                     ContentTitle = "BraleVia Manager",
@@ -309,7 +307,7 @@ namespace PelreRel.Views
                     Style = Style.DarkMode,
                     Icon = Icon.Warning
                 };
-                await MessageBoxManager.GetMessageBoxStandardWindow(meesageBoxParams).ShowDialog(MainWindow.Instance!);
+                await MessageBoxManager.GetMessageBoxStandardWindow(messageBoxParams).ShowDialog(MainWindow.Instance!);
                 return;
             }
 
@@ -321,10 +319,9 @@ namespace PelreRel.Views
                 {
                     OpenFolderDialog dialog = new OpenFolderDialog();
 
-                    var paths = await dialog.ShowAsync(MainWindow.Instance!);
+                    string path = await dialog.ShowAsync(MainWindow.Instance!);
                     // A cancelled dialog returns null, and the whitespace check below also catches
                     // null.
-                    string path = paths!;
                     if (string.IsNullOrWhiteSpace(path))
                     {
                         return;
@@ -438,7 +435,7 @@ namespace PelreRel.Views
                 // the files being absent.
                 string msg = "This doesn't look like the Correct folder cuz more than 90% of the files are Missing";
 
-                var meesageBoxParams = new MessageBoxStandardParams
+                var messageBoxParams = new MessageBoxStandardParams
                 {
                     ButtonDefinitions = ButtonEnum.Ok,
                     ContentTitle = "BraleVia Manager",
@@ -446,7 +443,7 @@ namespace PelreRel.Views
                     Style = Style.DarkMode,
                     Icon = Icon.Warning
                 };
-                await MessageBoxManager.GetMessageBoxStandardWindow(meesageBoxParams).ShowDialog(MainWindow.Instance!);
+                await MessageBoxManager.GetMessageBoxStandardWindow(messageBoxParams).ShowDialog(MainWindow.Instance!);
             }
             else if (missingState == DownloadMissingState.FileSmallMissing)
             {
@@ -461,7 +458,7 @@ namespace PelreRel.Views
             {
                 string msg = "Too many files are missing.  Please Re-Download the BraleVia";
 
-                var meesageBoxParams = new MessageBoxStandardParams
+                var messageBoxParams = new MessageBoxStandardParams
                 {
                     ButtonDefinitions = ButtonEnum.Ok,
                     ContentTitle = "BraleVia Manager",
@@ -469,7 +466,7 @@ namespace PelreRel.Views
                     Style = Style.DarkMode,
                     Icon = Icon.Warning
                 };
-                await MessageBoxManager.GetMessageBoxStandardWindow(meesageBoxParams).ShowDialog(MainWindow.Instance!);
+                await MessageBoxManager.GetMessageBoxStandardWindow(messageBoxParams).ShowDialog(MainWindow.Instance!);
                 // For any remaining state, the download controls are re-enabled so the user can
                 // download the pack again.
                 ManagerViewModel.Instance!.IsDownloadEnabled = true;
@@ -518,8 +515,8 @@ namespace PelreRel.Views
             {
                 // Each stored path is decrypted into the download URL. The same string also gives
                 // the relative folder, after invalid path characters are replaced.
-                string decrypedString = Encryption.Decrypt(file.path!);
-                string dirpath = Assistant.GetPathFromUrl(decrypedString, sku!);
+                string decryptedString = Encryption.Decrypt(file.path!);
+                string dirpath = Assistant.GetPathFromUrl(decryptedString, sku!);
                 string path = Path.Combine(downloadPath!, Assistant.ReplaceInvalidChars(dirpath));
                 // Each target directory is created before the download starts, so the download
                 // manager can write into it.
@@ -527,8 +524,7 @@ namespace PelreRel.Views
                 {
                     Directory.CreateDirectory(path!);
                 }
-                string url = decrypedString;
-                urlList.Add(url);
+                urlList.Add(decryptedString);
                 pathsList.Add(path!);
 
                 // WAV conversion is queued only when the options view model exists. Without it,
@@ -641,10 +637,9 @@ namespace PelreRel.Views
 
                     MainWindow.Instance.HideProgressWindow();
 
-                    var selItem = item;
                     // The message fields are joined with ":::" in a fixed order: command, new
                     // path, library name, SKU. The receiver depends on this order.
-                    PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.REQUEST_MOVEDB.ToString() + ":::" + destPath + ":::" + selItem.PacksItem.library_name + ":::" + selItem.PacksItem.SKU);
+                    PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.REQUEST_MOVEDB.ToString() + ":::" + destPath + ":::" + item.PacksItem.library_name + ":::" + item.PacksItem.SKU);
                 }, DispatcherPriority.Normal);
             };
 
