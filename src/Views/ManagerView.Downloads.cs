@@ -91,7 +91,7 @@ namespace PelreRel.Views
         /// under 100% it repairs. At 100% or more it reports completion. Example: 650 of 1000 files
         /// gives 0.65, which offers a re-download. 850 of 1000 gives 0.85, which starts a repair.
         /// </summary>
-        private async void NotNeed()
+        private async void CheckDownloadedPackIntegrity()
         {
             if (ManagerViewModel.Instance.SelectedItem.PacksItem.download_count < 3 && ManagerViewModel.Instance.DownloadButtonText == "Downloaded")
             {
@@ -132,11 +132,11 @@ namespace PelreRel.Views
                         var total_file_count = ManagerViewModel.Instance.SelectedItem.PacksItem.total_file_count;
                         // The cast to float avoids integer division. A total_file_count of 0 gives
                         // infinity or NaN here instead of throwing.
-                        var param = (float)files.Length / total_file_count;
+                        var fileRatio = (float)files.Length / total_file_count;
 
                         Assistant.IsMissing(download_path, total_file_count, 0.1, 0.7);
 
-                        if (param < 0.7)
+                        if (fileRatio < 0.7)
                         {
                             msgboxResult = await MessageBoxManager
                                 .GetMessageBoxStandardWindow(new MessageBoxStandardParams
@@ -150,7 +150,7 @@ namespace PelreRel.Views
                                 }).ShowDialog(MainWindow.Instance);
                             if (msgboxResult == ButtonResult.No) { return; }
                         }
-                        else if (param >= 0.7 && param < 1)
+                        else if (fileRatio >= 0.7 && fileRatio < 1)
                         {
                             _ = await MessageBoxManager
                           .GetMessageBoxStandardWindow(new MessageBoxStandardParams
@@ -372,8 +372,8 @@ namespace PelreRel.Views
         private void Limit_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             HideAllProgressBar();
-            int limitCount = (sender as ComboBox).SelectedIndex;
-            ShowProgressBar(limitCount + 1);
+            int limitIndex = (sender as ComboBox).SelectedIndex;
+            ShowProgressBar(limitIndex + 1);
         }
 
         /// <summary>
@@ -426,8 +426,8 @@ namespace PelreRel.Views
             {
                 // The extras zip is fetched on a BackgroundWorker, apart from the sound threads.
                 // On success it replaces the Extras folder. The zip itself is deleted afterwards.
-                BackgroundWorker locWorker = new BackgroundWorker();
-                locWorker.DoWork += new DoWorkEventHandler(async (ss, ee) =>
+                BackgroundWorker extrasWorker = new BackgroundWorker();
+                extrasWorker.DoWork += new DoWorkEventHandler(async (ss, ee) =>
                 {
                     string fullPath = "";
 
@@ -441,8 +441,7 @@ namespace PelreRel.Views
 
                     try
                     {
-                        var resultfilepath = await task;
-                        fullPath = resultfilepath;
+                        fullPath = await task;
 
                         // Extracted here, once the zip is complete. An existing Extras folder is
                         // deleted first because ExtractToDirectory throws when a target file
@@ -470,7 +469,7 @@ namespace PelreRel.Views
                     }
                 });
 
-                locWorker.RunWorkerAsync();
+                extrasWorker.RunWorkerAsync();
             }
 
 
@@ -517,8 +516,8 @@ namespace PelreRel.Views
                 {
                     // Sound paths are stored encrypted. The decrypted URL is both the download
                     // source and the base for the local relative path.
-                    var encUrl = Encryption.Decrypt(snd.path);
-                    var relPath = Assistant.GetPathFromUrl(encUrl, item.SourceNames);
+                    var soundUrl = Encryption.Decrypt(snd.path);
+                    var relPath = Assistant.GetPathFromUrl(soundUrl, item.SourceNames);
 
                     var localPathOfSound = Path.Combine(curDownloadPath, Assistant.ReplaceInvalidChars(relPath));
 
@@ -527,7 +526,7 @@ namespace PelreRel.Views
                         Directory.CreateDirectory(localPathOfSound);
                     }
 
-                    string fullUrl = encUrl;
+                    string fullUrl = soundUrl;
 
                     download = new FileDownloader(fullUrl, localPathOfSound);
                     ThreadStart tStarter = new ThreadStart(download.StartDownload);
@@ -554,7 +553,7 @@ namespace PelreRel.Views
                     }
 
                     //download wf cache
-                    var relWfPath = encUrl.Replace(snd.filename, "") + "_wfCache/"
+                    var relWfPath = soundUrl.Replace(snd.filename, "") + "_wfCache/"
                            + Path.GetFileNameWithoutExtension(snd.filename) + ".wf";
                     wfCacheUrls.Add(relWfPath);
                     var destWfPath = Path.Combine(curDownloadPath, relPath, "_wfCache");
@@ -604,8 +603,7 @@ namespace PelreRel.Views
                 // full disk shows the message. The message also needs the caller to ask for it.
                 if (!_isDiskFull & isShowMsg)
                 {
-                    var fun = new System.Action(ShowLowOfDiskMsg);
-                    fun.Invoke();
+                    new System.Action(ShowLowOfDiskMsg).Invoke();
                 }
 
                 lock (_lockObject)
@@ -670,8 +668,7 @@ namespace PelreRel.Views
                         //Show Msg Low of free disk space
                         if (!_isDiskFull)
                         {
-                            var fun = new System.Action(ShowLowOfDiskMsg);
-                            fun.Invoke();
+                            new System.Action(ShowLowOfDiskMsg).Invoke();
                         }
                         _isCancelled = true;
                         _isDiskFull = true;
@@ -820,11 +817,11 @@ namespace PelreRel.Views
             {
                 int index = 0;
                 FileDownloader download = null;
-                foreach (var ins in _instances)
+                foreach (var instance in _instances)
                 {
-                    if (ins == thread)
+                    if (instance == thread)
                     {
-                        download = ins as FileDownloader;
+                        download = instance as FileDownloader;
                         break;
                     }
                     index++;
@@ -850,7 +847,7 @@ namespace PelreRel.Views
         /// </summary>
         private void ShowLowOfDiskMsg()
         {
-            var msgboxResult = Dispatcher.UIThread.InvokeAsync(async () =>
+            Dispatcher.UIThread.InvokeAsync(async () =>
              await MessageBoxManager
                 .GetMessageBoxStandardWindow(new MessageBoxStandardParams
                 {
