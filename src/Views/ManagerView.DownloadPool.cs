@@ -19,7 +19,7 @@ namespace PelreRel.Views
                 {
                     if (_instances.Count != 0)
                     {
-                        foreach (Thread mainThread in _threads)
+                        foreach (Thread downloadThread in _threads)
                         {
                             // _threads and _instances are walked in step, so the thread at a
                             // position belongs to the downloader at the same position.
@@ -29,7 +29,7 @@ namespace PelreRel.Views
                             {
                                 // Marked before the thread runs, so it is never started twice.
                                 fileDownloaderInstance._IsStarted = true;
-                                mainThread.Start();
+                                downloadThread.Start();
                                 _activeDownloadCount++;
                             }
                             // This is checked after every thread, counting downloads started

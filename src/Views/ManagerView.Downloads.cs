@@ -352,22 +352,22 @@ namespace PelreRel.Views
 
         private void HideAllProgressBar()
         {
-            for (int i = 0; i < progressBar.Count; i++)
+            for (int i = 0; i < progressBars.Count; i++)
             {
-                progressBar[i].IsVisible = false;
+                progressBars[i].IsVisible = false;
             }
         }
         private void ShowProgressBar(int count)
         {
             for (int i = 0; i < count; i++)
             {
-                progressBar[i].IsVisible = true;
+                progressBars[i].IsVisible = true;
             }
         }
 
         /// <summary>
         /// The selected index is zero-based, so index n shows n + 1 progress bars. The count must
-        /// not exceed progressBar.Count.
+        /// not exceed progressBars.Count.
         /// </summary>
         private void Limit_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {

@@ -19,7 +19,7 @@ namespace PelreRel.Views
     {
         private List<string> wfCacheUrls = new List<string>();
         private List<string> destWfCachePaths = new List<string>();
-        private List<ProgressBar> progressBar = new List<ProgressBar>();
+        private List<ProgressBar> progressBars = new List<ProgressBar>();
         public static ManagerView Instance;
         public ArrayList _threads = new ArrayList();
         public ArrayList _instances = new ArrayList();
@@ -42,14 +42,14 @@ namespace PelreRel.Views
             // The tree is built in code (ManagerView.Layout.cs) and its names are registered in this
             // view's NameScope, so the lookups below find them.
             BuildLayout();
-            // Six progress bars are collected in a fixed order, so an index into progressBar maps
+            // Six progress bars are collected in a fixed order, so an index into progressBars maps
             // to Progress1 through Progress6.
-            progressBar.Add(this.FindControl<ProgressBar>("Progress1"));
-            progressBar.Add(this.FindControl<ProgressBar>("Progress2"));
-            progressBar.Add(this.FindControl<ProgressBar>("Progress3"));
-            progressBar.Add(this.FindControl<ProgressBar>("Progress4"));
-            progressBar.Add(this.FindControl<ProgressBar>("Progress5"));
-            progressBar.Add(this.FindControl<ProgressBar>("Progress6"));
+            progressBars.Add(this.FindControl<ProgressBar>("Progress1"));
+            progressBars.Add(this.FindControl<ProgressBar>("Progress2"));
+            progressBars.Add(this.FindControl<ProgressBar>("Progress3"));
+            progressBars.Add(this.FindControl<ProgressBar>("Progress4"));
+            progressBars.Add(this.FindControl<ProgressBar>("Progress5"));
+            progressBars.Add(this.FindControl<ProgressBar>("Progress6"));
             this.FindControl<Button>("btnDownload").Click += BtnDownload_Click;
             this.FindControl<Button>("btnMove").Click += BtnMove_Click;
             this.FindControl<Button>("btnRemove").Click += BtnRemove_Click;
@@ -79,7 +79,7 @@ namespace PelreRel.Views
         /// </summary>
         public void AddNews(string title, string desc)
         {
-            var tb = new TextBlock()
+            var titleText = new TextBlock()
             {
                 Text = title,
                 FontSize = 16,
@@ -87,8 +87,8 @@ namespace PelreRel.Views
                 Foreground = new SolidColorBrush(new Avalonia.Media.Color(255, 185, 194, 199)),
                 TextWrapping = TextWrapping.Wrap
             };
-            tb.Margin = new Avalonia.Thickness(6, 6, 0, 0);
-            var tb2 = new TextBlock()
+            titleText.Margin = new Avalonia.Thickness(6, 6, 0, 0);
+            var descText = new TextBlock()
             {
                 Text = desc,
                 FontSize = 14,
@@ -96,9 +96,9 @@ namespace PelreRel.Views
                 Foreground = new SolidColorBrush(new Avalonia.Media.Color(255, 121, 130, 135)),
                 TextWrapping = TextWrapping.Wrap
             };
-            tb2.Margin = new Avalonia.Thickness(14, 3, 30, 10);
-            StackPanelNews.Children.Add(tb);
-            StackPanelNews.Children.Add(tb2);
+            descText.Margin = new Avalonia.Thickness(14, 3, 30, 10);
+            StackPanelNews.Children.Add(titleText);
+            StackPanelNews.Children.Add(descText);
         }
 
         private void TxtLinkSelectedPath_PointerReleased(object sender, PointerReleasedEventArgs e)
