@@ -166,7 +166,7 @@ namespace PelreRel.Views
 							Thread.Sleep(1500);
 						}
 						ManagerView.Instance.CancelDownload();
-						ManagerView.Instance.DoworkAfterCancelDownloading(); //remove all the db
+						ManagerView.Instance.DoWorkAfterCancelDownloading(); //remove all the db
 
 						ManagerViewModel.Instance.IsDownloading = false;
 						MainWindowViewModel.Instance.IsDownloadPaused = false;

@@ -30,7 +30,7 @@ namespace PelreRel.Views
         /// downloaded pack folder. The UI reset is posted to the UI thread, so it is safe from any
         /// caller's thread.
         /// </summary>
-        public void DoworkAfterCancelDownloading()
+        public void DoWorkAfterCancelDownloading()
         {
             Dispatcher.UIThread.InvokeAsync(
                () =>
@@ -388,7 +388,7 @@ namespace PelreRel.Views
             var sku = item.PacksItem.SKU;
             string sqlitePath = BraleViasServer.Instance.DownloadDBFromBraleVias(sku);
             // An empty path means the pack database could not be fetched. The UI is reset here
-            // because no download thread will ever call DoworkAfterCancelDownloading.
+            // because no download thread will ever call DoWorkAfterCancelDownloading.
             if (sqlitePath == "")
             {
                 _ = MessageBoxManager
@@ -573,7 +573,7 @@ namespace PelreRel.Views
             // Handles a disk that filled up during the first StartDownload.
             if (_isDiskFull)
             {
-                DoworkAfterCancelDownloading();
+                DoWorkAfterCancelDownloading();
             }
         }
 
@@ -591,7 +591,7 @@ namespace PelreRel.Views
 
         /// <summary>
         /// Called when a downloader hits a full disk. It marks the run as both cancelled and
-        /// disk-full, so DoworkAfterCancelDownloading shows "Not Enough Disk Space" rather than
+        /// disk-full, so DoWorkAfterCancelDownloading shows "Not Enough Disk Space" rather than
         /// "Download Cancelled". It then treats the file as a failed completion so the usual pool
         /// and cleanup path runs.
         /// </summary>
@@ -603,7 +603,7 @@ namespace PelreRel.Views
                 // full disk shows the message. The message also needs the caller to ask for it.
                 if (!_isDiskFull & isShowMsg)
                 {
-                    new System.Action(ShowLowOfDiskMsg).Invoke();
+                    new System.Action(ShowLowDiskSpaceMsg).Invoke();
                 }
 
                 lock (_lockObject)
@@ -624,7 +624,7 @@ namespace PelreRel.Views
         /// Colour bands for free space in GB: 5 or more is normal, 2 up to under 5 is orange, below
         /// 2 is red. The update is posted to the UI thread.
         /// </summary>
-        private void updateFreeSpace(double freeSpace)
+        private void UpdateFreeSpaceColor(double freeSpace)
         {
             Dispatcher.UIThread.InvokeAsync(
                 () =>
@@ -661,14 +661,14 @@ namespace PelreRel.Views
                     //Get availible space and Request the UI to Update it and change color at the same time
                     availableSpace = Assistant.GetFreeSpace(OptionViewModel.Instance.DefaultPath);
                     ManagerViewModel.Instance.AvailableSpace = "Available Free Space: " + availableSpace.ToString() + "GB";
-                    new System.Action<double>(updateFreeSpace).Invoke(availableSpace);
+                    new System.Action<double>(UpdateFreeSpaceColor).Invoke(availableSpace);
                     //If we running low of disk space send msg and skip Convert Wav and happy downloading
                     if (availableSpace < 1)
                     {
                         //Show Msg Low of free disk space
                         if (!_isDiskFull)
                         {
-                            new System.Action(ShowLowOfDiskMsg).Invoke();
+                            new System.Action(ShowLowDiskSpaceMsg).Invoke();
                         }
                         _isCancelled = true;
                         _isDiskFull = true;
@@ -709,7 +709,7 @@ namespace PelreRel.Views
                 // localized, even when CancelDownload has already emptied the pool.
                 if ((_activeDownloadCount == 0 && _isCancelled) || _isDiskFull)
                 {
-                    DoworkAfterCancelDownloading();
+                    DoWorkAfterCancelDownloading();
                     RemoveAllFromInternalPool();
                 }
                 else if (!_isCancelled && IsCompletedDownloading())
@@ -845,7 +845,7 @@ namespace PelreRel.Views
         /// The dialog is posted to the UI thread and not awaited, so the caller continues at
         /// once.
         /// </summary>
-        private void ShowLowOfDiskMsg()
+        private void ShowLowDiskSpaceMsg()
         {
             Dispatcher.UIThread.InvokeAsync(async () =>
              await MessageBoxManager

@@ -410,7 +410,7 @@ namespace PelreRel.Tests
                 {
                     vm.PropertyChanged -= cancelAfterFirst;
                     view.CancelDownload();
-                    view.DoworkAfterCancelDownloading();
+                    view.DoWorkAfterCancelDownloading();
                 }
             };
             vm.PropertyChanged += cancelAfterFirst;
