@@ -510,11 +510,11 @@ namespace PelreRel.Views
 								sv.ListBoxItems.ScrollIntoView(find);
 								if (sku.EndsWith("A")) 
 								{
-									sv.BtnApck_Click(null, null);
+									sv.BtnAPack_Click(null, null);
 								}
 								else if (sku.EndsWith("B"))
 								{
-									sv.BtnBpck_Click(null, null);
+									sv.BtnBPack_Click(null, null);
 								}
 
 							}, Avalonia.Threading.DispatcherPriority.Normal);

@@ -34,8 +34,8 @@ namespace PelreRel.Views
             ListBoxItems = this.FindControl<ListBox>("ListItems");
             ListBoxItems.KeyUp += ListboxItems_KeyUp;
             ListBoxItems.PointerReleased += ListboxItems_PointerReleased;
-            (this.FindControl<Button>("btnAPack")).Click += BtnApck_Click;
-            (this.FindControl<Button>("btnBPack")).Click += BtnBpck_Click;
+            (this.FindControl<Button>("btnAPack")).Click += BtnAPack_Click;
+            (this.FindControl<Button>("btnBPack")).Click += BtnBPack_Click;
         }
 
 
@@ -247,7 +247,7 @@ namespace PelreRel.Views
         /// model and the selected row. The cart check afterwards overrides whatever
         /// ItemSelectionChanged set on the buy button.
         /// </summary>
-        public void BtnApck_Click(object? sender, RoutedEventArgs e)
+        public void BtnAPack_Click(object? sender, RoutedEventArgs e)
         {
             StoreViewModel.Instance.OpacityAPack = 1;
             StoreViewModel.Instance.OpacityBPack = 0.4;
@@ -267,7 +267,7 @@ namespace PelreRel.Views
         /// Version B shows Child_Items[0]. HasBundle hides these buttons unless there is at least
         /// one child.
         /// </summary>
-        public void BtnBpck_Click(object? sender, RoutedEventArgs e)
+        public void BtnBPack_Click(object? sender, RoutedEventArgs e)
         {
             StoreViewModel.Instance.OpacityAPack = 0.4;
             StoreViewModel.Instance.OpacityBPack = 1;
