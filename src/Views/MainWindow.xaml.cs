@@ -94,10 +94,10 @@ namespace PelreRel.Views
 							MainWindowViewModel.Instance.BHConnectedString = "Disconnected!";
 						}
 					}
-					catch (Exception xe)
+					catch (Exception ex)
 					{
 						MainWindowViewModel.Instance.BHConnectedString = "Disconnected!";
-						Assistant.LogToFile(xe.Message);
+						Assistant.LogToFile(ex.Message);
 					}
 					Ping_Timer.Start();
 				};
@@ -392,25 +392,25 @@ namespace PelreRel.Views
 						Assistant.LogToFile("Boot-11");
 						foreach (SyndicationItem item in _News.Items)
 						{
-							string title2 = "";
+							string itemTitle = "";
 							string desc = "";
 							if (item.Title != null)
 							{
 								if (item.Title.Text.ToLower().StartsWith("update:"))
 								{
-									title2 = item.Title.Text.Substring(7);
+									itemTitle = item.Title.Text.Substring(7);
 								}
 								else if (item.Title.Text.ToLower().StartsWith("kill:"))
 								{
-									title2 = "";
+									itemTitle = "";
 								}
 								else if (item.Title.Text.ToLower().StartsWith("store:"))
 								{
-									title2 = "";
+									itemTitle = "";
 								}
 								else
 								{
-									title2 = item.Title.Text;
+									itemTitle = item.Title.Text;
 								}
 							}
 							if (item.Summary != null)
@@ -421,8 +421,8 @@ namespace PelreRel.Views
 							{
 								desc = ((TextSyndicationContent)item.Content).Text;
 							}
-							if (title2 != "")
-								ManagerView.Instance.AddNews(title2, desc);
+							if (itemTitle != "")
+								ManagerView.Instance.AddNews(itemTitle, desc);
 						}
 						Assistant.LogToFile("Boot-12");
 					}
@@ -470,7 +470,7 @@ namespace PelreRel.Views
 		{
 
 			this.FindControl<TabItem>("StoreTabItem").IsSelected = true;
-			StoreView sv = this.FindControl<StoreView>("viewStoreView");
+			StoreView storeView = this.FindControl<StoreView>("viewStoreView");
 			
 
 			if (sku.Length> 1 && StoreViewModel.Instance != null && StoreViewModel.Instance.Items != null)
@@ -493,28 +493,28 @@ namespace PelreRel.Views
 				}
 				if (find != null)
 				{
-					sv.ListBoxItems.SelectedItem = find;
-					sv.ListboxItems_SelectionChanged(null,null);
-					sv.ListBoxItems.ScrollIntoView(find);
-					System.Timers.Timer timer2 = new System.Timers.Timer()
+					storeView.ListBoxItems.SelectedItem = find;
+					storeView.ListboxItems_SelectionChanged(null,null);
+					storeView.ListBoxItems.ScrollIntoView(find);
+					System.Timers.Timer timer = new System.Timers.Timer()
 					{
 						AutoReset = false,
 						Interval = delay,
 					};
-					timer2.Elapsed += (ss, ee) =>
+					timer.Elapsed += (ss, ee) =>
 					{
 						try
 						{
 							Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
 							{
-								sv.ListBoxItems.ScrollIntoView(find);
+								storeView.ListBoxItems.ScrollIntoView(find);
 								if (sku.EndsWith("A")) 
 								{
-									sv.BtnAPack_Click(null, null);
+									storeView.BtnAPack_Click(null, null);
 								}
 								else if (sku.EndsWith("B"))
 								{
-									sv.BtnBPack_Click(null, null);
+									storeView.BtnBPack_Click(null, null);
 								}
 
 							}, Avalonia.Threading.DispatcherPriority.Normal);
@@ -524,7 +524,7 @@ namespace PelreRel.Views
 							//don't worry
 						}
 					};
-					timer2.Start();
+					timer.Start();
 
 				}
 			}
@@ -581,9 +581,9 @@ namespace PelreRel.Views
 			// F12 is hooked on the first open only: an auto launch runs this from the constructor
 			// and the Opened event runs it again, as does every Show after a Hide.
 			if (isFirstOpened == false)
-			this.KeyDown += (s, b) => 
+			this.KeyDown += (s, args) => 
 			{
-				if (b.Key == Key.F12) 
+				if (args.Key == Key.F12) 
 				{
 					var currentTimeSpan = DateTime.Now.Ticks;
 
@@ -930,19 +930,19 @@ namespace PelreRel.Views
 						ManagerViewModel.Instance.Init();
 						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.REQUEST_EXISTCPINBHDB.ToString());
 
-						BackgroundWorker worker3 = new BackgroundWorker();
-						worker3.DoWork += (ss, ee) =>
+						BackgroundWorker masterDbWorker = new BackgroundWorker();
+						masterDbWorker.DoWork += (ss, ee) =>
 						{
 							Assistant.LogToFile("Boot-xxx: downloading master db starting...");
 							BraleViasServer.Instance.DownloadMasterNewDB();
 						};
-						worker3.RunWorkerCompleted += (ss, ee) =>
+						masterDbWorker.RunWorkerCompleted += (ss, ee) =>
 						{
 
 							Assistant.LogToFile("Boot-xxx: downloading master db finished!");
 							PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_MASTERDB_DOWNLOADED.ToString());
 						};
-						worker3.RunWorkerAsync();
+						masterDbWorker.RunWorkerAsync();
 					};
 					
 					worker.RunWorkerAsync();
@@ -1181,9 +1181,9 @@ namespace PelreRel.Views
 										PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_LOCALIZE.ToString() + ":::" + sku + ":::" + downloadpath + ":::" + OptionViewModel.Instance.IsConvertWav().ToString());
 										
 										//download wf file
-										DownloadManager _wfDownloadManager = new DownloadManager(4, "", false);
-										_wfDownloadManager.PrepareDownload(this.wfCacheUrls, this.destWfCachePaths, new List<FileConverter>());
-										_wfDownloadManager.Start();
+										DownloadManager wfDownloadManager = new DownloadManager(4, "", false);
+										wfDownloadManager.PrepareDownload(this.wfCacheUrls, this.destWfCachePaths, new List<FileConverter>());
+										wfDownloadManager.Start();
 									}
 									else
 									{
@@ -1218,8 +1218,8 @@ namespace PelreRel.Views
 						return;
 					int total_file_count = dbItem.total_file_count;
 					//check missing items
-					var _result = Assistant.IsMissing(downloadpath, total_file_count, 0.1, 0.7);
-					if (_result == DownloadMissingState.FileManyMissing || _result == DownloadMissingState.LocationMissing)
+					var missingState = Assistant.IsMissing(downloadpath, total_file_count, 0.1, 0.7);
+					if (missingState == DownloadMissingState.FileManyMissing || missingState == DownloadMissingState.LocationMissing)
 					{
 						//must be alert to bh for asking ok / cancel
 						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_RELEASE_MISSING + ":::" + sku + ":::" + downloadpath);
@@ -1235,8 +1235,8 @@ namespace PelreRel.Views
 						isAddingBBCSFX = (tokens[1] == "true" ? true : false);
 					}
 					Assistant.LogToFile("REQUEST_ADDFREEDB: >> IsAddingBBCPack=}" + isAddingBBCSFX);
-					BackgroundWorker worker2 = new BackgroundWorker();
-					worker2.DoWork += (ss, ee) =>
+					BackgroundWorker freeDbWorker = new BackgroundWorker();
+					freeDbWorker.DoWork += (ss, ee) =>
 					{
 						//wait until _initCompleted
 						int count = 0;
@@ -1251,7 +1251,7 @@ namespace PelreRel.Views
 						}
 						FreeCPDBService.DoWork(isAddingBBCSFX);
 					};
-					worker2.RunWorkerAsync();
+					freeDbWorker.RunWorkerAsync();
 				}
 			}, Avalonia.Threading.DispatcherPriority.Normal);
 		}
@@ -1530,9 +1530,9 @@ namespace PelreRel.Views
 					MainWindowViewModel.Instance.IsVisibleAdminTab = false;
 				}
 			}
-			catch (Exception exx)
+			catch (Exception ex)
 			{
-				Assistant.LogToFile(exx.Message);
+				Assistant.LogToFile(ex.Message);
 			}
 		}
 		public void OnForgotPasswordClick()
@@ -1546,9 +1546,9 @@ namespace PelreRel.Views
 			if (selItem == null)
 				return;
 
-			var dlg1 = new SaveFileDialog();
-			dlg1.InitialFileName = Assistant.ReplaceInvalidChars(selItem.Library_Name) + " Bonus Downloads.zip";
-			var file = await dlg1.ShowAsync(this);
+			var dialog = new SaveFileDialog();
+			dialog.InitialFileName = Assistant.ReplaceInvalidChars(selItem.Library_Name) + " Bonus Downloads.zip";
+			var file = await dialog.ShowAsync(this);
 
 			if (!string.IsNullOrWhiteSpace(file))
 			{
@@ -1569,10 +1569,10 @@ namespace PelreRel.Views
 			var selItem = StoreViewModel.Instance.SelectedItem;
 			if (selItem == null)
 				return;
-			var dlg1 = new SaveFileDialog();
+			var dialog = new SaveFileDialog();
 			
-			dlg1.InitialFileName = Assistant.ReplaceInvalidChars(selItem.Title) + "Extras.zip";
-			var file = await dlg1.ShowAsync(this);
+			dialog.InitialFileName = Assistant.ReplaceInvalidChars(selItem.Title) + "Extras.zip";
+			var file = await dialog.ShowAsync(this);
 
 			if (!string.IsNullOrWhiteSpace(file))
 			{
@@ -1861,20 +1861,20 @@ namespace PelreRel.Views
             }
 			if (default_path == String.Empty || server_name.Contains("select"))
 			{
-				string _title = "";
+				string title = "";
 				if (default_path == String.Empty && server_name.Contains("select"))
 				{
-					_title = "A default 'Local Path' path and 'Server'";
+					title = "A default 'Local Path' path and 'Server'";
 				}
 				else if (default_path == String.Empty)
-					_title = "A default 'Local Path' path";
+					title = "A default 'Local Path' path";
 				else
-					_title = "A 'Server'";
+					title = "A 'Server'";
 				MessageBoxManager.GetMessageBoxStandardWindow(new MessageBoxStandardParams
 				{
 					ButtonDefinitions = ButtonEnum.Ok,
 					ContentTitle = "BraleVia Manager",
-					ContentMessage = String.Format($"{_title} must be set on the Options Page for all Streaming BraleVias\r\nbefore you can add a pack to ElveZo."),
+					ContentMessage = String.Format($"{title} must be set on the Options Page for all Streaming BraleVias\r\nbefore you can add a pack to ElveZo."),
 					Style = Style.DarkMode,
 					Icon = Enums.Icon.Warning
 				}).ShowDialog(Instance);
