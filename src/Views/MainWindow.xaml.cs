@@ -31,7 +31,7 @@ namespace PelreRel.Views
 		bool _initCompleted = false;
 
 		public static MainWindow Instance;
-		private DownloadManager DownloadManager2;
+		private DownloadManager localizeDownloadManager;
 
 		object lock_object = new object();
 		public ManualResetEvent mre = new ManualResetEvent(false);
@@ -113,10 +113,10 @@ namespace PelreRel.Views
 
 		private void BtnCancelDownloading_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
 		{
-			if (DownloadManager2 != null && DownloadManager2.IsDwonloading)
+			if (localizeDownloadManager != null && localizeDownloadManager.IsDwonloading)
 			{
 				MainWindowViewModel.Instance.ProgressTitle = "Download Canceling...";
-				DownloadManager2.Stop();
+				localizeDownloadManager.Stop();
 			}
 		}
 
@@ -175,7 +175,7 @@ namespace PelreRel.Views
 					}
 				}
 			}
-			else if (DownloadManager2 != null && DownloadManager2.IsDwonloading)
+			else if (localizeDownloadManager != null && localizeDownloadManager.IsDwonloading)
 			{
 				Assistant.LogToFile("MainWindow_Closing: 02");
 				if (isClosable == true || OptionViewModel.Instance.IsStartAutomatically == true)
@@ -203,12 +203,12 @@ namespace PelreRel.Views
 					}
 					else
 					{
-						DownloadManager2.Stop();
+						localizeDownloadManager.Stop();
 
-						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_LOCALIZE_STOP + ":::" + (string)DownloadManager2.Tag);
+						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_LOCALIZE_STOP + ":::" + (string)localizeDownloadManager.Tag);
 						// Remove the entire directory and its contents.
-						Assistant.DeleteFiles(DownloadManager2.DestPath, true);
-						DownloadManager2 = null;
+						Assistant.DeleteFiles(localizeDownloadManager.DestPath, true);
+						localizeDownloadManager = null;
 						Assistant.IsForceClose = true;
 						Close();
 					}
@@ -290,7 +290,7 @@ namespace PelreRel.Views
 			BackgroundWorker worker = new BackgroundWorker();
 			worker.DoWork += (ss, ee) => {
 				Assistant.LogToFile("Boot-5");
-				_News = BraleViasServer.Instance.DownloadNews("");
+				_news = BraleViasServer.Instance.DownloadNews("");
 				Assistant.LogToFile("Boot-6");
 				DatabaseManager.Instance.CreateSettingDB();
 				Assistant.LogToFile("Boot-7");
@@ -303,17 +303,17 @@ namespace PelreRel.Views
 
 					Assistant.LogToFile("Boot-10");
 
-					if (_News != null)
+					if (_news != null)
 					{
-						string title = _News.Title.Text;
-						if (_News.Title.Text.ToLower().StartsWith("kill:") || _News.Title.Text.ToLower().StartsWith("update:") || _News.Title.Text.ToLower().StartsWith("download:"))
+						string title = _news.Title.Text;
+						if (_news.Title.Text.ToLower().StartsWith("kill:") || _news.Title.Text.ToLower().StartsWith("update:") || _news.Title.Text.ToLower().StartsWith("download:"))
 						{
 							Assistant.LogToFile("Boot-10a");
-							if (_News.Title.Text.ToLower().StartsWith("kill:"))
+							if (_news.Title.Text.ToLower().StartsWith("kill:"))
 							{
 								title = title.Substring(5);
 							}
-							else if (_News.Title.Text.ToLower().StartsWith("update:"))
+							else if (_news.Title.Text.ToLower().StartsWith("update:"))
 							{
 								title = title.Substring(7);
 							}
@@ -323,11 +323,11 @@ namespace PelreRel.Views
 							}
 
 							Assistant.strWarningMsg = title;
-							Assistant.strWarningDesc = _News.Description.Text;
-							if (_News.Title.Text.ToLower().StartsWith("kill:")) 
+							Assistant.strWarningDesc = _news.Description.Text;
+							if (_news.Title.Text.ToLower().StartsWith("kill:")) 
 							{
 								Assistant.IsCriticalMsg = true;
-								Assistant.LogToFile("Boot-10a kill : " + _News.Title.Text);
+								Assistant.LogToFile("Boot-10a kill : " + _news.Title.Text);
 								if (this.IsVisible == true)
 								{
 									await MessageBoxManager.GetMessageBoxStandardWindow(new MessageBoxStandardParams
@@ -346,10 +346,10 @@ namespace PelreRel.Views
 								}
 								return;
 							}
-							else if (_News.Title.Text.ToLower().StartsWith("download:")) 
+							else if (_news.Title.Text.ToLower().StartsWith("download:")) 
 							{
 								Assistant.IsWarningMsg = true;
-								Assistant.LogToFile("Boot-10a download: " + _News.Title.Text);
+								Assistant.LogToFile("Boot-10a download: " + _news.Title.Text);
 								if (this.IsVisible == true)
 								{
 									await MessageBoxManager.GetMessageBoxStandardWindow(new MessageBoxStandardParams
@@ -373,24 +373,24 @@ namespace PelreRel.Views
 						else 
 						{
 
-							if (_News.Title.Text.ToLower().StartsWith("store:"))
+							if (_news.Title.Text.ToLower().StartsWith("store:"))
 							{
 								Assistant.IsStoreTabDisable = true;
 								MainWindowViewModel.Instance.IsVisibleCartTab = false;
 								Assistant.LogToFile("Boot-10b");
-								title = _News.Title.Text;
+								title = _news.Title.Text;
 								Assistant.strStoreTabDisable=title.Substring(6);
-								Assistant.strStoreTabDisableDesc = _News.Description.Text;
+								Assistant.strStoreTabDisableDesc = _news.Description.Text;
 							}
 						}
 						Assistant.LogToFile("Boot-10c");
 						ManagerViewModel.Instance.NewsPanelVisible = true;
-						if(!_News.Title.Text.ToLower().StartsWith("store:")) { 
+						if(!_news.Title.Text.ToLower().StartsWith("store:")) { 
 							ManagerViewModel.Instance.News_Title = title;
-							ManagerViewModel.Instance.News_Description = _News.Description.Text;
+							ManagerViewModel.Instance.News_Description = _news.Description.Text;
 						}
 						Assistant.LogToFile("Boot-11");
-						foreach (SyndicationItem item in _News.Items)
+						foreach (SyndicationItem item in _news.Items)
 						{
 							string itemTitle = "";
 							string desc = "";
@@ -543,7 +543,7 @@ namespace PelreRel.Views
 		}
 
 		bool isFirstOpened = false;
-		long lastF12TimeSpan = 0;
+		long lastF12Ticks = 0;
 
 		private void MainWindow_Opened(object sender, EventArgs e)
 		{
@@ -585,11 +585,11 @@ namespace PelreRel.Views
 			{
 				if (args.Key == Key.F12) 
 				{
-					var currentTimeSpan = DateTime.Now.Ticks;
+					var currentTicks = DateTime.Now.Ticks;
 
-					if (currentTimeSpan - lastF12TimeSpan < TimeSpan.TicksPerSecond)
+					if (currentTicks - lastF12Ticks < TimeSpan.TicksPerSecond)
 					{
-						lastF12TimeSpan = currentTimeSpan;
+						lastF12Ticks = currentTicks;
 
 						return;
 					}
@@ -613,7 +613,7 @@ namespace PelreRel.Views
 						Topmost = false;
 					}
 					
-					lastF12TimeSpan = DateTime.Now.Ticks;
+					lastF12Ticks = DateTime.Now.Ticks;
 				}
 			};
 			isFirstOpened = true;
@@ -679,7 +679,7 @@ namespace PelreRel.Views
 
 		}
 
-		private SyndicationFeed _News = null;
+		private SyndicationFeed _news = null;
 
 		public void OnServerMessage(NamedPipeConnection<string, string> connection, string message)
 		{
@@ -1025,7 +1025,7 @@ namespace PelreRel.Views
 					{
 						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_ISDOWNLOADING_YES.ToString());
 					}
-					else if (this.DownloadManager2 != null && this.DownloadManager2.IsDwonloading)
+					else if (this.localizeDownloadManager != null && this.localizeDownloadManager.IsDwonloading)
 					{
 						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_ISDOWNLOADING_YES.ToString());
 					}
@@ -1071,9 +1071,9 @@ namespace PelreRel.Views
 
 								string downloadpath = Path.Combine(DatabaseManager.Instance.Options.default_path, db_item.library_name);
 
-								if (DownloadManager2 != null)
+								if (localizeDownloadManager != null)
 								{
-									DownloadManager2 = null;
+									localizeDownloadManager = null;
 								}
 
 
@@ -1081,9 +1081,9 @@ namespace PelreRel.Views
 								destWfCachePaths.Clear();
 
 								Assistant.LogToFile("Download Path: " + downloadpath);
-								DownloadManager2 = new DownloadManager(4, downloadpath, false);
+								localizeDownloadManager = new DownloadManager(4, downloadpath, false);
 
-								DownloadManager2.Tag = tokens[1];
+								localizeDownloadManager.Tag = tokens[1];
 								//series downloading
 								List<string> urls = new List<string>();
 								List<string> destinationPaths = new List<string>();
@@ -1127,20 +1127,20 @@ namespace PelreRel.Views
                                         Directory.CreateDirectory(wfDestinationPath);
                                     }
                                 }
-								DownloadManager2.PrepareDownload(urls, destinationPaths, fileConverters);
-								DownloadManager2.DownloadStarting += () =>
+								localizeDownloadManager.PrepareDownload(urls, destinationPaths, fileConverters);
+								localizeDownloadManager.DownloadStarting += () =>
 								{
 									MainWindowViewModel.Instance.ProgressTitle = "Downloading for BH PeekTree...";
 									MainWindowViewModel.Instance.IsBHProgress = true;
 									MainWindowViewModel.Instance.ProgressBHValue = 0;
 									MainWindowViewModel.Instance.IsLocalizing = true;
 								};
-								DownloadManager2.DownloadTotalProgress += (int percent) => 
+								localizeDownloadManager.DownloadTotalProgress += (int percent) => 
 								{
 									MainWindowViewModel.Instance.ProgressBHValue = percent;
 									PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_LOCALIZE_PROGRESS.ToString() + ":::" + sku + ":::" + Convert.ToString(percent));
 								};
-								DownloadManager2.DownloadCompleted += (bool isCancel) => 
+								localizeDownloadManager.DownloadCompleted += (bool isCancel) => 
 								{
 									if (isCancel == false)
 									{
@@ -1195,7 +1195,7 @@ namespace PelreRel.Views
 									MainWindowViewModel.Instance.ProgressBHValue = 0;
 									MainWindowViewModel.Instance.IsLocalizing = false;
 								};
-								DownloadManager2.Start();
+								localizeDownloadManager.Start();
 							}
 						}
 					}
