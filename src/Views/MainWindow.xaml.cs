@@ -1103,13 +1103,11 @@ namespace PelreRel.Views
 										Directory.CreateDirectory(destinationPath);
 									}
 
-									var wavSound = folderUrl;
-
-									urls.Add(wavSound);
+									urls.Add(folderUrl);
 									destinationPaths.Add(destinationPath);
 									var destinationFile = Path.Combine(destinationPath, sound.filename);
 
-									if (OptionViewModel.Instance != null && (bool)OptionViewModel.Instance.IsConvertWav(destinationFile))
+									if (OptionViewModel.Instance != null && OptionViewModel.Instance.IsConvertWav(destinationFile))
 									{
 										fileConverters.Add(new FileConverter(destinationFile, sound));
 									}
