@@ -38,11 +38,11 @@ namespace PelreRel.Views
             // back to index 0.
             if (SignInViewModel.Instance != null && 
                 SignInViewModel.Instance.Setting != null && 
-                int.TryParse(SignInViewModel.Instance.Setting.Last_Theme_Color, out int ci))
+                int.TryParse(SignInViewModel.Instance.Setting.Last_Theme_Color, out int themeIndex))
             {
                 // Setting the index here raises CmbColorTheme_SelectionChanged, which was attached
                 // above. That applies the theme and saves the same value back.
-                cmbColorTheme.SelectedIndex = ci;
+                cmbColorTheme.SelectedIndex = themeIndex;
             }
             else
                 cmbColorTheme.SelectedIndex = 0;
@@ -51,22 +51,21 @@ namespace PelreRel.Views
             cmbServer.SelectionChanged += CmbServer_SelectionChanged;
 
             string[] strServers = Assistant.GetFullServerName();
-            List<ComboBoxItem> iList = new List<ComboBoxItem>();
+            List<ComboBoxItem> serverItems = new List<ComboBoxItem>();
             foreach (string str in strServers)
             {
                 ComboBoxItem cmbItem = new ComboBoxItem();
                 cmbItem.Content = str;
                 cmbItem.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center;
-                iList.Add(cmbItem);
+                serverItems.Add(cmbItem);
             }
             // The server names become the items, and their text is what CmbServer_SelectionChanged
             // stores as server_name.
-            cmbServer.ItemsSource = iList;
+            cmbServer.ItemsSource = serverItems;
 
             #region Button Event
             var btnOpenFolder = this.FindControl<Button>("btnOpenFolder");
             btnOpenFolder.AddHandler(PointerPressedEvent, BtnOpenFolder_PointerPressed, RoutingStrategies.Tunnel, true);
-            var btnOpenFolderBackgroundColor = btnOpenFolder.Background;
 
             var btnClearFolder = this.FindControl<Button>("btnClearFolder");
             btnClearFolder.Click += BtnClearFolder_Click;
@@ -96,8 +95,8 @@ namespace PelreRel.Views
 
         private async void CmbServer_SelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
-            var sObj = sender as ComboBox;
-            if (sObj == null)
+            var cmbServer = sender as ComboBox;
+            if (cmbServer == null)
                 return;
 
             // Server changes are only saved when signed in. The combo box still shows the new
@@ -118,7 +117,7 @@ namespace PelreRel.Views
             {
                 // The item's display text is stored as the server name and sent to the other
                 // process unchanged.
-                DatabaseManager.Instance.Options.server_name = ((sObj as ComboBox).SelectedItem as ComboBoxItem).Content as string;
+                DatabaseManager.Instance.Options.server_name = (cmbServer.SelectedItem as ComboBoxItem).Content as string;
                 DatabaseManager.Instance.UpdateUserOptionData();
 
                 PipeManager.Instance.SendMsgToBH($"{BH_LM_COMMAND.CHANGED_SERVER_NAME}:::{DatabaseManager.Instance.Options.server_name}");
@@ -178,15 +177,14 @@ namespace PelreRel.Views
                 // Change the Local Directory Path
                 string newPath = DatabaseManager.Instance.Options.default_path;
 
-                IList<CPItemViewModel> iVM = ManagerViewModel.Instance.GetDownloadedItems();
+                IList<CPItemViewModel> downloadedItems = ManagerViewModel.Instance.GetDownloadedItems();
                 string[] wfFiles = Assistant.GetFilesFrom(oldPath, "*.wf", true);
-                List<string> strList = new List<string>();
 
                 foreach (string file in wfFiles)
                 {
                     // Case-insensitive prefix match. For example, "C:\Packs\A\x.wf" matches a
                     // downloadpath of "c:\packs\a".
-                    if (iVM.Where(x => file.ToLower().StartsWith(x.PacksItem.downloadpath.ToLower())).Count() > 0)
+                    if (downloadedItems.Where(x => file.ToLower().StartsWith(x.PacksItem.downloadpath.ToLower())).Count() > 0)
                     {
                         try
                         {
@@ -251,7 +249,7 @@ namespace PelreRel.Views
             string sDefaultPath = DatabaseManager.Instance.Options.default_path;
 
 
-            string path = await new OpenFolderDialog().ShowAsync((Window)MainWindow.Instance);
+            string path = await new OpenFolderDialog().ShowAsync(MainWindow.Instance);
             // A cancelled dialog returns null or empty, and then nothing is changed.
             if (String.IsNullOrEmpty(path))
                 return;
@@ -513,13 +511,13 @@ namespace PelreRel.Views
 
             // Every accent index except 3 gets this constant added to its highlight value. Index 3
             // uses the value unchanged.
-            UInt32 hightlightColor = Assistant.GetHighlightColor(cb.SelectedIndex) + (cb.SelectedIndex != 3 ? (UInt32)4408131 : 0);
+            UInt32 highlightColor = Assistant.GetHighlightColor(cb.SelectedIndex) + (cb.SelectedIndex != 3 ? (UInt32)4408131 : 0);
             if (ManagerViewModel.Instance != null)
             {
-                byte A = (byte)Assistant.GetA(hightlightColor);
-                byte R = (byte)Assistant.GetR(hightlightColor);
-                byte G = (byte)Assistant.GetG(hightlightColor);
-                byte B = (byte)Assistant.GetB(hightlightColor);
+                byte A = Assistant.GetA(highlightColor);
+                byte R = Assistant.GetR(highlightColor);
+                byte G = Assistant.GetG(highlightColor);
+                byte B = Assistant.GetB(highlightColor);
 
                 // The same colour is pushed to all three view models so every toggle switch shows
                 // one accent.
