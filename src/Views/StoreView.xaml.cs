@@ -67,7 +67,7 @@ namespace PelreRel.Views
 
         public void ListboxItems_SelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
-            CPItemViewModel selItem = (CPItemViewModel)StoreViewModel.Instance.SelectedItem;
+            CPItemViewModel selItem = StoreViewModel.Instance.SelectedItem;
             // This resets the old row to the unselected colours before the new row is highlighted.
             // The same ARGB values appear in ItemSelectionChanged, so change them together.
             if (_prevSelItem != null)
@@ -117,8 +117,7 @@ namespace PelreRel.Views
                 // The selected row's view model only carries the id; the full catalogue record
                 // with the detail text comes from the server list. If no record matches, the
                 // detail fields keep their previous values.
-                ObservableCollection<BraleViasItem> items = BraleViasServer.Instance.Items;
-                BraleViasItem? item = items.Where(x => x.Id == selItem.Id).FirstOrDefault();
+                BraleViasItem? item = BraleViasServer.Instance.Items.Where(x => x.Id == selItem.Id).FirstOrDefault();
                 if (item != null)
                 {
                     StoreViewModel.Instance.Library_Name = item.library_name;
