@@ -28,10 +28,8 @@ namespace PelreRel.Views
             InitializeComponent();
             // The XAML must be loaded first, or FindControl finds nothing; the names must match
             // the Name attributes in ContactView.xaml.
-            var contact_but = this.FindControl<Button>("ContactButton");
-            contact_but.Click += ContactButton_Click;
-            var report_but = this.FindControl<Button>("ReportButton");
-            report_but.Click += ReportButton_Click;
+            this.FindControl<Button>("ContactButton").Click += ContactButton_Click;
+            this.FindControl<Button>("ReportButton").Click += ReportButton_Click;
         }
 
         async private void ReportButton_Click(object sender, RoutedEventArgs e)
