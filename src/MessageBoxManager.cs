@@ -32,7 +32,7 @@ namespace PelreRel
         public static IMsBoxWindow<ButtonResult> GetMessageBoxStandardWindow(
         string title,
         string text,
-        ButtonEnum @enum = ButtonEnum.Ok,
+        ButtonEnum buttons = ButtonEnum.Ok,
         Icon icon = Icon.None,
         Style style = Style.None)
         {
@@ -40,7 +40,7 @@ namespace PelreRel
             {
                 ContentTitle = title,
                 ContentMessage = text,
-                ButtonDefinitions = @enum,
+                ButtonDefinitions = buttons,
                 Icon = icon,
                 Style = style
             });

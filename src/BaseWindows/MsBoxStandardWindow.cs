@@ -22,7 +22,7 @@ namespace PelreRel.BaseWindows
             var tcs = new TaskCompletionSource<ButtonResult>();
             // The handler is attached before showing so a close can never be missed; TrySetResult
             // keeps a second Closed event from throwing.
-            _window.Closed += (b, d) =>
+            _window.Closed += (_, _) =>
             {
                 tcs.TrySetResult(_window.ButtonResult);
             };
@@ -37,7 +37,7 @@ namespace PelreRel.BaseWindows
             var tcs = new TaskCompletionSource<ButtonResult>();
             // Each call adds another handler to the same window, so calling Show or ShowDialog
             // twice leaves both tasks tied to one close.
-            _window.Closed += (b, d) =>
+            _window.Closed += (_, _) =>
             {
                 tcs.TrySetResult(_window.ButtonResult);
             };
