@@ -23,10 +23,10 @@ namespace PelreRel.Views
 			// handledEventsToo to still receive the press.
 			this.FindControl<Button>("btnOpenFolder").AddHandler(PointerPressedEvent, BtnOpenFolder_PointerPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
 			this.FindControl<Button>("btnClearFolder").Click += BtnClearFolder_Click;
-			this.FindControl<Button>("btnConvertToFlac").Click += btnConvertToFlac_Click;
+			this.FindControl<Button>("btnConvertToFlac").Click += BtnConvertToFlac_Click;
 		}
 
-		private void btnConvertToFlac_Click(object sender, RoutedEventArgs e)
+		private void BtnConvertToFlac_Click(object sender, RoutedEventArgs e)
         {
 			// "(not set)" is the text BtnClearFolder_Click writes, so it marks that no folder is
 			// chosen.
@@ -60,14 +60,14 @@ namespace PelreRel.Views
                                     table.Columns.Add("Field");
                                     table.Columns.Add("Value");
 
-                                    PropertyInfo[] propertyInfo = typeof(SoundModel).GetProperties();
+                                    PropertyInfo[] properties = typeof(SoundModel).GetProperties();
 
-                                    foreach (var propertyDetail in propertyInfo)
+                                    foreach (var property in properties)
                                     {
-                                        string propertyName = propertyDetail.Name;
+                                        string propertyName = property.Name;
                                         // Null property values are stored as empty strings, so
                                         // every SoundModel property gets a row.
-                                        string val = propertyDetail.GetValue(item, null) == null ? "" : propertyDetail.GetValue(item, null).ToString();
+                                        string val = property.GetValue(item, null) == null ? "" : property.GetValue(item, null).ToString();
                                         if (propertyName.Length > 0)
                                         {
                                             DataRow tblRow = table.NewRow();
