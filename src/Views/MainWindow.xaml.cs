@@ -31,7 +31,7 @@ namespace PelreRel.Views
 		bool _initCompleted = false;
 
 		public static MainWindow Instance;
-		private DownloadManager DownloadManager2;
+		private DownloadManager localizeDownloadManager;
 
 		object lock_object = new object();
 		public ManualResetEvent mre = new ManualResetEvent(false);
@@ -94,10 +94,10 @@ namespace PelreRel.Views
 							MainWindowViewModel.Instance.BHConnectedString = "Disconnected!";
 						}
 					}
-					catch (Exception xe)
+					catch (Exception ex)
 					{
 						MainWindowViewModel.Instance.BHConnectedString = "Disconnected!";
-						Assistant.LogToFile(xe.Message);
+						Assistant.LogToFile(ex.Message);
 					}
 					Ping_Timer.Start();
 				};
@@ -113,10 +113,10 @@ namespace PelreRel.Views
 
 		private void BtnCancelDownloading_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
 		{
-			if (DownloadManager2 != null && DownloadManager2.IsDownloading)
+			if (localizeDownloadManager != null && localizeDownloadManager.IsDownloading)
 			{
 				MainWindowViewModel.Instance.ProgressTitle = "Download Canceling...";
-				DownloadManager2.Stop();
+				localizeDownloadManager.Stop();
 			}
 		}
 
@@ -175,7 +175,7 @@ namespace PelreRel.Views
 					}
 				}
 			}
-			else if (DownloadManager2 != null && DownloadManager2.IsDownloading)
+			else if (localizeDownloadManager != null && localizeDownloadManager.IsDownloading)
 			{
 				Assistant.LogToFile("MainWindow_Closing: 02");
 				if (isClosable == true || OptionViewModel.Instance.IsStartAutomatically == true)
@@ -203,12 +203,12 @@ namespace PelreRel.Views
 					}
 					else
 					{
-						DownloadManager2.Stop();
+						localizeDownloadManager.Stop();
 
-						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_LOCALIZE_STOP + ":::" + (string)DownloadManager2.Tag);
+						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_LOCALIZE_STOP + ":::" + (string)localizeDownloadManager.Tag);
 						// Remove the entire directory and its contents.
-						Assistant.DeleteFiles(DownloadManager2.DestPath, true);
-						DownloadManager2 = null;
+						Assistant.DeleteFiles(localizeDownloadManager.DestPath, true);
+						localizeDownloadManager = null;
 						Assistant.IsForceClose = true;
 						Close();
 					}
@@ -290,7 +290,7 @@ namespace PelreRel.Views
 			BackgroundWorker worker = new BackgroundWorker();
 			worker.DoWork += (ss, ee) => {
 				Assistant.LogToFile("Boot-5");
-				_News = BraleViasServer.Instance.DownloadNews("");
+				_news = BraleViasServer.Instance.DownloadNews("");
 				Assistant.LogToFile("Boot-6");
 				DatabaseManager.Instance.CreateSettingDB();
 				Assistant.LogToFile("Boot-7");
@@ -303,17 +303,17 @@ namespace PelreRel.Views
 
 					Assistant.LogToFile("Boot-10");
 
-					if (_News != null)
+					if (_news != null)
 					{
-						string title = _News.Title.Text;
-						if (_News.Title.Text.ToLower().StartsWith("kill:") || _News.Title.Text.ToLower().StartsWith("update:") || _News.Title.Text.ToLower().StartsWith("download:"))
+						string title = _news.Title.Text;
+						if (_news.Title.Text.ToLower().StartsWith("kill:") || _news.Title.Text.ToLower().StartsWith("update:") || _news.Title.Text.ToLower().StartsWith("download:"))
 						{
 							Assistant.LogToFile("Boot-10a");
-							if (_News.Title.Text.ToLower().StartsWith("kill:"))
+							if (_news.Title.Text.ToLower().StartsWith("kill:"))
 							{
 								title = title.Substring(5);
 							}
-							else if (_News.Title.Text.ToLower().StartsWith("update:"))
+							else if (_news.Title.Text.ToLower().StartsWith("update:"))
 							{
 								title = title.Substring(7);
 							}
@@ -323,11 +323,11 @@ namespace PelreRel.Views
 							}
 
 							Assistant.strWarningMsg = title;
-							Assistant.strWarningDesc = _News.Description.Text;
-							if (_News.Title.Text.ToLower().StartsWith("kill:")) 
+							Assistant.strWarningDesc = _news.Description.Text;
+							if (_news.Title.Text.ToLower().StartsWith("kill:")) 
 							{
 								Assistant.IsCriticalMsg = true;
-								Assistant.LogToFile("Boot-10a kill : " + _News.Title.Text);
+								Assistant.LogToFile("Boot-10a kill : " + _news.Title.Text);
 								if (this.IsVisible == true)
 								{
 									await MessageBoxManager.GetMessageBoxStandardWindow(new MessageBoxStandardParams
@@ -346,10 +346,10 @@ namespace PelreRel.Views
 								}
 								return;
 							}
-							else if (_News.Title.Text.ToLower().StartsWith("download:")) 
+							else if (_news.Title.Text.ToLower().StartsWith("download:")) 
 							{
 								Assistant.IsWarningMsg = true;
-								Assistant.LogToFile("Boot-10a download: " + _News.Title.Text);
+								Assistant.LogToFile("Boot-10a download: " + _news.Title.Text);
 								if (this.IsVisible == true)
 								{
 									await MessageBoxManager.GetMessageBoxStandardWindow(new MessageBoxStandardParams
@@ -373,44 +373,44 @@ namespace PelreRel.Views
 						else 
 						{
 
-							if (_News.Title.Text.ToLower().StartsWith("store:"))
+							if (_news.Title.Text.ToLower().StartsWith("store:"))
 							{
 								Assistant.IsStoreTabDisable = true;
 								MainWindowViewModel.Instance.IsVisibleCartTab = false;
 								Assistant.LogToFile("Boot-10b");
-								title = _News.Title.Text;
+								title = _news.Title.Text;
 								Assistant.strStoreTabDisable=title.Substring(6);
-								Assistant.strStoreTabDisableDesc = _News.Description.Text;
+								Assistant.strStoreTabDisableDesc = _news.Description.Text;
 							}
 						}
 						Assistant.LogToFile("Boot-10c");
 						ManagerViewModel.Instance.NewsPanelVisible = true;
-						if(!_News.Title.Text.ToLower().StartsWith("store:")) { 
+						if(!_news.Title.Text.ToLower().StartsWith("store:")) { 
 							ManagerViewModel.Instance.News_Title = title;
-							ManagerViewModel.Instance.News_Description = _News.Description.Text;
+							ManagerViewModel.Instance.News_Description = _news.Description.Text;
 						}
 						Assistant.LogToFile("Boot-11");
-						foreach (SyndicationItem item in _News.Items)
+						foreach (SyndicationItem item in _news.Items)
 						{
-							string title2 = "";
+							string itemTitle = "";
 							string desc = "";
 							if (item.Title != null)
 							{
 								if (item.Title.Text.ToLower().StartsWith("update:"))
 								{
-									title2 = item.Title.Text.Substring(7);
+									itemTitle = item.Title.Text.Substring(7);
 								}
 								else if (item.Title.Text.ToLower().StartsWith("kill:"))
 								{
-									title2 = "";
+									itemTitle = "";
 								}
 								else if (item.Title.Text.ToLower().StartsWith("store:"))
 								{
-									title2 = "";
+									itemTitle = "";
 								}
 								else
 								{
-									title2 = item.Title.Text;
+									itemTitle = item.Title.Text;
 								}
 							}
 							if (item.Summary != null)
@@ -421,8 +421,8 @@ namespace PelreRel.Views
 							{
 								desc = ((TextSyndicationContent)item.Content).Text;
 							}
-							if (title2 != "")
-								ManagerView.Instance.AddNews(title2, desc);
+							if (itemTitle != "")
+								ManagerView.Instance.AddNews(itemTitle, desc);
 						}
 						Assistant.LogToFile("Boot-12");
 					}
@@ -470,7 +470,7 @@ namespace PelreRel.Views
 		{
 
 			this.FindControl<TabItem>("StoreTabItem").IsSelected = true;
-			StoreView sv = this.FindControl<StoreView>("viewStoreView");
+			StoreView storeView = this.FindControl<StoreView>("viewStoreView");
 			
 
 			if (sku.Length> 1 && StoreViewModel.Instance != null && StoreViewModel.Instance.Items != null)
@@ -493,28 +493,28 @@ namespace PelreRel.Views
 				}
 				if (find != null)
 				{
-					sv.ListBoxItems.SelectedItem = find;
-					sv.ListboxItems_SelectionChanged(null,null);
-					sv.ListBoxItems.ScrollIntoView(find);
-					System.Timers.Timer timer2 = new System.Timers.Timer()
+					storeView.ListBoxItems.SelectedItem = find;
+					storeView.ListboxItems_SelectionChanged(null,null);
+					storeView.ListBoxItems.ScrollIntoView(find);
+					System.Timers.Timer timer = new System.Timers.Timer()
 					{
 						AutoReset = false,
 						Interval = delay,
 					};
-					timer2.Elapsed += (ss, ee) =>
+					timer.Elapsed += (ss, ee) =>
 					{
 						try
 						{
 							Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
 							{
-								sv.ListBoxItems.ScrollIntoView(find);
+								storeView.ListBoxItems.ScrollIntoView(find);
 								if (sku.EndsWith("A")) 
 								{
-									sv.BtnApck_Click(null, null);
+									storeView.BtnAPack_Click(null, null);
 								}
 								else if (sku.EndsWith("B"))
 								{
-									sv.BtnBpck_Click(null, null);
+									storeView.BtnBPack_Click(null, null);
 								}
 
 							}, Avalonia.Threading.DispatcherPriority.Normal);
@@ -524,7 +524,7 @@ namespace PelreRel.Views
 							//don't worry
 						}
 					};
-					timer2.Start();
+					timer.Start();
 
 				}
 			}
@@ -543,7 +543,7 @@ namespace PelreRel.Views
 		}
 
 		bool isFirstOpened = false;
-		long lastF12TimeSpan = 0;
+		long lastF12Ticks = 0;
 
 		private void MainWindow_Opened(object sender, EventArgs e)
 		{
@@ -581,15 +581,15 @@ namespace PelreRel.Views
 			// F12 is hooked on the first open only: an auto launch runs this from the constructor
 			// and the Opened event runs it again, as does every Show after a Hide.
 			if (isFirstOpened == false)
-			this.KeyDown += (s, b) => 
+			this.KeyDown += (s, args) => 
 			{
-				if (b.Key == Key.F12) 
+				if (args.Key == Key.F12) 
 				{
-					var currentTimeSpan = DateTime.Now.Ticks;
+					var currentTicks = DateTime.Now.Ticks;
 
-					if (currentTimeSpan - lastF12TimeSpan < TimeSpan.TicksPerSecond)
+					if (currentTicks - lastF12Ticks < TimeSpan.TicksPerSecond)
 					{
-						lastF12TimeSpan = currentTimeSpan;
+						lastF12Ticks = currentTicks;
 
 						return;
 					}
@@ -613,7 +613,7 @@ namespace PelreRel.Views
 						Topmost = false;
 					}
 					
-					lastF12TimeSpan = DateTime.Now.Ticks;
+					lastF12Ticks = DateTime.Now.Ticks;
 				}
 			};
 			isFirstOpened = true;
@@ -679,7 +679,7 @@ namespace PelreRel.Views
 
 		}
 
-		private SyndicationFeed _News = null;
+		private SyndicationFeed _news = null;
 
 		public void OnServerMessage(NamedPipeConnection<string, string> connection, string message)
 		{
@@ -930,19 +930,19 @@ namespace PelreRel.Views
 						ManagerViewModel.Instance.Init();
 						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.REQUEST_EXISTCPINBHDB.ToString());
 
-						BackgroundWorker worker3 = new BackgroundWorker();
-						worker3.DoWork += (ss, ee) =>
+						BackgroundWorker masterDbWorker = new BackgroundWorker();
+						masterDbWorker.DoWork += (ss, ee) =>
 						{
 							Assistant.LogToFile("Boot-xxx: downloading master db starting...");
 							BraleViasServer.Instance.DownloadMasterNewDB();
 						};
-						worker3.RunWorkerCompleted += (ss, ee) =>
+						masterDbWorker.RunWorkerCompleted += (ss, ee) =>
 						{
 
 							Assistant.LogToFile("Boot-xxx: downloading master db finished!");
 							PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_MASTERDB_DOWNLOADED.ToString());
 						};
-						worker3.RunWorkerAsync();
+						masterDbWorker.RunWorkerAsync();
 					};
 					
 					worker.RunWorkerAsync();
@@ -1025,7 +1025,7 @@ namespace PelreRel.Views
 					{
 						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_ISDOWNLOADING_YES.ToString());
 					}
-					else if (this.DownloadManager2 != null && this.DownloadManager2.IsDownloading)
+					else if (this.localizeDownloadManager != null && this.localizeDownloadManager.IsDownloading)
 					{
 						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_ISDOWNLOADING_YES.ToString());
 					}
@@ -1071,9 +1071,9 @@ namespace PelreRel.Views
 
 								string downloadpath = Path.Combine(DatabaseManager.Instance.Options.default_path, db_item.library_name);
 
-								if (DownloadManager2 != null)
+								if (localizeDownloadManager != null)
 								{
-									DownloadManager2 = null;
+									localizeDownloadManager = null;
 								}
 
 
@@ -1081,9 +1081,9 @@ namespace PelreRel.Views
 								destWfCachePaths.Clear();
 
 								Assistant.LogToFile("Download Path: " + downloadpath);
-								DownloadManager2 = new DownloadManager(4, downloadpath, false);
+								localizeDownloadManager = new DownloadManager(4, downloadpath, false);
 
-								DownloadManager2.Tag = tokens[1];
+								localizeDownloadManager.Tag = tokens[1];
 								//series downloading
 								List<string> urls = new List<string>();
 								List<string> destinationPaths = new List<string>();
@@ -1103,13 +1103,11 @@ namespace PelreRel.Views
 										Directory.CreateDirectory(destinationPath);
 									}
 
-									var wavSound = folderUrl;
-
-									urls.Add(wavSound);
+									urls.Add(folderUrl);
 									destinationPaths.Add(destinationPath);
 									var destinationFile = Path.Combine(destinationPath, sound.filename);
 
-									if (OptionViewModel.Instance != null && (bool)OptionViewModel.Instance.IsConvertWav(destinationFile))
+									if (OptionViewModel.Instance != null && OptionViewModel.Instance.IsConvertWav(destinationFile))
 									{
 										fileConverters.Add(new FileConverter(destinationFile, sound));
 									}
@@ -1127,20 +1125,20 @@ namespace PelreRel.Views
                                         Directory.CreateDirectory(wfDestinationPath);
                                     }
                                 }
-								DownloadManager2.PrepareDownload(urls, destinationPaths, fileConverters);
-								DownloadManager2.DownloadStarting += () =>
+								localizeDownloadManager.PrepareDownload(urls, destinationPaths, fileConverters);
+								localizeDownloadManager.DownloadStarting += () =>
 								{
 									MainWindowViewModel.Instance.ProgressTitle = "Downloading for BH PeekTree...";
 									MainWindowViewModel.Instance.IsBHProgress = true;
 									MainWindowViewModel.Instance.ProgressBHValue = 0;
 									MainWindowViewModel.Instance.IsLocalizing = true;
 								};
-								DownloadManager2.DownloadTotalProgress += (int percent) => 
+								localizeDownloadManager.DownloadTotalProgress += (int percent) => 
 								{
 									MainWindowViewModel.Instance.ProgressBHValue = percent;
 									PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_LOCALIZE_PROGRESS.ToString() + ":::" + sku + ":::" + Convert.ToString(percent));
 								};
-								DownloadManager2.DownloadCompleted += (bool isCancel) => 
+								localizeDownloadManager.DownloadCompleted += (bool isCancel) => 
 								{
 									if (isCancel == false)
 									{
@@ -1181,9 +1179,9 @@ namespace PelreRel.Views
 										PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_LOCALIZE.ToString() + ":::" + sku + ":::" + downloadpath + ":::" + OptionViewModel.Instance.IsConvertWav().ToString());
 										
 										//download wf file
-										DownloadManager _wfDownloadManager = new DownloadManager(4, "", false);
-										_wfDownloadManager.PrepareDownload(this.wfCacheUrls, this.destWfCachePaths, new List<FileConverter>());
-										_wfDownloadManager.Start();
+										DownloadManager wfDownloadManager = new DownloadManager(4, "", false);
+										wfDownloadManager.PrepareDownload(this.wfCacheUrls, this.destWfCachePaths, new List<FileConverter>());
+										wfDownloadManager.Start();
 									}
 									else
 									{
@@ -1195,7 +1193,7 @@ namespace PelreRel.Views
 									MainWindowViewModel.Instance.ProgressBHValue = 0;
 									MainWindowViewModel.Instance.IsLocalizing = false;
 								};
-								DownloadManager2.Start();
+								localizeDownloadManager.Start();
 							}
 						}
 					}
@@ -1218,8 +1216,8 @@ namespace PelreRel.Views
 						return;
 					int total_file_count = dbItem.total_file_count;
 					//check missing items
-					var _result = Assistant.IsMissing(downloadpath, total_file_count, 0.1, 0.7);
-					if (_result == DownloadMissingState.FileManyMissing || _result == DownloadMissingState.LocationMissing)
+					var missingState = Assistant.IsMissing(downloadpath, total_file_count, 0.1, 0.7);
+					if (missingState == DownloadMissingState.FileManyMissing || missingState == DownloadMissingState.LocationMissing)
 					{
 						//must be alert to bh for asking ok / cancel
 						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_RELEASE_MISSING + ":::" + sku + ":::" + downloadpath);
@@ -1235,8 +1233,8 @@ namespace PelreRel.Views
 						isAddingBBCSFX = (tokens[1] == "true" ? true : false);
 					}
 					Assistant.LogToFile("REQUEST_ADDFREEDB: >> IsAddingBBCPack=}" + isAddingBBCSFX);
-					BackgroundWorker worker2 = new BackgroundWorker();
-					worker2.DoWork += (ss, ee) =>
+					BackgroundWorker freeDbWorker = new BackgroundWorker();
+					freeDbWorker.DoWork += (ss, ee) =>
 					{
 						//wait until _initCompleted
 						int count = 0;
@@ -1251,7 +1249,7 @@ namespace PelreRel.Views
 						}
 						FreeCPDBService.DoWork(isAddingBBCSFX);
 					};
-					worker2.RunWorkerAsync();
+					freeDbWorker.RunWorkerAsync();
 				}
 			}, Avalonia.Threading.DispatcherPriority.Normal);
 		}
@@ -1530,9 +1528,9 @@ namespace PelreRel.Views
 					MainWindowViewModel.Instance.IsVisibleAdminTab = false;
 				}
 			}
-			catch (Exception exx)
+			catch (Exception ex)
 			{
-				Assistant.LogToFile(exx.Message);
+				Assistant.LogToFile(ex.Message);
 			}
 		}
 		public void OnForgotPasswordClick()
@@ -1546,9 +1544,9 @@ namespace PelreRel.Views
 			if (selItem == null)
 				return;
 
-			var dlg1 = new SaveFileDialog();
-			dlg1.InitialFileName = Assistant.ReplaceInvalidChars(selItem.Library_Name) + " Bonus Downloads.zip";
-			var file = await dlg1.ShowAsync(this);
+			var dialog = new SaveFileDialog();
+			dialog.InitialFileName = Assistant.ReplaceInvalidChars(selItem.Library_Name) + " Bonus Downloads.zip";
+			var file = await dialog.ShowAsync(this);
 
 			if (!string.IsNullOrWhiteSpace(file))
 			{
@@ -1569,10 +1567,10 @@ namespace PelreRel.Views
 			var selItem = StoreViewModel.Instance.SelectedItem;
 			if (selItem == null)
 				return;
-			var dlg1 = new SaveFileDialog();
+			var dialog = new SaveFileDialog();
 			
-			dlg1.InitialFileName = Assistant.ReplaceInvalidChars(selItem.Title) + "Extras.zip";
-			var file = await dlg1.ShowAsync(this);
+			dialog.InitialFileName = Assistant.ReplaceInvalidChars(selItem.Title) + "Extras.zip";
+			var file = await dialog.ShowAsync(this);
 
 			if (!string.IsNullOrWhiteSpace(file))
 			{
@@ -1861,20 +1859,20 @@ namespace PelreRel.Views
             }
 			if (default_path == String.Empty || server_name.Contains("select"))
 			{
-				string _title = "";
+				string title = "";
 				if (default_path == String.Empty && server_name.Contains("select"))
 				{
-					_title = "A default 'Local Path' path and 'Server'";
+					title = "A default 'Local Path' path and 'Server'";
 				}
 				else if (default_path == String.Empty)
-					_title = "A default 'Local Path' path";
+					title = "A default 'Local Path' path";
 				else
-					_title = "A 'Server'";
+					title = "A 'Server'";
 				MessageBoxManager.GetMessageBoxStandardWindow(new MessageBoxStandardParams
 				{
 					ButtonDefinitions = ButtonEnum.Ok,
 					ContentTitle = "BraleVia Manager",
-					ContentMessage = String.Format($"{_title} must be set on the Options Page for all Streaming BraleVias\r\nbefore you can add a pack to ElveZo."),
+					ContentMessage = String.Format($"{title} must be set on the Options Page for all Streaming BraleVias\r\nbefore you can add a pack to ElveZo."),
 					Style = Style.DarkMode,
 					Icon = Enums.Icon.Warning
 				}).ShowDialog(Instance);

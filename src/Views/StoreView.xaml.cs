@@ -34,8 +34,8 @@ namespace PelreRel.Views
             ListBoxItems = this.FindControl<ListBox>("ListItems");
             ListBoxItems.KeyUp += ListboxItems_KeyUp;
             ListBoxItems.PointerReleased += ListboxItems_PointerReleased;
-            (this.FindControl<Button>("btnAPack")).Click += BtnApck_Click;
-            (this.FindControl<Button>("btnBPack")).Click += BtnBpck_Click;
+            (this.FindControl<Button>("btnAPack")).Click += BtnAPack_Click;
+            (this.FindControl<Button>("btnBPack")).Click += BtnBPack_Click;
         }
 
 
@@ -67,7 +67,7 @@ namespace PelreRel.Views
 
         public void ListboxItems_SelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
-            CPItemViewModel selItem = (CPItemViewModel)StoreViewModel.Instance.SelectedItem;
+            CPItemViewModel selItem = StoreViewModel.Instance.SelectedItem;
             // This resets the old row to the unselected colours before the new row is highlighted.
             // The same ARGB values appear in ItemSelectionChanged, so change them together.
             if (_prevSelItem != null)
@@ -117,8 +117,7 @@ namespace PelreRel.Views
                 // The selected row's view model only carries the id; the full catalogue record
                 // with the detail text comes from the server list. If no record matches, the
                 // detail fields keep their previous values.
-                ObservableCollection<BraleViasItem> items = BraleViasServer.Instance.Items;
-                BraleViasItem? item = items.Where(x => x.Id == selItem.Id).FirstOrDefault();
+                BraleViasItem? item = BraleViasServer.Instance.Items.Where(x => x.Id == selItem.Id).FirstOrDefault();
                 if (item != null)
                 {
                     StoreViewModel.Instance.Library_Name = item.library_name;
@@ -247,7 +246,7 @@ namespace PelreRel.Views
         /// model and the selected row. The cart check afterwards overrides whatever
         /// ItemSelectionChanged set on the buy button.
         /// </summary>
-        public void BtnApck_Click(object? sender, RoutedEventArgs e)
+        public void BtnAPack_Click(object? sender, RoutedEventArgs e)
         {
             StoreViewModel.Instance.OpacityAPack = 1;
             StoreViewModel.Instance.OpacityBPack = 0.4;
@@ -267,7 +266,7 @@ namespace PelreRel.Views
         /// Version B shows Child_Items[0]. HasBundle hides these buttons unless there is at least
         /// one child.
         /// </summary>
-        public void BtnBpck_Click(object? sender, RoutedEventArgs e)
+        public void BtnBPack_Click(object? sender, RoutedEventArgs e)
         {
             StoreViewModel.Instance.OpacityAPack = 0.4;
             StoreViewModel.Instance.OpacityBPack = 1;
