@@ -24,7 +24,7 @@ namespace PelreRel
           if (args[0] == "false") Assistant.IsAutoLaunch = false;
           else Assistant.IsAutoLaunch = true;  // for auto launch server
 
-          Assistant.IsFromBH = true; // BHManger Server Start and Create Instance
+          Assistant.IsFromBH = true; // BHManager Server Start and Create Instance
 
           // Two or more arguments open the store view; a third argument is taken as the selected
           // SKU.
@@ -39,13 +39,13 @@ namespace PelreRel
           }
         }
 
-        string LastComp = Assistant.GetVersion();
-        Assistant.CreateWorkingDirectory(); // create temperary working directory ( transparent ) 
+        string version = Assistant.GetVersion();
+        Assistant.CreateWorkingDirectory(); // create temporary working directory ( transparent ) 
 
         // init log file
         Assistant.InitLogFile(1073152);
 
-        Assistant.LogToFile($"------ Starting CPM ({LastComp}) ------");
+        Assistant.LogToFile($"------ Starting CPM ({version}) ------");
           // arguments
           foreach (var arg in args) Assistant.LogToFile(arg);
 
@@ -74,9 +74,7 @@ namespace PelreRel
 
     public static AppBuilder BuildAvaloniaApp()
     {
-      var builder = AppBuilder.Configure<App>();
-
-      return builder
+      return AppBuilder.Configure<App>()
           .UsePlatformDetect()
           .LogToTrace(LogEventLevel.Warning)
           .UseReactiveUI();
@@ -89,10 +87,10 @@ namespace PelreRel
         static bool AlreadyRunning()
         {
             Process[] processList = Process.GetProcesses();
-            Process Current = Process.GetCurrentProcess();
+            Process current = Process.GetCurrentProcess();
             foreach (Process p in processList)
             {
-                if (Current.ProcessName == p.ProcessName && Current.Id != p.Id)
+                if (current.ProcessName == p.ProcessName && current.Id != p.Id)
                 {
                     return true;
                 }
