@@ -16,9 +16,9 @@ namespace PelreRel
         }
         public override void OnFrameworkInitializationCompleted()
         {
-            DoWork();
+            SetUpDesktop();
         }
-        private void DoWork()
+        private void SetUpDesktop()
         {
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
