@@ -111,7 +111,7 @@ namespace PelreRel
         {
 
           string stringText = ""; 
-          Style change = new();
+          Style runStyle = new();
 
           // A text node without a text child adds nothing, even if it has formatting.
           var text = node.SelectSingleNode(".//text");
@@ -121,10 +121,9 @@ namespace PelreRel
             var format = node.SelectSingleNode(".//format");
             if (format != null)
             {
-              var fnode = format.SelectSingleNode(".//fontSize");
-              string fontSize = fnode.InnerText;
+              var fontSizeNode = format.SelectSingleNode(".//fontSize");
               // The stored size is reduced by 4; for example, 22 becomes 18.
-              change.FontSize = float.Parse(fontSize) - 4;
+              runStyle.FontSize = float.Parse(fontSizeNode.InnerText) - 4;
 
 
               var bcnode = format.SelectSingleNode(".//backgroundColor");
@@ -142,29 +141,27 @@ namespace PelreRel
                 var green = fcnode.SelectSingleNode(".//green").InnerText;
                 var blue = fcnode.SelectSingleNode(".//blue").InnerText;
 
-                change.TextColor = new(byte.Parse(red), byte.Parse(green), byte.Parse(blue));
-                change.TextColor = new((uint)SKColors.White);
+                runStyle.TextColor = new(byte.Parse(red), byte.Parse(green), byte.Parse(blue));
+                runStyle.TextColor = new((uint)SKColors.White);
               }
 
               var alignment = format.SelectSingleNode(".//alignment").InnerText;
 
 
-              if (format.SelectSingleNode(".//isBold").InnerText == "True") change.FontWeight = 700;
-              if (format.SelectSingleNode(".//isItalic").InnerText == "True") change.FontItalic = true;
-              if (format.SelectSingleNode(".//isUnderline").InnerText == "True") change.Underline = UnderlineStyle.Solid;
+              if (format.SelectSingleNode(".//isBold").InnerText == "True") runStyle.FontWeight = 700;
+              if (format.SelectSingleNode(".//isItalic").InnerText == "True") runStyle.FontItalic = true;
+              if (format.SelectSingleNode(".//isUnderline").InnerText == "True") runStyle.Underline = UnderlineStyle.Solid;
             }
 
             var fontnode = node.SelectSingleNode(".//font");
             if (fontnode != null)
             {
-              var name = fontnode.SelectSingleNode(".//name");
-              var textName = name.InnerText;
-              change.FontFamily = textName;
+              runStyle.FontFamily = fontnode.SelectSingleNode(".//name").InnerText;
             }
 
             // Each text run uses only its own style; normalTextStyle applies only to special
             // characters and breaks.
-            _textBlock.AddText(stringText, change);
+            _textBlock.AddText(stringText, runStyle);
           }
         }
         else if (node.Name == "rtfVisualSpecialChar")
@@ -184,9 +181,9 @@ namespace PelreRel
         }
         else if (node.Name == "rtfVisualBreak")
         {
-          var bt = node.SelectSingleNode(".//breakKind");
+          var breakKind = node.SelectSingleNode(".//breakKind");
           // Only paragraph breaks add a newline; other break kinds are ignored.
-          if (bt != null && bt.InnerText == "Paragraph")
+          if (breakKind != null && breakKind.InnerText == "Paragraph")
             _textBlock.AddText("\n", normalTextStyle);
         }
         node = node.NextSibling;
