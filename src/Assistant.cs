@@ -297,7 +297,7 @@ namespace PelreRel
             return dash < 0 ? sku : sku.Substring(0, dash);
         }
 
-        public static string[] GetFullServerName()
+        public static string[] GetServerNames()
         {
             return (string[])ServerNameList.Clone();
         }
@@ -363,9 +363,9 @@ namespace PelreRel
                 path = path.Substring(start + sku.Length + 2);
             else
             {
-                string bases = path.StartsWith(GetCorrectUrlForBBC() + "/") ? GetCorrectUrlForBBC() : GetCorrectUrl();
-                if (path.StartsWith(bases + "/"))
-                    path = path.Substring(bases.Length + 1);
+                string contentBase = path.StartsWith(GetCorrectUrlForBBC() + "/") ? GetCorrectUrlForBBC() : GetCorrectUrl();
+                if (path.StartsWith(contentBase + "/"))
+                    path = path.Substring(contentBase.Length + 1);
                 else if (Uri.TryCreate(path, UriKind.Absolute, out Uri uri))
                     path = uri.AbsolutePath.TrimStart('/');
             }

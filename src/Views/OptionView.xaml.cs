@@ -50,7 +50,7 @@ namespace PelreRel.Views
             var cmbServer = this.FindControl<ComboBox>("cmbServer");
             cmbServer.SelectionChanged += CmbServer_SelectionChanged;
 
-            string[] strServers = Assistant.GetFullServerName();
+            string[] strServers = Assistant.GetServerNames();
             List<ComboBoxItem> iList = new List<ComboBoxItem>();
             foreach (string str in strServers)
             {
