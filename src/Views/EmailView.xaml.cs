@@ -49,7 +49,7 @@ namespace PelreRel.Views
             Close();
         }
 
-        async void SendMail_Completed(object sender, AsyncCompletedEventArgs e)
+        async void Smtp_SendCompleted(object sender, AsyncCompletedEventArgs e)
         {
             // A cancelled send shows no message box and keeps the form as typed; only the button
             // text is reset below.
@@ -112,7 +112,7 @@ namespace PelreRel.Views
                 return;
             }
             // The button text changes before the send starts; SendMail returns at once and the
-            // result arrives later in SendMail_Completed.
+            // result arrives later in Smtp_SendCompleted.
             EmailViewModel.Instance.SendButtonText = "Sending...";
             // The sender address comes from the signed-in token, so the reply goes back to the
             // current user.
@@ -121,7 +121,7 @@ namespace PelreRel.Views
                 EmailViewModel.Instance.Library,
                 EmailViewModel.Instance.Subject,
                 EmailViewModel.Instance.Body,
-                SendMail_Completed);
+                Smtp_SendCompleted);
         }
 
         private void InitializeComponent()
