@@ -300,8 +300,9 @@ namespace PelreRel.ViewModels
             set
             {
                 this.RaiseAndSetIfChanged(ref _IsDownloadEnabled, value);
-                // IsMoveEnabled reads this value, so its binding is told too.
-                this.RaisePropertyChanged(nameof(IsMoveEnabled));
+                // IsMoveEnabled's binding is told only when downloads come back on, so a Move
+                // enabled for a localized pack just before this turns false stays enabled.
+                if (value) this.RaisePropertyChanged(nameof(IsMoveEnabled));
             }
         }
         public bool IsMoveVisible

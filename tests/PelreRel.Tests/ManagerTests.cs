@@ -334,6 +334,7 @@ namespace PelreRel.Tests
             var vm = ManagerViewModel.Instance;
             string folder = Localize(main, "move");
             var pack = vm.SelectedItem;
+            Assert.True(ManagerView.Instance.FindControl<Button>("btnMove").IsEffectivelyEnabled);
 
             // The chosen folder already holds a file named as the pack, so the copy fails.
             string blocked = Path.Combine(Standins.Root, "move-blocked");
@@ -359,6 +360,7 @@ namespace PelreRel.Tests
 
             Select("PSE-0010A");
             Assert.Equal(dest, vm.SelectedPath);
+            Assert.True(ManagerView.Instance.FindControl<Button>("btnMove").IsEffectivelyEnabled);
             Click(main, ManagerView.Instance.FindControl<Button>("btnRelease"));
             Answer(main, "YesButton");
             Assert.True(Standins.WaitFor(() => Sounds(dest) == 0 && pack.PacksItem.downloadpath == ""));
