@@ -195,8 +195,9 @@ namespace PelreRel.Views
                     StoreViewModel.Instance.HasExtras = false;
                     // The cloud file checks run on a thread-pool timer 100 ms later, so selection
                     // isn't blocked by the network. With AutoReset false it fires once. The
-                    // results are written on the UI thread, and only while this row is still
-                    // selected on version A, so an older check can't overwrite a newer one.
+                    // results are written on the UI thread, and only while this row is still the
+                    // one shown (_prevSelItem, even when a list rebuild has since replaced the
+                    // SelectedItem) on version A, so an older check can't overwrite a newer one.
                     System.Timers.Timer timer = new System.Timers.Timer();
                     timer.AutoReset = false;
                     timer.Interval = 100; // in millisecond;
@@ -209,7 +210,7 @@ namespace PelreRel.Views
                         bool hasZip = Assistant.ExistFileOnCloud(BraleViasServer.Instance.MakeUrl(item.SKU, ".zip"));
                         Dispatcher.UIThread.Post(() =>
                         {
-                            if (StoreViewModel.Instance.SelectedItem != selItem || StoreViewModel.Instance.SelectedVersion != 0)
+                            if (_prevSelItem != selItem || StoreViewModel.Instance.SelectedVersion != 0)
                                 return;
                             if (isDebugMode)
                             {
