@@ -927,6 +927,12 @@ namespace PelreRel.Views
 					worker.RunWorkerCompleted += (s, e) => {
 
 						StoreViewModel.Instance.Init();
+						//select again the pack BH opened the store at, once only: Init() has replaced the rows
+						if (Assistant.IsStoreView)
+						{
+							Assistant.IsStoreView = false;
+							scrollAndSelectStoreItem(Assistant.SelectedSKU, 1000);
+						}
 						ManagerViewModel.Instance.Init();
 						PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.REQUEST_EXISTCPINBHDB.ToString());
 

@@ -133,12 +133,16 @@ namespace PelreRel.Tests
         {
             var w = SignedIn();
             int done = Standins.BHOutput.Count(l => l.StartsWith("<< RESPONSE_MASTERDB_DOWNLOADED"));
+            // As when BH starts the program with `false store SAL-0020`.
+            Assistant.IsStoreView = true;
+            Assistant.SelectedSKU = "SAL-0020";
             Standins.SendFromBH("RESPONSE_SIGNEDIN:::buyer@example.com:::buyer-pass:::5002:::buyer:::buyer@example.com:::Bo:::Buyer:::Buyer Sounds:::n5002-standin:::USA");
             try
             {
                 Assert.True(Standins.WaitFor(() => Standins.BHOutput.Count(l => l.StartsWith("<< RESPONSE_MASTERDB_DOWNLOADED")) > done, 60));
                 Assert.True(Standins.WaitFor(() => !ManagerViewModel.Instance.Items.Any(i => i.PacksItem.SKU == "PSE-0010A")
                     && Skus.Contains("PSE-0010A")));
+                Assert.Equal("SAL-0020", StoreViewModel.Instance.SelectedItem.PacksItem.SKU);
                 var sv = w.FindControl<StoreView>("viewStoreView");
                 SelectPack(w, "SAL-0020");
                 Click(StoreButton(w, "Add to Cart"));
@@ -158,6 +162,8 @@ namespace PelreRel.Tests
             }
             finally
             {
+                Assistant.IsStoreView = false;
+                Assistant.SelectedSKU = "";
                 // The next test's sign-in starts BH again, which signs in its own user.
                 Standins.StopBH();
             }
